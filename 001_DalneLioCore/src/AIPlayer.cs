@@ -5,7 +5,7 @@ namespace DalneLio.Core
 {
     /// <summary>
     /// カードデュエルの AI。
-    /// Normal（評価の上位半分から無作為に選ぶ）/ Hard（盤面の形・相手の応手まで見る）。
+    /// Easy（評価の上位半分から無作為に選ぶ）/ Hard（盤面の形・相手の応手まで見る）。
     /// </summary>
     public sealed class AIPlayer
     {
@@ -109,11 +109,11 @@ namespace DalneLio.Core
             }
             if (found) return ToMove(lethal);
 
-            // Descending order, so index 0 is the best move and the Normal band below is taken
+            // Descending order, so index 0 is the best move and the Easy band below is taken
             // from the top.
             candidates.Sort((a, b) => b.Score.CompareTo(a.Score));
 
-            if (Difficulty == Difficulty.Normal)
+            if (Difficulty == Difficulty.Easy)
             {
                 // 上位半分から無作為に選ぶ。
                 int band = Math.Max(1, (candidates.Count + 1) / 2);
@@ -183,10 +183,10 @@ namespace DalneLio.Core
                 return c;
             }
 
-            if (Difficulty == Difficulty.Normal)
+            if (Difficulty == Difficulty.Easy)
             {
-                // Normal returns here with up to 50 points of noise, so shape, mobility, Crests
-                // and replies are only weighed on Hard.
+                // Easy returns here with up to 50 points of noise, so shape, mobility and Crests
+                // are weighed on Normal and Hard, and replies only on Hard.
                 c.Score = score + (float)rng.NextDouble() * 50f;   // 同点帯での迷い
                 return c;
             }

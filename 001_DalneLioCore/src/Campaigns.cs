@@ -263,7 +263,7 @@ namespace DalneLio.Core
         }
 
         /// <summary>保持上限を超えたら、開催中でなく歓迎特典でもない鍵から古い順に捨てる。</summary>
-        public static void TrimClaimed(List<string> claimed, CampaignState state)
+        public static void TrimClaimed(List<string> claimed, CampaignState state = null)
         {
             if (claimed == null) return;
             var inUse = new HashSet<string>(StringComparer.Ordinal);

@@ -26,7 +26,7 @@ public static class ElementRules
     }
 
     /// <summary>日本語名（ステップ 6 の台詞用）</summary>
-    public static string JapaneseName(Element e) => e switch
+    public static string JapaneseName(this Element e) => e switch
     {
         Element.Flame => "炎",
         Element.Aqua => "水",

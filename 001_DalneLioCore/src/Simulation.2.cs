@@ -357,7 +357,7 @@ namespace DalneLio.Core
 
                 CardDefinition def = CardDatabase.Get(id);
                 // Only Set-role cards are compared. When none exist the result is null.
-                if (def.Role != CardRole.Set)
+                if (def.Role != Role.Attack)
                 {
                     continue;
                 }

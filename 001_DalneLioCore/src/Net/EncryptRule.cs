@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DalneLio.Core.Decks;
 
 namespace DalneLio.Core.Net
 {

@@ -48,8 +48,10 @@ namespace DalneLio.Core.Net
         {
             return type == BattleEventType.Damage
                 || type == BattleEventType.Heal
-                || type == BattleEventType.LoseHp
-                || type == BattleEventType.GainMaxHp
+                || type == BattleEventType.PoisonTick
+                || type == BattleEventType.StatusApplied
+                || type == BattleEventType.CrestLit
+                || type == BattleEventType.CrestStrike
                 || type == BattleEventType.BoardEndBonus;
         }
 

@@ -25,7 +25,8 @@ public sealed class UpdateCheck
 /// <summary>判定の種類</summary>
 public enum UpdateCheckKind
 {
-    Update,
+    Available,
+    Invalid,
     UpToDate,
     Blocked,
     SkipFailed,
