@@ -258,7 +258,7 @@ public sealed class BattleScreen : MonoBehaviour
         // 属性の相性（じゃんけん）
         UIKit.CreateText("AffinityTitle", turnPanel.transform, "属性の相性", 18, Theme.SubText, new Vector2(0f, -74f), new Vector2(360f, 28f), TextAnchor.MiddleCenter, FontStyle.Bold);
         UIKit.CreateText("Affinity", turnPanel.transform,
-            Colored(Element.Fire) + " ▶ " + Colored(Element.Leaf) + " ▶ " + Colored(Element.Water) + " ▶ " + Colored(Element.Fire),
+            Colored(Element.Flame) + " ▶ " + Colored(Element.Gale) + " ▶ " + Colored(Element.Aqua) + " ▶ " + Colored(Element.Flame),
             26, Theme.Text, new Vector2(0f, -104f), new Vector2(360f, 36f), TextAnchor.MiddleCenter, FontStyle.Bold);
         UIKit.CreateText("AffinityNote", turnPanel.transform, "有利 ×" + 1.03f.ToString("0.##") + "　不利 ×" + 0.98f.ToString("0.##") + "（相手リーダーの属性で判定）", 15, Theme.SubText, new Vector2(0f, -134f), new Vector2(370f, 26f), TextAnchor.MiddleCenter);
 
@@ -304,7 +304,7 @@ public sealed class BattleScreen : MonoBehaviour
     private void RegisterTutorialTargets()
     {
         TutorialTargets.Register(this, "battle.hand", () =>
-            TutorialDirector.CurrentBeat != null && TutorialDirector.CurrentBeat.Kind == TutorialBeatKind.Spotlight
+            TutorialDirector.CurrentBeat != null && TutorialDirector.CurrentBeat.Kind == TutorialBeatKind.LongPress
                 ? hand.SlotRect(hand.FirstShownSlot())
                 : waitingHuman && tutorialHand >= 0 ? hand.SlotRect(tutorialHand) : null);
         TutorialTargets.Register(this, "battle.cell", () =>
@@ -551,7 +551,7 @@ public sealed class BattleScreen : MonoBehaviour
                     yield return W(0.12f);
                     break;
 
-                case BattleEventType.CardPlaced:
+                case BattleEventType.Placed:
                 {
                     board.SetLastMove(e.Pos);
                     CardDefinition card = CardDatabase.Get(e.CardId);
@@ -568,7 +568,7 @@ public sealed class BattleScreen : MonoBehaviour
                     break;
                 }
 
-                case BattleEventType.PiecesFlipped:
+                case BattleEventType.Flipped:
                 {
                     int maxDist = 0;
                     foreach (BoardPos p in e.Positions)
@@ -615,7 +615,7 @@ public sealed class BattleScreen : MonoBehaviour
                     break;
                 }
 
-                case BattleEventType.DamageDealt:
+                case BattleEventType.Damage:
                 {
                     // A damage event without a known card comes from a panel instead of a cell, so
                     // there is no lunge and it uses the danger color.
@@ -637,7 +637,7 @@ public sealed class BattleScreen : MonoBehaviour
                     break;
                 }
 
-                case BattleEventType.Healed:
+                case BattleEventType.Heal:
                 {
                     panels[e.Target].Hop(Theme.HealGreen, speed);
                     panels[e.Target].AnimateHp(e.HpAfter);
@@ -659,7 +659,7 @@ public sealed class BattleScreen : MonoBehaviour
                     break;
                 }
 
-                case BattleEventType.PoisonTicked:
+                case BattleEventType.PoisonTick:
                 {
                     panels[e.Target].AnimateHp(e.HpAfter);
                     panels[e.Target].SetStatus(state.Players[e.Target]);
@@ -672,18 +672,18 @@ public sealed class BattleScreen : MonoBehaviour
                     break;
                 }
 
-                case BattleEventType.Passed:
+                case BattleEventType.Pass:
                     banner.Show(NameOf(e.Actor) + "はパス", "置ける場所がありません", Theme.SubText, 0.8f, speed);
                     log.Add(e.Actor, e.Message, Theme.SubText);
                     yield return W(1.15f);
                     break;
 
-                case BattleEventType.HintBlocked:
+                case BattleEventType.Reshuffle:
                     log.Add(e.Message, Theme.SubText);
                     yield return W(0.1f);
                     break;
 
-                case BattleEventType.FinalDamage:
+                case BattleEventType.BoardEndBonus:
                     banner.Show("終局！", e.Message, Theme.Accent, 1f, speed);
                     yield return Shoot(PanelCenter(e.Actor), e.Target, Theme.Accent, e.Amount, false);
                     panels[e.Target].Recoil(DamagePower(e.Amount), speed);
@@ -756,21 +756,21 @@ public sealed class BattleScreen : MonoBehaviour
         SkillEffect effect = lastSkillEffect;
         // If no skill type was remembered, the effect is guessed from keywords in the message.
         // Anything that does not match plays no effect.
-        if (effect != SkillEffect.Atk && effect != SkillEffect.Def && effect != SkillEffect.Poison)
+        if (effect != SkillEffect.AttackBuff && effect != SkillEffect.Shield && effect != SkillEffect.Poison)
         {
             string m = e.Message ?? "";
             effect = m.Contains("毒") ? SkillEffect.Poison :
-                     (m.Contains("守り") || m.Contains("軽減")) ? SkillEffect.Def :
-                     m.Contains("攻撃") ? SkillEffect.Atk : SkillEffect.None;
+                     (m.Contains("守り") || m.Contains("軽減")) ? SkillEffect.Shield :
+                     m.Contains("攻撃") ? SkillEffect.AttackBuff : SkillEffect.None;
         }
         Vector2 to = PanelCenter(e.Target);
         switch (effect)
         {
-            case SkillEffect.Def:
+            case SkillEffect.Shield:
                 fx.ShieldPulse(to);
                 panels[e.Target].Hop(Theme.Hex("#7CC4FF"), speed);
                 break;
-            case SkillEffect.Atk:
+            case SkillEffect.AttackBuff:
                 fx.AttackUp(to);
                 panels[e.Target].Hop(Theme.Hex("#FFB547"), speed);
                 break;
@@ -788,7 +788,7 @@ public sealed class BattleScreen : MonoBehaviour
         Audio.Bgm.Duck(0.25f, 0.6f);
         // A winner of 0 or 1 is a decided game. Any other value is a draw, which plays the win
         // sound more quietly.
-        Sfx.Play(winner == 1 ? SfxId.Lose : SfxId.Win, winner == 0 || winner == 1 ? 1f : 0.6f, 1f);
+        Sfx.Play(winner == 1 ? SfxId.Defeat : SfxId.Victory, winner == 0 || winner == 1 ? 1f : 0.6f, 1f);
         if (winner == 0 || winner == 1)
         {
             int loser = 1 - winner;

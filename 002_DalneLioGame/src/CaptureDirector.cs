@@ -5,6 +5,7 @@ using System.IO;
 using System.Threading;
 using DalneLio.Core;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace DalneLio.Game
 {
@@ -1039,8 +1040,8 @@ namespace DalneLio.Game
                 int promoted = 0, pickups = 0;
                 foreach (var pull in result.Pulls)
                 {
-                    if (pull.Rarity == Rarity.Orange) ++promoted;
-                    else if (pull.Rarity == Rarity.Purple) ++pickups;
+                    if (pull.Rarity == Rarity.SSR) ++promoted;
+                    else if (pull.Rarity == Rarity.SR) ++pickups;
                 }
                 // Seeds with no Orange card are skipped; when none of the 400 has one, seed 1 is
                 // returned.

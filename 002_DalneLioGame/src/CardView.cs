@@ -154,10 +154,10 @@ namespace DalneLio.Game
 
             roleText.text = RoleNames.JapaneseName(card.Role) + "タイプ";
             // Defense is green, Support is the accent colour, and every other role is red.
-            roleText.color = card.Role == Role.Defense ? Theme.HealGreen
+            roleText.color = card.Role == Role.Heal ? Theme.HealGreen
                            : card.Role == Role.Support ? Theme.Accent : Theme.Danger;
             powerText.text = card.Power.ToString();
-            powerText.color = card.Role == Role.Defense ? Theme.HealGreen : Theme.Text;
+            powerText.color = card.Role == Role.Heal ? Theme.HealGreen : Theme.Text;
             // The skill text is fitted to the box with font sizes kept between 14 and 17.
             UIKit.FitWrappedText(skillText, ShortSkillText(card), 14, 17);
 
@@ -226,7 +226,7 @@ namespace DalneLio.Game
             // Any rarity other than UR disables a shimmer left over from a previous UR card on
             // this reused view.
             var shimmer = rarityFrame.GetComponent<RainbowShimmer>();
-            if (r == Rarity.UR)
+            if (r == Rarity.SSR)
             {
                 RarityStyle.Shimmer(rarityFrame, 0.6f);
             }
@@ -274,7 +274,7 @@ namespace DalneLio.Game
               .Append(RarityNames.Label(card.Rarity)).Append("</color> / ");
             sb.Append(ElementRules.JapaneseName(card.Element)).Append("属性 / ")
               .Append(RoleNames.JapaneseName(card.Role)).Append("タイプ / ")
-              .Append(card.Role == Role.Defense ? "回復力 " : "攻撃力 ").Append(card.Power).Append("\n\n");
+              .Append(card.Role == Role.Heal ? "回復力 " : "攻撃力 ").Append(card.Power).Append("\n\n");
             sb.Append(SkillDescription(card));
             return sb.ToString();
         }

@@ -325,8 +325,8 @@ namespace DalneLio.Game
                 new Vector2(96f, 42f), 24);
             float x = left + 108f;
             x = Chip(panel.transform, ElementRules.JapaneseName(card.Element) + "属性", col, Color.white, x, top - 52f, 130f);
-            Color typeColor = card.Role == Role.Healer ? Theme.HealGreen
-                : card.Role == Role.Buffer ? Theme.Accent : Theme.Danger;
+            Color typeColor = card.Role == Role.Heal ? Theme.HealGreen
+                : card.Role == Role.Support ? Theme.Accent : Theme.Danger;
             x = Chip(panel.transform, RoleNames.JapaneseName(card.Role) + "タイプ", typeColor, Theme.Background, x, top - 52f, 150f);
             if (card.Limited) Chip(panel.transform, "期間限定", Theme.Danger, Color.white, x, top - 52f, 130f);
 
@@ -335,11 +335,11 @@ namespace DalneLio.Game
             UIKit.BestFit(name, 36, 64);
             UIKit.AddShadow(name, new Color(0, 0, 0, 0.55f), 3f);
 
-            UIKit.CreateText("PowerLabel", panel.transform, card.Role == Role.Healer ? "回復力" : "攻撃力",
+            UIKit.CreateText("PowerLabel", panel.transform, card.Role == Role.Heal ? "回復力" : "攻撃力",
                 24, Theme.SubText, new Vector2(left + 50f, top - 205f), new Vector2(100f, 40f),
                 TextAnchor.MiddleLeft, FontStyle.Bold).raycastTarget = false;
             var power = UIKit.CreateText("Power", panel.transform, card.Power.ToString(), 46,
-                card.Role == Role.Healer ? Theme.HealGreen : Theme.Text,
+                card.Role == Role.Heal ? Theme.HealGreen : Theme.Text,
                 new Vector2(left + 210f, top - 205f), new Vector2(200f, 56f), TextAnchor.MiddleLeft, FontStyle.Bold);
             UIKit.AddShadow(power, new Color(0, 0, 0, 0.5f), 2f);
 

@@ -378,7 +378,7 @@ namespace DalneLio.Game
                 var auto = UIKit.CreateButton("Auto" + i, panel, ElementRules.JapaneseName(element) + "中心", new Vector2(-170 + i * 145, -262), new Vector2(132, 60),
                     Color.Lerp(Theme.ElementColor(element), Theme.Panel, 0.25f), () => AutoBuild(element), 22);
                 // Only the Fire auto-build button is registered as the tutorial target.
-                if (element == Element.Fire) TutorialTargets.Register(this, "deck.auto", auto);
+                if (element == Element.Flame) TutorialTargets.Register(this, "deck.auto", auto);
             }
             UIKit.CreateButton("Clear", panel, "全部外す", new Vector2(305, -262), new Vector2(150, 60), Theme.Button, ClearDeck, 22);
 

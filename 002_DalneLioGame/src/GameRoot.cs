@@ -173,7 +173,7 @@ namespace DalneLio.Game
             if (OverlayRoot == null || OverlayRoot.childCount > 0) return;
             if (AutoUpdater.Instance != null && AutoUpdater.Instance.BandKind == UpdateBandKind.Installing) return;
             var lo = LiveOpsClient.Instance;
-            if (lo != null && lo.State != LiveOpsState.Idle)
+            if (lo != null && lo.State != LiveOpsState.Off)
             {
                 if (!lo.HasServerTime) return;
                 if (LoginBonus.Peek(SaveStore.Profile, lo.GameDayNow).Claimable) return;
@@ -181,10 +181,10 @@ namespace DalneLio.Game
 
             var profile = SaveStore.Profile;
             long now = lo != null && lo.HasServerTime ? lo.ServerNowMs : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            if (!AccountPrompt.ShouldSuggestOnTitle(profile, showBattlePrompt: false, now)) return;
+            if (!AccountPrompt.ShouldSuggestOnTitle(profile, loggedIn: false, now)) return;
             AccountPrompt.NoteShown(profile, now);
             SaveStore.Save();
-            AccountSheet.Show(OverlayRoot, AccountReason.AfterFirstWin, () => OnAccountChanged(false), null);
+            AccountSheet.Show(OverlayRoot, AccountReason.Title, () => OnAccountChanged(false), null);
         }
 
         private void MaybeShowLoginBonus()
@@ -196,7 +196,7 @@ namespace DalneLio.Game
             if (OverlayRoot == null || OverlayRoot.childCount > 0) return;
 
             var lo = LiveOpsClient.Instance;
-            if (lo == null || lo.State == LiveOpsState.Idle) return;
+            if (lo == null || lo.State == LiveOpsState.Off) return;
             if (!lo.HasServerTime)
             {
                 lo.Refresh();
@@ -430,7 +430,7 @@ namespace DalneLio.Game
             settledState = s;
 
             var outcome = surrendered
-                ? BattleOutcome.Surrendered
+                ? BattleOutcome.Surrender
                 : Rewards.OutcomeOf(s, 0);
             bool noReward = IsNoRewardBattle(s) || (surrendered && s.Players[0].MovesMade < SurrenderMinMoves);
             if (!IsNoRewardBattle(s))
@@ -440,7 +440,7 @@ namespace DalneLio.Game
             }
             LastStoryReward = null;
 
-            if (!IsNoRewardBattle(s) && !LastSetup.Tutorial && (outcome == BattleOutcome.Lost || outcome == BattleOutcome.Surrendered))
+            if (!IsNoRewardBattle(s) && !LastSetup.Tutorial && (outcome == BattleOutcome.Lose || outcome == BattleOutcome.Surrender))
                 TutorialDirector.NoteLoss();
 
             int pct = noReward ? 100 : CampaignFeed.State().CoinPercent;

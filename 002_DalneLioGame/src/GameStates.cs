@@ -41,6 +41,8 @@ namespace DalneLio.Game
     public enum UpdateBandKind
     {
         None,
+        /// <summary>確認中（まだ何も見つかっていない）</summary>
+        Info,
         Downloading,
         Ready,
         Installing,

@@ -11,6 +11,7 @@ using DalneLio.Core;
 using DalneLio.Core.Net;
 using DalneLio.Game.Online;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace DalneLio.Game
 {

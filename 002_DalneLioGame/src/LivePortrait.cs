@@ -1,4 +1,3 @@
-using DalneLio.Core.Cards;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -125,7 +124,7 @@ namespace DalneLio.Game
             }
 
             // Blink only replaces Normal; other moods are shown as they are during a blink.
-            PortraitMood target = mood == PortraitMood.Normal && blinkLeft > 0f
+            PortraitMood target = mood == PortraitMood.Base && blinkLeft > 0f
                 ? PortraitMood.Blink
                 : mood;
             if (target == shown)
@@ -168,7 +167,7 @@ namespace DalneLio.Game
                         Apply();
                     }
                 }
-                else if (mood == PortraitMood.Normal)
+                else if (mood == PortraitMood.Base)
                 {
                     blinkWait -= dt;
                     if (blinkWait <= 0f)

@@ -130,8 +130,8 @@ namespace DalneLio.Game
             sb.Append("・").Append(White("○ あなたの駒")).Append("：白い石。\n");
             sb.Append("・").Append(Black("● 相手（CPU）の駒")).Append("：黒い石。\n");
             sb.Append("・石の中央の絵はキャラクターの紋章です。紋章のまわりの細い輪の色が属性です（")
-                .Append(El(Core.Element.Fire)).Append("・").Append(El(Core.Element.Wind))
-                .Append("・").Append(El(Core.Element.Sea)).Append("）。\n");
+                .Append(El(Core.Element.Flame)).Append("・").Append(El(Core.Element.Aqua))
+                .Append("・").Append(El(Core.Element.Gale)).Append("）。\n");
             sb.Append("・裏返ると石の白と黒が入れ替わり、キャラクターは消えて素の石になります。\n");
             sb.Append("・最初に盤の中央にある4つは、キャラクターのいない素の石です。\n");
             sb.Append("・白と黒の石の数は、左の手番の表示（例：○ 12 − ● 9）とプレイヤーの欄に出ます。\n\n");
@@ -151,9 +151,9 @@ namespace DalneLio.Game
             sb.Append("・<color=#F2C14E><b>支援</b></color>：攻撃力は低めですが、毒・シールド・攻撃UPなど強力なスキルを持ちます。\n\n");
 
             sb.Append(H("属性の相性"));
-            sb.Append(El(Core.Element.Wind)).Append(" は ").Append(El(Core.Element.Fire)).Append(" に強く、")
-                .Append(El(Core.Element.Fire)).Append(" は ").Append(El(Core.Element.Sea)).Append(" に強く、")
-                .Append(El(Core.Element.Sea)).Append(" は ").Append(El(Core.Element.Wind)).Append(" に強い。\n")
+            sb.Append(El(Core.Element.Aqua)).Append(" は ").Append(El(Core.Element.Flame)).Append(" に強く、")
+                .Append(El(Core.Element.Flame)).Append(" は ").Append(El(Core.Element.Gale)).Append(" に強く、")
+                .Append(El(Core.Element.Gale)).Append(" は ").Append(El(Core.Element.Aqua)).Append(" に強い。\n")
                 .Append("相性は「ダメージを与える駒の属性」と「相手リーダーの属性」で決まります。")
                 .Append("有利なら ×").Append(1.03f.ToString("0.##"))
                 .Append("、不利なら ×").Append(0.98f.ToString("0.##")).Append(" のダメージになります。")

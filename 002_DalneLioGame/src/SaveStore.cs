@@ -349,7 +349,7 @@ namespace DalneLio.Game
             foreach (var id in owned) p.AddOwned(id);
             // Builds a fire deck from the nine owned cards. An invalid deck is only logged and is
             // still added.
-            var deck = DeckRules.AutoBuild(p, Element.Fire, null, "紅蓮の切り札");
+            var deck = DeckRules.AutoBuild(p, Element.Flame, null, "紅蓮の切り札");
             if (!DeckRules.IsPlayable(deck, p))
             {
                 Debug.LogWarning("[Save] 撮影用のマイデッキが使えない状態です: " + DeckRules.Validate(deck, p).FirstMessage);

@@ -73,7 +73,7 @@ public static class SettingsOverlay
                     Object.Destroy(root.gameObject);
                     // With no GameRoot the button only closes the settings.
                     if (GameRoot.Instance != null)
-                        AccountSheet.Show(GameRoot.Instance.OverlayRoot, AccountReason.FromSettings,
+                        AccountSheet.Show(GameRoot.Instance.OverlayRoot, AccountReason.None,
                             () => GameRoot.Instance.OnAccountChanged(false),
                             () => GameRoot.Instance.OnAccountChanged(false));
                 }, 26)
@@ -111,7 +111,7 @@ public static class SettingsOverlay
 
         // 置き場所の意味を書く。これが無いと「設定がリセット」に読めてしまう。
         Text note = UIKit.CreateText("ResetNote", panel, "ゲストで遊んでいる間だけ使えます", 20, Theme.SubText,
-            new Vector2(-170f, -410f), new Vector2(480, 40), alignment: TextAnchor.MiddleLeft);
+            new Vector2(-170f, -410f), new Vector2(480, 40), align: TextAnchor.MiddleLeft);
         note.raycastTarget = false;
 
         // Declared first so the click handler can capture the button and disable it.
@@ -156,7 +156,7 @@ public static class SettingsOverlay
     {
         Transform row = UIKit.CreatePanel(label + "Row", parent, new Vector2(0f, y), new Vector2(860, 104), Theme.PanelLight).transform;
         UIKit.CreateText("Label", row, label, 32, Theme.Text,
-            new Vector2(-320f, 0f), new Vector2(180, 56), alignment: TextAnchor.MiddleLeft, style: FontStyle.Bold);
+            new Vector2(-320f, 0f), new Vector2(180, 56), align: TextAnchor.MiddleLeft, style: FontStyle.Bold);
 
         Text value = UIKit.CreateText("Value", row, "", 34, Theme.Accent,
             new Vector2(-20f, 0f), new Vector2(140, 56), style: FontStyle.Bold);
@@ -206,7 +206,7 @@ public static class SettingsOverlay
     {
         Transform row = UIKit.CreatePanel(label + "Row", parent, new Vector2(0f, y), new Vector2(860, 104), Theme.PanelLight).transform;
         UIKit.CreateText("Label", row, label, 32, Theme.Text,
-            new Vector2(-320f, 0f), new Vector2(180, 56), alignment: TextAnchor.MiddleLeft, style: FontStyle.Bold);
+            new Vector2(-320f, 0f), new Vector2(180, 56), align: TextAnchor.MiddleLeft, style: FontStyle.Bold);
 
         Button on = null!, off = null!;
         on = UIKit.CreateButton("On", row, "入", new Vector2(-60f, 0f), new Vector2(140, 68), Theme.Button,

@@ -157,7 +157,7 @@ namespace DalneLio.Game
         {
             accountButton = UIKit.CreateButton("AccountButton", parent, "",
                 new Vector2(-770f, 344f), new Vector2(320f, 52f), Theme.Button,
-                () => AccountSheet.Show(root.OverlayRoot, AccountReason.Manual,
+                () => AccountSheet.Show(root.OverlayRoot, AccountReason.None,
                     () => RefreshAccount(), () => RefreshAccount()), 22);
             accountLabel = UIKit.GetButtonLabel(accountButton);
             accountLabel.supportRichText = false;  // サーバーからの名前を重ねて書けないようにする
@@ -414,7 +414,7 @@ namespace DalneLio.Game
             updateRevision = revision;
             updateBandHidden = hide;
             if (updateBand != null) { Destroy(updateBand.gameObject); updateBand = null; }
-            if (hide || updater == null || updater.BandKind == UpdateBandKind.Hidden) { return; }
+            if (hide || updater == null || updater.BandKind == UpdateBandKind.None) { return; }
             BuildUpdateBand((RectTransform)transform, updater);
         }
 
@@ -503,8 +503,8 @@ namespace DalneLio.Game
 
             // The two discs pass owners 0 and 1, so the logo shows one piece of each colour on
             // either side of the title.
-            BuildLogoDisc(logoRoot, new Vector2(-520f, 10f), 0, Element.Kol);
-            BuildLogoDisc(logoRoot, new Vector2(520f, 10f), 1, Element.Hizu);
+            BuildLogoDisc(logoRoot, new Vector2(-520f, 10f), 0, Element.Flame);
+            BuildLogoDisc(logoRoot, new Vector2(520f, 10f), 1, Element.Aqua);
 
             var title = UIKit.CreateText("Title", logoRoot, "フリップ・クレスト", 104,
                 Theme.Text, new Vector2(0f, 10f), new Vector2(1000f, 130f),
@@ -968,7 +968,7 @@ namespace DalneLio.Game
             var live = LiveOpsClient.Instance;
             // An empty list says "no news" when live ops is off, or when data has arrived and
             // there is just nothing in it.
-            string empty = live == null || live.State == LiveOpsState.Disabled || live.Data != null
+            string empty = live == null || live.State == LiveOpsState.Off || live.Data != null
                 ? "いまはおしらせがありません"
                 : live.State == LiveOpsState.Loading ? "読み込んでいます…"
                 : "サーバーにつながると、おしらせを読めます";

@@ -157,14 +157,14 @@ namespace DalneLio.Game {
             if (lineIndex + 1 < lines.Count) { lineIndex++; ShowLine(false); return; }
             // The callback is cleared before it is invoked, so it fires at most once even if it
             // re-enters this class.
-            if (beat.Kind == TutorialBeatKind.ReadOnly) { var cb = onRead; onRead = null; cb?.Invoke(); }
+            if (beat.Kind == TutorialBeatKind.Read) { var cb = onRead; onRead = null; cb?.Invoke(); }
         }
 
         /// target はゲーム画面側の押させたい要素の rect。
         /// ready が偽の間は表示しない。
         public void Tick(RectTransform target, bool ready) {
             bool wantsTarget = beat != null && !string.IsNullOrEmpty(beat.Target)
-                && (beat.Kind == TutorialBeatKind.Tap || beat.Kind == TutorialBeatKind.Hold);
+                && (beat.Kind == TutorialBeatKind.Press || beat.Kind == TutorialBeatKind.LongPress);
             // Wait beats and beats whose target cannot be resolved yet hide the whole overlay
             // instead of showing it without a hole.
             bool want = beat != null && beat.Kind != TutorialBeatKind.Wait && ready && (!wantsTarget || target != null);
@@ -178,7 +178,7 @@ namespace DalneLio.Game {
             if (IsTyping) { shown = Mathf.Min(visibleTotal, shown + CharsPerSecond * dt); Render(); }
             // The transparent full-screen catcher only exists for ReadOnly beats so that a click
             // anywhere advances; otherwise clicks inside the hole reach the game.
-            readCatcher.gameObject.SetActive(beat.Kind == TutorialBeatKind.ReadOnly);
+            readCatcher.gameObject.SetActive(beat.Kind == TutorialBeatKind.Read);
 
             var hole = new Rect();
             bool hasHole = target != null && TryGetRect(target, out hole);
@@ -220,7 +220,7 @@ namespace DalneLio.Game {
                 skip.anchoredPosition = new Vector2(skip.anchoredPosition.x, (below ? 1 : -1) * 92f);
             }
 
-            bool showAim = hasHole && beat.Kind != TutorialBeatKind.ReadOnly;
+            bool showAim = hasHole && beat.Kind != TutorialBeatKind.Read;
             pointer.gameObject.SetActive(showAim);
             if (showAim) {
                 // Abs of the sine makes the arrow bob only away from the target, between 0 and 14
@@ -232,13 +232,13 @@ namespace DalneLio.Game {
                 float aimY = above ? hole.yMax + 40 + bob : hole.yMin - 40 - bob;
                 pointer.anchoredPosition = new Vector2(Mathf.Clamp(hole.center.x, -880f, 880f), aimY);
                 pointerText.text = above ? "▼" : "▲";
-                pointerLabel.text = beat.Kind == TutorialBeatKind.Hold ? "長押し" : "タップ";
+                pointerLabel.text = beat.Kind == TutorialBeatKind.LongPress ? "長押し" : "タップ";
             }
 
             bool atLast = lineIndex + 1 >= lines.Count;
             // The next mark shows between lines, and also on the last line of a ReadOnly beat,
             // where a click finishes the beat.
-            bool markNext = !IsTyping && (beat.Kind == TutorialBeatKind.ReadOnly || !atLast);
+            bool markNext = !IsTyping && (beat.Kind == TutorialBeatKind.Read || !atLast);
             // Blinks visible for 65% of each second.
             nextMark.gameObject.SetActive(markNext && (Mathf.Repeat(time, 1f) < 0.65f));
         }

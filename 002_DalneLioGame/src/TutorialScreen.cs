@@ -76,7 +76,7 @@ public sealed class TutorialDirector : MonoBehaviour
             var b = Instance != null ? Instance.beat : null;
             if (b == null || Instance.tipId != null) return false;
             if (!TutorialScript.IsBattleStep(b.Step)) return false;
-            return b.Kind != TutorialBeatKind.Free || b.Signal == "battle.detail.closed";
+            return b.Kind != TutorialBeatKind.Wait || b.Signal == "battle.detail.closed";
         }
     }
 
@@ -101,7 +101,7 @@ public sealed class TutorialDirector : MonoBehaviour
     {
         var d = Instance;
         if (d == null || d.beat == null || d.tipId != null) return;
-        if (string.IsNullOrEmpty(name) || d.beat.Kind == TutorialBeatKind.Pause) return;
+        if (string.IsNullOrEmpty(name) || d.beat.Kind == TutorialBeatKind.Read) return;
         if (d.beat.Signal != name) return;
         d.Advance();
     }
@@ -290,7 +290,7 @@ public sealed class TutorialDirector : MonoBehaviour
         if (!AccountPrompt.CanSuggest(p, false, now)) return;
         AccountPrompt.NoteShown(p, now);
         SaveStore.Save();
-        AccountSheet.Show(root.OverlayRoot, AccountReason.RankThreshold,
+        AccountSheet.Show(root.OverlayRoot, AccountReason.Tutorial,
             () => (root.CurrentScreen as TitleScreen)?.RefreshAccount(), null);
     }
 
@@ -379,7 +379,7 @@ public sealed class TutorialDirector : MonoBehaviour
         if (id == queuedTip) queuedTip = null;
         if (id == "first_loss") lossTipPending = false;
         tipId = id;
-        SetBeat(new TutorialBeat(0, TutorialBeatKind.Pause, "", "", ToArray(TutorialProgress.TipOf(id))), -1);
+        SetBeat(new TutorialBeat(0, TutorialBeatKind.Read, "", "", ToArray(TutorialProgress.TipOf(id))), -1);
     }
 
     private static StoryLine[] ToArray(IReadOnlyList<StoryLine> lines)
@@ -405,7 +405,7 @@ public sealed class TutorialDirector : MonoBehaviour
     {
         debug = true;
         tipId = id;
-        SetBeat(new TutorialBeat(0, TutorialBeatKind.Pause, "", "", ToArray(TutorialProgress.TipOf(id))), -1);
+        SetBeat(new TutorialBeat(0, TutorialBeatKind.Read, "", "", ToArray(TutorialProgress.TipOf(id))), -1);
         overlay.CompleteLine();
     }
 }

@@ -498,7 +498,7 @@ namespace DalneLio.Game
             if (b.targetGraphic != null) b.targetGraphic.color = c;
         }
 
-        public static Outline AddOutline(Graphic g, Color c, float distance)
+        public static Outline AddOutline(Graphic g, Color c, float distance = 2f)
         {
             var o = g.gameObject.AddComponent<Outline>();
             o.effectColor = c;
@@ -506,7 +506,7 @@ namespace DalneLio.Game
             return o;
         }
 
-        public static Shadow AddShadow(Graphic g, Color c, float distance)
+        public static Shadow AddShadow(Graphic g, Color c, float distance = 2f)
         {
             var s = g.gameObject.AddComponent<Shadow>();
             s.effectColor = c;

@@ -144,7 +144,7 @@ namespace DalneLio.Game.Account
                 return;
             }
             var session = AccountStore.SetLogin(r.Value, maskedEmail);
-            GameRoot.Instance?.OnAccountChanged(refreshCharacter: true);
+            GameRoot.Instance?.OnAccountChanged(true);
             var welcome = r.Value.welcomeBonusCoins;
             // Zeroed first so a caller never sees coins that were not paid, for example when no
             // session was stored. When coins are paid, the amount actually granted is written back
@@ -286,7 +286,7 @@ namespace DalneLio.Game.Account
             if (paid > 0)
             {
                 SaveStore.Save();
-                MetricsClient.Track("claim", "welcome", count: paid);
+                MetricsClient.Track("claim", "welcome", value: paid);
             }
             var session = AccountStore.Current;
             // The server is told about the claim only while the same user is still logged in. The

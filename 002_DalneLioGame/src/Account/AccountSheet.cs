@@ -114,7 +114,7 @@ namespace DalneLio.Game.Account
         public static AccountSheet ShowForCapture(Transform overlayRoot, Mode mode)
         {
             if (Current != null) Current.CloseSilently();
-            var sheet = Create(overlayRoot, AccountReason.FirstPurchaseWithoutAccount, null, null, true);
+            var sheet = Create(overlayRoot, AccountReason.Gacha, null, null, true);
             sheet.email = "rin.flip@example.com";
             sheet.nickname = "プレイヤー482";
             sheet.consent = mode != Mode.Register;
@@ -245,7 +245,7 @@ namespace DalneLio.Game.Account
         /// object is destroyed, exactly one of onLoggedIn or onClosed runs. A throwing callback is
         /// logged and does not escape Close.
         /// </summary>
-        public void Close() { if (!closed) { closed = true; if (!capture && !loggedInHere && !AccountStore.IsLoggedIn && (reason == AccountReason.FirstPurchaseWithoutAccount || reason == AccountReason.CloudSaveRequired)) { AccountPrompt.NoteLater(SaveStore.Profile); SaveStore.Save(); MetricsClient.Track("funnel", "register_skip", "", 0, 0, AccountPrompt.MetricValue(reason)); } Destroy(gameObject); if (loggedInHere) { try { onLoggedIn?.Invoke(); } catch (Exception exception) { Debug.LogException(exception); } } else { try { onClosed?.Invoke(); } catch (Exception exception) { Debug.LogException(exception); } } } }
+        public void Close() { if (!closed) { closed = true; if (!capture && !loggedInHere && !AccountStore.IsLoggedIn && (reason == AccountReason.Gacha || reason == AccountReason.Claim)) { AccountPrompt.NoteLater(SaveStore.Profile); SaveStore.Save(); MetricsClient.Track("funnel", "register_skip", "", 0, 0, AccountPrompt.MetricValue(reason)); } Destroy(gameObject); if (loggedInHere) { try { onLoggedIn?.Invoke(); } catch (Exception exception) { Debug.LogException(exception); } } else { try { onClosed?.Invoke(); } catch (Exception exception) { Debug.LogException(exception); } } } }
         /// <summary>
         /// Used when a new sheet replaces this one. It skips the skip note, the metrics and both
         /// callbacks. Setting `closed` still makes in-flight callbacks ignore this sheet. OnDestroy

@@ -48,12 +48,12 @@ namespace DalneLio.Game.Account
             var panel = UIKit.CreatePanel("Panel", root, Vector2.zero, new Vector2(1220f, 800f), Theme.Panel, true).transform;
 
             UIKit.AddShadow(UIKit.CreateText("Title", panel, "どちらのデータを使いますか？", 44,
-                Theme.Accent, new Vector2(0f, 334f), new Vector2(1000f, 60f), anchor: TextAnchor.MiddleCenter,
-                fontStyle: FontStyle.Bold), new Color(0f, 0f, 0f, 0.5f), 3f);
+                Theme.Accent, new Vector2(0f, 334f), new Vector2(1000f, 60f), align: TextAnchor.MiddleCenter,
+                style: FontStyle.Bold), new Color(0f, 0f, 0f, 0.5f), 3f);
             UIKit.FitWrappedText(
                 UIKit.CreateText("Lead", panel,
                     "この端末とアカウントの両方に、別々に遊んだ記録があります。選ばなかった方は、30 日のあいだサーバーに控えを残します。",
-                    22, Theme.SubText, new Vector2(0f, 262f), new Vector2(1080f, 70f), anchor: TextAnchor.MiddleCenter),
+                    22, Theme.SubText, new Vector2(0f, 262f), new Vector2(1080f, 70f), align: TextAnchor.MiddleCenter),
                 "この端末とアカウントの両方に、別々に遊んだ記録があります。選ばなかった方は、30 日のあいだサーバーに控えを残します。",
                 18, 22);
 
@@ -83,7 +83,7 @@ namespace DalneLio.Game.Account
             var card = UIKit.CreatePanel(name + "Card", panel, new Vector2(x, -10f), new Vector2(540f, 492f), Theme.PanelLight, false).transform;
 
             UIKit.CreateText("Heading", card, heading, 34, Theme.Text, new Vector2(0f, 200f), new Vector2(480f, 50f),
-                anchor: TextAnchor.MiddleCenter, fontStyle: FontStyle.Bold);
+                align: TextAnchor.MiddleCenter, style: FontStyle.Bold);
             // Rows start at y 136 and step down 56 each, so the five rows sit at 136, 80, 24, -32
             // and -88, above the use button at -190.
             float y = 136f;
@@ -102,9 +102,9 @@ namespace DalneLio.Game.Account
         static void Row(Transform card, string label, string value, bool more, ref float y)
         {
             UIKit.CreateText("Label", card, label, 24, Theme.SubText, new Vector2(-170f, y), new Vector2(160f, 40f),
-                anchor: TextAnchor.MiddleLeft);
+                align: TextAnchor.MiddleLeft);
             UIKit.CreateText("Value", card, value, 26, more ? Theme.Accent : Theme.Text, new Vector2(50f, y),
-                new Vector2(400f, 40f), anchor: TextAnchor.MiddleRight, fontStyle: more ? FontStyle.Bold : FontStyle.Normal);
+                new Vector2(400f, 40f), align: TextAnchor.MiddleRight, style: more ? FontStyle.Bold : FontStyle.Normal);
             y -= 56f;
         }
 

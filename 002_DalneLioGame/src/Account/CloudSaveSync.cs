@@ -221,7 +221,7 @@ namespace DalneLio.Game.Account
                 mark.dirty, mark.rev, server.rev, remoteVersion, readable,
                 CloudSaveRules.IsFresh(SaveStore.Profile)))
             {
-                case CloudSyncAction.Nothing:
+                case CloudSyncAction.UpToDate:
                     blocked = false;
                     syncedAtMs = NowMs();
                     return;
@@ -229,7 +229,7 @@ namespace DalneLio.Game.Account
                     blocked = false;
                     Put(server.rev, false, null);
                     return;
-                case CloudSyncAction.Apply:
+                case CloudSyncAction.Pull:
                     blocked = false;
                     // Apply replaces the profile and reloads the screen, so it is deferred unless
                     // the title screen has no overlay open. needsSync makes the next Sync try
@@ -241,7 +241,7 @@ namespace DalneLio.Game.Account
                     }
                     Apply(remote, server.rev, "アカウントのデータを読み込みました");
                     return;
-                case CloudSyncAction.Ask:
+                case CloudSyncAction.Conflict:
                     blocked = false;
                     // conflictPending is set before the chooser can be shown, so pushes stop even
                     // while the choice is deferred.
@@ -254,7 +254,7 @@ namespace DalneLio.Game.Account
                     }
                     ShowChooser(server, remote);
                     return;
-                case CloudSyncAction.Block:
+                case CloudSyncAction.Blocked:
                     // 新しい版の保存を下げない
                     blocked = true;
                     pushAt = -1;

@@ -89,7 +89,7 @@ namespace DalneLio.Game.Audio
                 // the result is cached.
                 if (silentMode < 0)
                     silentMode = Application.isBatchMode
-                        || DalneLio.Game.Screenshots.CaptureDirector.GetOutputDirFromArgs() != null ? 1 : 0;
+                        || DalneLio.Game.CaptureDirector.GetOutputDirFromArgs() != null ? 1 : 0;
                 return silentMode == 1;
             }
         }

@@ -229,7 +229,7 @@ namespace DalneLio.Game.Battle
             this.size = size;
             // Only the background takes raycasts, so overlays never steal clicks from the cell.
             UIKit.Stretch(UIKit.CreateImage("Bg", transform, bgColor,
-                raycastTarget: true).rectTransform);
+                raycast: true).rectTransform);
 
             previewOverlay = UIKit.CreateImage("Preview", transform, Theme.CellPreview);
             UIKit.Stretch(previewOverlay.rectTransform);

@@ -156,7 +156,7 @@ namespace DalneLio.Game.Battle
 
         /// <summary>演出中の表情。通常の役割は攻撃の表情、それ以外は笑い絵にする。</summary>
         protected static PortraitMood ActionMood(CardDefinition card) =>
-            card == null || card.Role == Role.Normal ? PortraitMood.Attack : PortraitMood.Joy;
+            card == null || card.Role == Role.Attack ? PortraitMood.Attack : PortraitMood.Joy;
 
         protected static float R(float a, float b) => UnityEngine.Random.Range(a, b);
 

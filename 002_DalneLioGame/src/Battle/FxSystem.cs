@@ -523,7 +523,7 @@ namespace DalneLio.Game.Battle
             Emit(bloom);
             switch (element)
             {
-                case Element.Fire:
+                case Element.Flame:
                     for (var i = 0; i < 18; i++)
                     {
                         var p = FxParticle.Make(FxSprites.Ember, pos + new Vector2(R(-42f, 42f), R(-38f, 6f)), R(16f, 30f), FlameHot, R(0.55f, 0.85f));
@@ -535,7 +535,7 @@ namespace DalneLio.Game.Battle
                     }
                     Sparks(pos, FlameHot, 6, 120f, 260f, 22f, 0.4f, 0.05f, -200f);
                     break;
-                case Element.Water:
+                case Element.Aqua:
                     for (var i = 0; i < 3; i++)
                         Ring(pos + new Vector2(0f, -10f), Theme.WithAlpha(AquaLight, 0.85f), 70f, 0.3f, 2f, 0.55f, i * 0.13f, null, new Vector2(1.35f, 0.75f));
                     for (var i = 0; i < 12; i++)
@@ -548,7 +548,7 @@ namespace DalneLio.Game.Battle
                         Emit(p);
                     }
                     break;
-                case Element.Wind:
+                case Element.Gale:
                     for (var i = 0; i < 14; i++)
                     {
                         var a = R(0f, 360f);

@@ -455,7 +455,7 @@ namespace DalneLio.Game.Battle
                 // a hop starts.
                 leaderLive.Mood = slumpT >= 0 ? PortraitMood.Hurt
                     : reaction == Reaction.Recoil ? PortraitMood.Hurt
-                    : reaction == Reaction.Hop || reaction == Reaction.Celebrate ? PortraitMood.Celebrate : PortraitMood.Calm;
+                    : reaction == Reaction.Hop || reaction == Reaction.Celebrate ? PortraitMood.Joy : PortraitMood.Base;
             }
 
             leaderRt.anchoredPosition = leaderHome + offset;

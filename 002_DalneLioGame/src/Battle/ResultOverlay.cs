@@ -146,7 +146,7 @@ namespace DalneLio.Game.Battle
             bool noReward = root == null || (!capture && root.IsNoRewardBattle(s)); // 自動対戦・練習は無し
             // SettleBattle runs even in capture mode. Its result is then replaced by a value
             // calculated from difficulty and player 0's outcome.
-            int coins = root != null ? root.SettleBattle(s) : 0;
+            int coins = root != null ? root.SettleBattle(s, false) : 0;
             if (capture) coins = Rewards.Calculate(root.LastSetup.Difficulty, Rewards.OutcomeOf(s, 0));
             string noRewardText = root != null && root.LastSetup != null && root.LastSetup.TutorialReplay
                 ? "練習のため報酬はありません"

@@ -50,7 +50,7 @@ namespace DalneLio.Game.Online
         private Text queueNote;
 
         // 更新ガード
-        private CatalogGateKind gateKind = CatalogGateKind.None;
+        private CatalogGateKind gateKind = CatalogGateKind.Unknown;
         private int gateLiveOpsRevision = int.MinValue;
         private int gateUpdaterRevision = int.MinValue;
         private RectTransform versionBand;
@@ -1047,7 +1047,7 @@ namespace DalneLio.Game.Online
             if (versionBand != null) versionBand.gameObject.SetActive(blocked);
             if (listBlockedText != null)
             {
-                bool newerExists = gateKind == CatalogGateKind.Newer;
+                bool newerExists = gateKind == CatalogGateKind.NewerAvailable;
                 listBlockedText.color = newerExists ? Theme.SubText : Theme.Accent;
                 // A newer optional version only gets a muted hint. The accent colour is kept for a
                 // version that actually blocks play.
@@ -1334,7 +1334,7 @@ namespace DalneLio.Game.Online
             // blocking.
             if (live == null || !live.FetchedThisLaunch || live.Data == null)
             {
-                return CatalogGateKind.None;
+                return CatalogGateKind.Unknown;
             }
             return CatalogGate.Judge(live.Data.minAppVersion, live.Data.appVersion, BuildInfo.Version, true);
         }

@@ -329,7 +329,7 @@ namespace DalneLio.Game.Online
                     // The rejected token is kept before the stored account is cleared, so the
                     // account store can tell which token failed.
                     string badToken = account.token;
-                    OnlineAccountStore.ClearAccount(server, persist: true);
+                    OnlineAccountStore.ClearAccount(server, save: true);
                     account = null;
                     Account.AccountStore.OnTokenRejected(server, badToken);
                     GameRoot.Instance?.OnAccountChanged(false);

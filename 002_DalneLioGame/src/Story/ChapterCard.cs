@@ -1,5 +1,4 @@
 using DalneLio.Core;
-using DalneLio.Game.Cards;
 using UnityEngine;
 using UnityEngine.UI;
 

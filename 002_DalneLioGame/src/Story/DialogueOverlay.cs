@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
 using DalneLio.Core;
-using DalneLio.Game.Cards;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -123,8 +122,8 @@ namespace DalneLio.Game.Story
                 new Vector2(0f, -470f), new Vector2(2600f, 620f));
             box = UIKit.CreatePanel("Box", rt, new Vector2(0f, BoxY), new Vector2(BoxW, BoxH), Theme.WithAlpha(Theme.Panel, 0.97f), false);
             UIKit.AddOutline(box, Theme.WithAlpha(Theme.PanelBorder, 0.95f), 3f);
-            UIKit.Stretch(UIKit.CreateImage("InnerLine", box.transform, Theme.WithAlpha(Theme.Accent, 0.18f), Sprites.RoundedRect, preserveAspect: true).rectTransform, 12, 12, 12, 12);
-            UIKit.Stretch(UIKit.CreateImage("InnerFill", box.transform, Theme.WithAlpha(Theme.Panel, 0.97f), Sprites.RoundedRect, preserveAspect: true).rectTransform, 14, 14, 14, 14);
+            UIKit.Stretch(UIKit.CreateImage("InnerLine", box.transform, Theme.WithAlpha(Theme.Accent, 0.18f), Sprites.RoundedRect, sliced: true).rectTransform, 12, 12, 12, 12);
+            UIKit.Stretch(UIKit.CreateImage("InnerFill", box.transform, Theme.WithAlpha(Theme.Panel, 0.97f), Sprites.RoundedRect, sliced: true).rectTransform, 14, 14, 14, 14);
 
             // --- 立ち絵（帯の上に出るだけ） ---
             portraitRoot = UIKit.CreateRect("Speaker", rt);

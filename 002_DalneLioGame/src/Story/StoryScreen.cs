@@ -338,7 +338,7 @@ namespace DalneLio.Game.Story
 
             switch (element)
             {
-                case Element.Fire:
+                case Element.Flame:
                 {
                     // 焔の土地：台形の山と火の粉
                     float[] xs = { -520f, -260f, 30f, 300f, 560f };
@@ -362,7 +362,7 @@ namespace DalneLio.Game.Story
                     }
                     break;
                 }
-                case Element.Water:
+                case Element.Aqua:
                 {
                     // 水鏡の海：波紋と泡
                     for (int i = 0; i < 4; i++)
@@ -685,8 +685,8 @@ namespace DalneLio.Game.Story
                 // After clearing, the box lists the repeat payout for a win and a loss instead of
                 // the first-clear bonus.
                 UIKit.CreateText("Value", boxRoot,
-                    "勝ち " + Rewards.Calculate(stage.Difficulty, BattleOutcome.PlayerWin, false, CampaignFeed.State().CoinPercent).ToString() +
-                    "　負け " + Rewards.Calculate(stage.Difficulty, BattleOutcome.PlayerLose, false, CampaignFeed.State().CoinPercent).ToString() +
+                    "勝ち " + Rewards.Calculate(stage.Difficulty, BattleOutcome.Win, false, CampaignFeed.State().CoinPercent).ToString() +
+                    "　負け " + Rewards.Calculate(stage.Difficulty, BattleOutcome.Lose, false, CampaignFeed.State().CoinPercent).ToString() +
                     " コイン",
                     26, Theme.Text, new Vector2(textX + 40f, -16f), new Vector2(textW - 40f, 40f), TextAnchor.MiddleLeft, FontStyle.Bold);
             }
