@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using Xunit;
+
+namespace DalneLio.Tests.Game
+{
+    /// <summary>
+    /// The game as a user starts it: the Unity stand-in player (stubs/UnityPlayer) as a child process, with its own
+    /// data folder, driven line by line over standard input. Frames run back to back (UNITY_FIXED_DT).
+    /// </summary>
+    public sealed class GameProcess : IDisposable
+    {
+        private readonly Process process;
+        private readonly StringBuilder log = new StringBuilder();
+        public string DataDir { get; }
+
+        private GameProcess(string dataDir, string[] args)
+        {
+            DataDir = dataDir;
+            var info = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                StandardOutputEncoding = Encoding.UTF8,
+                StandardErrorEncoding = Encoding.UTF8,
+                UseShellExecute = false,
+            };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"));
+            foreach (string a in args) info.ArgumentList.Add(a);
+            info.Environment["UNITY_PERSISTENT_DATA_PATH"] = dataDir;
+            info.Environment["UNITY_FIXED_DT"] = "0.02";
+            process = Process.Start(info);
+            process.StandardInput.AutoFlush = true;
+            process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (log) log.AppendLine(e.Data); };
+            process.BeginErrorReadLine();
+        }
+
+        /// <summary>Starts the game on a new data folder (or the given one, to restart on the same save).</summary>
+        public static GameProcess Start(string dataDir = null, params string[] args)
+        {
+            dataDir ??= Path.Combine(Path.GetTempPath(), "dalnelio-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dataDir);
+            return new GameProcess(dataDir, args);
+        }
+
+        /// <summary>Sends one command and returns its reply (the lines before "#end").</summary>
+        public string Send(string command)
+        {
+            process.StandardInput.WriteLine(command);
+            var reply = new List<string>();
+            while (true)
+            {
+                string line = process.StandardOutput.ReadLine();
+                if (line == null) throw new InvalidOperationException("the game ended during '" + command + "'\n" + Log);
+                if (line == "#end") return string.Join("\n", reply);
+                reply.Add(line);
+            }
+        }
+
+        /// <summary>Sends a command that must succeed (no "! " reply).</summary>
+        public string Do(string command)
+        {
+            string reply = Send(command);
+            Assert.False(reply.StartsWith("! ") || reply.Contains("\n! "), command + " → " + reply + "\n" + Screen());
+            return reply;
+        }
+
+        public string Screen() => Send("screen");
+        public void Click(string label) => Do("click " + label);
+        public void WaitFor(string text, int seconds = 30) => Do("waitfor " + text + " " + seconds);
+
+        public string ReadFile(string name) => File.ReadAllText(Path.Combine(DataDir, name));
+
+        public string Log { get { lock (log) return log.ToString(); } }
+
+        /// <summary>Waits for the game to end by itself and returns its exit code.</summary>
+        public int WaitForExit(int seconds)
+        {
+            Assert.True(process.WaitForExit(seconds * 1000), "the game did not exit\n" + Log);
+            return process.ExitCode;
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited)
+            {
+                try { process.StandardInput.WriteLine("quit"); } catch (IOException) { }
+                if (!process.WaitForExit(10000)) process.Kill(true);
+            }
+            process.Dispose();
+        }
+    }
+}
