@@ -327,7 +327,7 @@ namespace DalneLio.Game
               .Append(RarityStyle.Colored(card.Rarity)).Append("　")
               .Append("<color=#").Append(ColorUtility.ToHtmlStringRGB(Theme.ElementColor(card.Element))).Append(">")
               .Append(ElementRules.JapaneseName(card.Element)).Append("</color>　")
-              .Append(card.Role == Role.Support ? "回復 " : "攻撃 ").Append(card.Power);
+              .Append(card.Role == Role.Heal ? "回復 " : "攻撃 ").Append(card.Power);
 
             if (card.LeaderSkill != null)
             {

@@ -13,7 +13,6 @@ namespace UnityEngine
         public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? samples / (float)frequency : 0f;
-        public bool loadInBackground => false;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -59,7 +58,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public int priority { get; set; } = 128;
@@ -83,9 +81,6 @@ namespace UnityEngine
             if (!playing.Contains(this)) playing.Add(this);
         }
 
-        public void PlayOneShot(AudioClip oneShot) { }
-        public void PlayOneShot(AudioClip oneShot, float volumeScale) { }
-
         public void Stop()
         {
             m_Playing = false;
@@ -93,9 +88,6 @@ namespace UnityEngine
             delay = 0f;
             playing.Remove(this);
         }
-
-        public void Pause() { m_Playing = false; playing.Remove(this); }
-        public void UnPause() { if (clip != null) { m_Playing = true; if (!playing.Contains(this)) playing.Add(this); } }
 
         internal override void EngineAwake()
         {
@@ -108,7 +100,6 @@ namespace UnityEngine
         /// <summary>Moves every playing source on by a frame of real time.</summary>
         internal static void AdvanceAll(float dt)
         {
-            if (AudioListener.pause) return;
             foreach (var s in playing.ToArray())
             {
                 if (s.m_Destroyed || s.clip == null) { s.m_Playing = false; playing.Remove(s); continue; }
@@ -133,6 +124,5 @@ namespace UnityEngine
     public sealed class AudioListener : Behaviour
     {
         public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 }

@@ -10,7 +10,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
-        internal readonly IEnumerator routine;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object wait;
         internal int lastFrame;
@@ -21,7 +20,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            this.routine = routine;
             stack.Push(routine);
         }
     }
@@ -35,6 +33,7 @@ namespace UnityEngine
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
+    /// <summary>A coroutine runs it as a nested enumerator, one step a frame, while keepWaiting.</summary>
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -46,8 +45,8 @@ namespace UnityEngine
     /// <summary>Waits in unscaled (real) time.</summary>
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
+        private readonly float waitTime;
         private float waitUntil = -1f;
-        public float waitTime { get; set; }
 
         public WaitForSecondsRealtime(float time) { waitTime = time; }
 
@@ -65,29 +64,12 @@ namespace UnityEngine
         public override void Reset() { waitUntil = -1f; }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         private Action<AsyncOperation> completedHandlers;
         private bool m_IsDone;
 
         public bool isDone => m_IsDone;
-        public virtual float progress => m_IsDone ? 1f : 0f;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
 
         /// <summary>Subscribing after completion calls the handler at once, as Unity does.</summary>
         public event Action<AsyncOperation> completed

@@ -103,6 +103,10 @@ namespace UnityEngine
         internal static int QuitCode;
         internal static bool Quitting;
 
+        /// <summary>Bumped by every change that can move a rect; geometry caches compare against it.</summary>
+        internal static int LayoutVersion;
+        internal static void Touch() => LayoutVersion++;
+
         /// <summary>Installs the main-thread context on the calling thread. Called once by the player.</summary>
         internal static void Init()
         {
@@ -132,6 +136,7 @@ namespace UnityEngine
 
         internal static void Reparent(Transform t, Transform p)
         {
+            Touch();
             var go = t.m_GameObject;
             bool was = go.activeInHierarchy;
             if (t.m_Parent != null) t.m_Parent.m_Children.Remove(t); else RootTransforms.Remove(t);
@@ -147,6 +152,7 @@ namespace UnityEngine
         internal static void SetActive(GameObject go, bool value)
         {
             if (go.m_Destroyed || go.m_ActiveSelf == value) return;
+            Touch();
             bool was = go.activeInHierarchy;
             go.m_ActiveSelf = value;
             bool now = go.activeInHierarchy;
@@ -198,9 +204,9 @@ namespace UnityEngine
                 return go.m_Transform;
             }
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (req != null && go.GetComponent(req) == null) AddComponent(go, req);
+                if (go.GetComponent(rc.m_Type0) == null) AddComponent(go, rc.m_Type0);
 
+            Touch();
             var c = (Component)Activator.CreateInstance(type, true);
             c.m_GameObject = go;
             go.m_Components.Add(c);
@@ -228,6 +234,7 @@ namespace UnityEngine
             rt.m_LocalRotation = old.m_LocalRotation;
             rt.localPosition = old.m_LocalPosition;
             go.m_Components[go.m_Components.IndexOf(old)] = rt;
+            Touch();
             go.m_Transform = rt;
             old.m_Destroyed = true;
         }
@@ -298,6 +305,7 @@ namespace UnityEngine
         internal static void DestroyNow(Object obj)
         {
             if (obj.m_Destroyed) return;
+            Touch();
             switch (obj)
             {
                 case GameObject go: DestroyGameObject(go); break;
@@ -375,12 +383,6 @@ namespace UnityEngine
         {
             if (co == null) return;
             Finish(co);
-        }
-
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var co in coroutines.ToArray())
-                if (co.owner == (object)owner && co.routine == routine) Finish(co);
         }
 
         internal static void StopAllCoroutines(MonoBehaviour owner)

@@ -12,50 +12,23 @@ namespace UnityEngine.EventSystems
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
 
     public abstract class UIBehaviour : MonoBehaviour
     {
         public virtual bool IsActive() => isActiveAndEnabled;
-        public bool IsDestroyed() => m_Destroyed;
     }
 
-    public class BaseEventData
-    {
-        private bool m_Used;
-        public BaseEventData(EventSystem eventSystem) { this.eventSystem = eventSystem; }
-        public EventSystem eventSystem { get; }
-        public bool used => m_Used;
-        public void Use() => m_Used = true;
-        public void Reset() => m_Used = false;
-        public GameObject selectedObject
-        {
-            get => eventSystem != null ? eventSystem.currentSelectedGameObject : null;
-            set => eventSystem?.SetSelectedGameObject(value);
-        }
-    }
-
-    public class PointerEventData : BaseEventData
+    public class PointerEventData
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
 
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public InputButton button { get; internal set; }
+        public Vector2 position { get; internal set; }
 
-        public InputButton button { get; set; }
-        public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public int pointerId { get; set; } = -1;
-        public int clickCount { get; set; }
-        public float clickTime { get; set; }
-        public bool eligibleForClick { get; set; }
-        public bool dragging { get; set; }
-        public bool useDragThreshold { get; set; } = true;
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
-        public GameObject rawPointerPress { get; set; }
-        public GameObject pointerClick { get; set; }
-        public List<GameObject> hovered { get; } = new List<GameObject>();
+        // What the input module tracks between press and release.
+        internal bool eligibleForClick;
+        internal GameObject pointerPress;
+        internal GameObject pointerClick;
     }
 
     public class EventSystem : UIBehaviour
@@ -65,16 +38,13 @@ namespace UnityEngine.EventSystems
 
         public static EventSystem current => systems.Count > 0 ? systems[0] : null;
 
-        public bool sendNavigationEvents { get; set; } = true;
-        public int pixelDragThreshold { get; set; } = 10;
-        public GameObject currentSelectedGameObject => selected == null ? null : selected;
+        internal GameObject currentSelectedGameObject => selected == null ? null : selected;
 
         internal override void EngineEnable() { if (!systems.Contains(this)) systems.Add(this); }
         internal override void EngineDisable() => systems.Remove(this);
 
-        public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, null);
-
-        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
+        /// <summary>A focused input field that loses the selection ends its edit.</summary>
+        public void SetSelectedGameObject(GameObject selected)
         {
             if (this.selected == selected) return;
             var old = this.selected;
@@ -86,7 +56,6 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        public bool IsPointerOverGameObject() => Input.PointerPresent && PointerInput.Raycast(Input.mousePosition).Count > 0;
     }
 
     public abstract class BaseInputModule : UIBehaviour { }
@@ -175,16 +144,11 @@ namespace UnityEngine.EventSystems
         /// <summary>CanvasGroup.blocksRaycasts and masks (Mask, RectMask2D) on the way up.</summary>
         internal static bool PassesFilters(GameObject go, Vector2 screen)
         {
-            bool groups = true;
             for (var t = go.transform; t != null; t = t.m_Parent)
             {
                 foreach (var c in t.m_GameObject.m_Components)
                 {
-                    if (c is CanvasGroup cg && groups && cg.isActiveAndEnabled)
-                    {
-                        if (!cg.blocksRaycasts) return false;
-                        if (cg.ignoreParentGroups) groups = false;
-                    }
+                    if (c is CanvasGroup cg && cg.isActiveAndEnabled && !cg.blocksRaycasts) return false;
                     else if ((c is Mask || c is RectMask2D) && ((Behaviour)c).isActiveAndEnabled && t is RectTransform rt)
                     {
                         if (!rt.ContainsScreenPoint(screen)) return false;
@@ -214,10 +178,9 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        private static PointerEventData NewData(int button, Vector2 pos) => new PointerEventData(EventSystem.current)
+        private static PointerEventData NewData(int button, Vector2 pos) => new PointerEventData
         {
-            button = (PointerEventData.InputButton)button, position = pos, pointerId = -1 - button,
-            pointerEnter = currentEnter,
+            button = (PointerEventData.InputButton)button, position = pos,
         };
 
         private static void UpdateHover(GameObject over, Vector2 pos)
@@ -247,7 +210,6 @@ namespace UnityEngine.EventSystems
             }
             hovered.RemoveAll(Object.IsNull);
             currentEnter = over;
-            data.pointerEnter = over;
             for (var t = over.transform; t != null && t != common; t = t.m_Parent)
             {
                 var g = t.m_GameObject;
@@ -259,15 +221,11 @@ namespace UnityEngine.EventSystems
         private static void Press(int button, GameObject over, Vector2 pos)
         {
             var data = NewData(button, pos);
-            data.pressPosition = pos;
             data.eligibleForClick = true;
-            data.rawPointerPress = over;
-            data.clickTime = Time.unscaledTime;
-            data.clickCount = 1;
             var es = EventSystem.current;
             if (es != null && es.currentSelectedGameObject != null && es.currentSelectedGameObject != over
                 && (over == null || !over.transform.IsChildOf(es.currentSelectedGameObject.transform)))
-                es.SetSelectedGameObject(null, data);
+                es.SetSelectedGameObject(null);
             var pressed = ExecuteEvents.ExecuteHierarchy<IPointerDownHandler>(over, x => x.OnPointerDown(data));
             var click = ExecuteEvents.GetEventHandler<IPointerClickHandler>(over);
             data.pointerPress = pressed ?? click;

@@ -9,9 +9,7 @@ namespace UnityEngine.Events
 
     public abstract class UnityEventBase
     {
-        internal abstract int Count { get; }
         public abstract void RemoveAllListeners();
-        public int GetPersistentEventCount() => 0;
     }
 
     [Serializable]
@@ -19,9 +17,7 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> listeners = new List<UnityAction>();
 
-        internal override int Count => listeners.Count;
         public void AddListener(UnityAction call) { if (call != null) listeners.Add(call); }
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public override void RemoveAllListeners() => listeners.Clear();
 
         public void Invoke()
@@ -35,9 +31,7 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
 
-        internal override int Count => listeners.Count;
         public void AddListener(UnityAction<T0> call) { if (call != null) listeners.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
         public override void RemoveAllListeners() => listeners.Clear();
 
         public void Invoke(T0 arg0)

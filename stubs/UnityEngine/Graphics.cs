@@ -7,18 +7,15 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB32 = 5, RGB24 = 3, RGBA32 = 4, BGRA32 = 14 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
     public class Texture : Object
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
     }
 
     /// <summary>Keeps its pixels (row 0 is the bottom row, as in Unity).</summary>
@@ -27,31 +24,18 @@ namespace UnityEngine
         internal Color32[] pixels;
         private int w, h;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
-
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
-        {
-            w = Math.Max(1, width); h = Math.Max(1, height);
-            format = textureFormat;
-            pixels = new Color32[w * h];
-        }
-
-        public override int width { get => w; set { } }
-        public override int height { get => h; set { } }
-        public TextureFormat format { get; private set; }
-        public bool isReadable { get; private set; } = true;
-
-        public bool Reinitialize(int width, int height)
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             w = Math.Max(1, width); h = Math.Max(1, height);
             pixels = new Color32[w * h];
-            return true;
         }
 
-        internal void SetData(Color32[] data, int width, int height, TextureFormat fmt)
+        public int width => w;
+        public int height => h;
+
+        internal void SetData(Color32[] data, int width, int height)
         {
-            w = width; h = height; pixels = data; format = fmt;
+            w = width; h = height; pixels = data;
         }
 
         public void SetPixels32(Color32[] colors)
@@ -77,31 +61,20 @@ namespace UnityEngine
             return r;
         }
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < w && y < h) pixels[y * w + x] = color;
-        }
-
-        public Color GetPixel(int x, int y) => pixels[Math.Max(0, Math.Min(h - 1, y)) * w + Math.Max(0, Math.Min(w - 1, x))];
-
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
+        /// <summary>No GPU: the pixels stay readable.</summary>
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
-    /// <summary>PNG decoding and encoding for Texture2D.</summary>
+    /// <summary>PNG decoding for Texture2D.</summary>
     public static class ImageConversion
     {
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+        public static bool LoadImage(this Texture2D tex, byte[] data)
         {
             if (tex == null || data == null) return false;
             try
             {
-                var px = Png.Decode(data, out int w, out int h, out bool alpha);
-                tex.SetData(px, w, h, alpha ? TextureFormat.RGBA32 : TextureFormat.RGB24);
-                if (markNonReadable) tex.Apply(false, true);
+                var px = Png.Decode(data, out int w, out int h);
+                tex.SetData(px, w, h);
                 return true;
             }
             catch (Exception)
@@ -110,7 +83,6 @@ namespace UnityEngine
             }
         }
 
-        public static byte[] EncodeToPNG(this Texture2D tex) => Png.Encode(tex.pixels, tex.width, tex.height, true);
     }
 
     internal static class Png
@@ -151,14 +123,14 @@ namespace UnityEngine
             WriteBE(s, Crc(t, data));
         }
 
-        /// <summary>RGBA8 PNG. With bottomUp the rows are flipped (Unity textures start at the bottom).</summary>
-        internal static byte[] Encode(Color32[] px, int w, int h, bool bottomUp)
+        /// <summary>RGBA8 PNG, rows top to bottom.</summary>
+        internal static byte[] Encode(Color32[] px, int w, int h)
         {
             var raw = new byte[(w * 4 + 1) * h];
             int o = 0;
             for (int y = 0; y < h; y++)
             {
-                int row = bottomUp ? h - 1 - y : y;
+                int row = y;
                 raw[o++] = 0;
                 for (int x = 0; x < w; x++)
                 {
@@ -189,7 +161,7 @@ namespace UnityEngine
         private static int BE(byte[] b, int i) => (b[i] << 24) | (b[i + 1] << 16) | (b[i + 2] << 8) | b[i + 3];
 
         /// <summary>8-bit non-interlaced PNG (grey, grey+alpha, RGB, RGBA, palette) to bottom-up pixels.</summary>
-        internal static Color32[] Decode(byte[] data, out int w, out int h, out bool hasAlpha)
+        internal static Color32[] Decode(byte[] data, out int w, out int h)
         {
             for (int i = 0; i < 8; i++) if (data[i] != Signature[i]) throw new InvalidDataException("not a PNG");
             int pos = 8, colorType = 0, bitDepth = 0, interlace = 0;
@@ -214,7 +186,6 @@ namespace UnityEngine
             }
             if (bitDepth != 8 || interlace != 0) throw new NotSupportedException("only 8-bit non-interlaced PNG");
             int channels = colorType switch { 0 => 1, 2 => 3, 3 => 1, 4 => 2, 6 => 4, _ => throw new NotSupportedException("colour type") };
-            hasAlpha = colorType == 4 || colorType == 6 || trns != null;
             int stride = w * channels;
             var raw = new byte[(stride + 1) * h];
             idat.Position = 0;
@@ -281,18 +252,13 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         /// <summary>Pivot in pixels, as Unity reports it.</summary>
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
-        public bool packed => false;
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border, bool generateFallbackPhysicsShape) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, border);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, default);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, default);
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
@@ -315,47 +281,24 @@ namespace UnityEngine
 
     public struct CharacterInfo
     {
-        public int index;
-        public int size;
-        public FontStyle style;
         public int advance { get; set; }
-        public int glyphWidth { get; set; }
-        public int glyphHeight { get; set; }
     }
 
     /// <summary>A font with a simple deterministic metric (no glyphs are rasterised).</summary>
     public sealed class Font : Object
     {
-        public Font() { }
-        public Font(string name) { this.name = name; }
+        internal Font(string name) { this.name = name; }
 
-        public bool dynamic => true;
-        public int fontSize { get; internal set; }
-        public string[] fontNames { get; set; } = Array.Empty<string>();
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) =>
+            new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "Font");
 
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => CreateDynamicFontFromOSFont(new[] { fontname }, size);
-
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size)
-        {
-            string n = fontnames != null && fontnames.Length > 0 ? fontnames[0] : "Font";
-            return new Font(n) { fontSize = size, fontNames = fontnames ?? Array.Empty<string>() };
-        }
-
-        public void RequestCharactersInTexture(string characters) { }
-        public void RequestCharactersInTexture(string characters, int size) { }
         public void RequestCharactersInTexture(string characters, int size, FontStyle style) { }
-
-        public bool HasCharacter(char c) => true;
 
         public bool GetCharacterInfo(char ch, out CharacterInfo info, int size, FontStyle style)
         {
-            int adv = TextMetrics.Advance(ch, size);
-            info = new CharacterInfo { index = ch, size = size, style = style, advance = adv, glyphWidth = adv, glyphHeight = size };
+            info = new CharacterInfo { advance = TextMetrics.Advance(ch, size) };
             return true;
         }
-
-        public bool GetCharacterInfo(char ch, out CharacterInfo info, int size) => GetCharacterInfo(ch, out info, size, FontStyle.Normal);
-        public bool GetCharacterInfo(char ch, out CharacterInfo info) => GetCharacterInfo(ch, out info, fontSize > 0 ? fontSize : 16, FontStyle.Normal);
     }
 
     /// <summary>The stand-in's text measure: half-width characters take 0.55 em, the rest 1 em;
@@ -405,55 +348,33 @@ namespace UnityEngine
 
     public struct TextGenerationSettings
     {
-        public Font font;
-        public Color color;
         public int fontSize;
         public float lineSpacing;
         public bool richText;
         public float scaleFactor;
-        public FontStyle fontStyle;
-        public TextAnchor textAnchor;
-        public bool alignByGeometry;
-        public bool resizeTextForBestFit;
-        public int resizeTextMinSize;
-        public int resizeTextMaxSize;
-        public bool updateBounds;
-        public VerticalWrapMode verticalOverflow;
         public HorizontalWrapMode horizontalOverflow;
         public Vector2 generationExtents;
-        public Vector2 pivot;
-        public bool generateOutOfBounds;
     }
 
-    /// <summary>Measures with <see cref="TextMetrics"/>; results are in pixels (units × scaleFactor).</summary>
+    /// <summary>Measures with <see cref="TextMetrics"/>: extents in units, results in pixels (units × scaleFactor).</summary>
     public sealed class TextGenerator
     {
-        public float GetPreferredWidth(string str, TextGenerationSettings settings)
-        {
-            float s = settings.scaleFactor > 0f ? settings.scaleFactor : 1f;
-            return TextMetrics.Width(str, settings.fontSize, settings.richText) * s;
-        }
-
         public float GetPreferredHeight(string str, TextGenerationSettings settings)
         {
             float s = settings.scaleFactor > 0f ? settings.scaleFactor : 1f;
-            float wrap = settings.horizontalOverflow == HorizontalWrapMode.Wrap ? settings.generationExtents.x / s : 0f;
-            if (settings.horizontalOverflow == HorizontalWrapMode.Wrap && wrap <= 0f) wrap = 0.0001f;
+            float wrap = settings.horizontalOverflow == HorizontalWrapMode.Wrap ? Math.Max(0.0001f, settings.generationExtents.x) : 0f;
             return TextMetrics.Height(str, settings.fontSize, settings.richText, wrap,
                 settings.lineSpacing <= 0f ? 1f : settings.lineSpacing) * s;
         }
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public sealed class Camera : Behaviour
     {
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
 
         public static Camera main
         {
@@ -470,33 +391,18 @@ namespace UnityEngine
         }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
 
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
-        private float m_ScaleFactor = 1f;
+        private RenderMode m_RenderMode = RenderMode.ScreenSpaceOverlay;
 
-        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
+        public RenderMode renderMode { get => m_RenderMode; set { m_RenderMode = value; Engine.Touch(); } }
         public bool overrideSorting { get; set; }
-        public int sortingOrder { get; set; }
         public bool pixelPerfect { get; set; }
-        public Camera worldCamera { get; set; }
 
-        public bool isRootCanvas
-        {
-            get
-            {
-                for (var t = transform.m_Parent; t != null; t = t.m_Parent)
-                {
-                    var c = t.m_GameObject.GetComponent<Canvas>();
-                    if (c != null && c.isActiveAndEnabled) return false;
-                }
-                return true;
-            }
-        }
-
-        public Canvas rootCanvas
+        internal Canvas rootCanvas
         {
             get
             {
@@ -510,17 +416,14 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>From the CanvasScaler on the root canvas when there is one.</summary>
+        /// <summary>From the CanvasScaler on the root canvas (1 without one).</summary>
         public float scaleFactor
         {
             get
             {
-                var root = rootCanvas;
-                var scaler = root.GetComponent<UI.CanvasScaler>();
-                if (scaler != null && scaler.isActiveAndEnabled) return scaler.ComputeScale();
-                return root.m_ScaleFactor;
+                var scaler = rootCanvas.GetComponent<UI.CanvasScaler>();
+                return scaler != null && scaler.isActiveAndEnabled ? scaler.ComputeScale() : 1f;
             }
-            set => m_ScaleFactor = value;
         }
     }
 
@@ -529,30 +432,14 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public struct UIVertex
     {
         public Vector3 position;
-        public Vector3 normal;
-        public Vector4 tangent;
         public Color32 color;
         public Vector4 uv0;
-        public Vector4 uv1;
-        public Vector4 uv2;
-        public Vector4 uv3;
-
-        public static UIVertex simpleVert = new UIVertex
-        {
-            position = Vector3.zero, normal = new Vector3(0f, 0f, -1f), tangent = new Vector4(1f, 0f, 0f, -1f),
-            color = new Color32(255, 255, 255, 255),
-        };
     }
 
-    public enum TouchScreenKeyboardType
-    {
-        Default = 0, ASCIICapable = 1, NumbersAndPunctuation = 2, URL = 3, NumberPad = 4, PhonePad = 5,
-        NamePhonePad = 6, EmailAddress = 7, Social = 8, Search = 9, DecimalPad = 10, OneTimeCode = 11,
-    }
+    public enum TouchScreenKeyboardType { Default = 0, NumberPad = 4 }
 }

@@ -48,7 +48,7 @@ namespace UnityEngine
 
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
 
-        public static object FromJson(string json, Type type)
+        private static object FromJson(string json, Type type)
         {
             if (string.IsNullOrEmpty(json)) return type.IsValueType ? Activator.CreateInstance(type) : null;
             if (type.IsPrimitive || type == typeof(string) || type.IsAbstract || typeof(IEnumerable).IsAssignableFrom(type))
@@ -64,16 +64,6 @@ namespace UnityEngine
                 }
             }
             catch (ArgumentException) { throw; }
-            catch (Exception e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
-        }
-
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json) || objectToOverwrite == null) return;
-            try
-            {
-                using (var r = new JsonTextReader(new StringReader(json))) serializer.Populate(r, objectToOverwrite);
-            }
             catch (Exception e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
         }
 

@@ -10,13 +10,10 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    public class UploadHandler : IDisposable
+    public class UploadHandler
     {
         internal byte[] m_Data;
         public string contentType { get; set; }
-        public byte[] data => m_Data;
-        public float progress { get; internal set; }
-        public void Dispose() { }
     }
 
     public sealed class UploadHandlerRaw : UploadHandler
@@ -24,7 +21,7 @@ namespace UnityEngine.Networking
         public UploadHandlerRaw(byte[] data) { m_Data = data; }
     }
 
-    public class DownloadHandler : IDisposable
+    public class DownloadHandler
     {
         private readonly MemoryStream buffer = new MemoryStream();
         private readonly object gate = new object();
@@ -33,25 +30,15 @@ namespace UnityEngine.Networking
 
         public byte[] data { get { lock (gate) return buffer.ToArray(); } }
         public string text => Encoding.UTF8.GetString(data);
-        public bool isDone { get; internal set; }
-        public void Dispose() { }
     }
 
     public sealed class DownloadHandlerBuffer : DownloadHandler { }
 
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
-    }
+    public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     public class UnityWebRequest : IDisposable
     {
-        public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
-        public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbCREATE = "CREATE";
-        public const string kHttpVerbDELETE = "DELETE";
 
         public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3, DataProcessingError = 4 }
 
@@ -68,35 +55,21 @@ namespace UnityEngine.Networking
         private volatile bool aborted;
         private bool disposed;
 
-        public UnityWebRequest() { method = kHttpVerbGET; }
-        public UnityWebRequest(string url) : this() { this.url = url; }
+        private readonly string url, method;
+
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
 
-        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
-        {
-            this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler;
-        }
+        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerBuffer() };
 
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
-        public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
-
-        public string url { get; set; }
-        public string method { get; set; }
         /// <summary>Seconds; 0 means no timeout.</summary>
         public int timeout { get; set; }
         public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
         public bool isDone { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
         public long responseCode { get; private set; }
         public string error { get; private set; }
         public ulong downloadedBytes => (ulong)Interlocked.Read(ref downloaded);
-        public ulong uploadedBytes { get; private set; }
-        public float downloadProgress => isDone ? 1f : 0f;
-        public float uploadProgress => isDone ? 1f : 0f;
 
         public void SetRequestHeader(string name, string value)
         {
@@ -105,25 +78,12 @@ namespace UnityEngine.Networking
             requestHeaders.Add(new KeyValuePair<string, string>(name, value));
         }
 
-        public string GetRequestHeader(string name)
-        {
-            foreach (var kv in requestHeaders) if (string.Equals(kv.Key, name, StringComparison.OrdinalIgnoreCase)) return kv.Value;
-            return null;
-        }
-
         public Dictionary<string, string> GetResponseHeaders() => responseHeaders;
-
-        public string GetResponseHeader(string name)
-        {
-            if (responseHeaders == null) return null;
-            foreach (var kv in responseHeaders) if (string.Equals(kv.Key, name, StringComparison.OrdinalIgnoreCase)) return kv.Value;
-            return null;
-        }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             if (operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent; cannot begin sending the request again");
-            operation = new UnityWebRequestAsyncOperation { webRequest = this };
+            operation = new UnityWebRequestAsyncOperation();
             var op = operation;
             Task.Run(() => Run(op));
             return op;
@@ -147,14 +107,13 @@ namespace UnityEngine.Networking
             {
                 timer = CancellationTokenSource.CreateLinkedTokenSource(abort.Token);
                 if (timeout > 0) timer.CancelAfter(TimeSpan.FromSeconds(timeout));
-                using (var req = new HttpRequestMessage(new HttpMethod(method ?? kHttpVerbGET), url))
+                using (var req = new HttpRequestMessage(new HttpMethod(method), url))
                 {
-                    var body = uploadHandler?.data;
+                    var body = uploadHandler?.m_Data;
                     if (body != null)
                     {
                         req.Content = new ByteArrayContent(body);
                         req.Content.Headers.TryAddWithoutValidation("Content-Type", uploadHandler.contentType ?? "application/octet-stream");
-                        uploadedBytes = (ulong)body.Length;
                     }
                     foreach (var kv in requestHeaders)
                     {
@@ -219,7 +178,6 @@ namespace UnityEngine.Networking
                 result = r;
                 error = err;
                 isDone = true;
-                if (downloadHandler != null) downloadHandler.isDone = true;
                 op.Complete();
             }
             if (Engine.Context != null) Engine.Context.Post(_ => Done(), null); else Done();
@@ -230,8 +188,6 @@ namespace UnityEngine.Networking
             if (disposed) return;
             disposed = true;
             if (!isDone && operation != null) Abort();
-            if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
-            if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
         }
     }
 }

@@ -16,8 +16,6 @@ namespace UnityEngine
 
         public virtual string name { get => m_Name ?? ""; set => m_Name = value; }
 
-        public int GetInstanceID() => id;
-
         /// <summary>Unity's rule: a destroyed object equals null.</summary>
         internal static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_Destroyed;
 
@@ -44,18 +42,11 @@ namespace UnityEngine
             Engine.QueueDestroy(obj, t);
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            if (IsNull(obj)) return;
-            Engine.DestroyNow(obj);
-        }
-
         /// <summary>There are no scenes: every object lives until destroyed.</summary>
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-
-        public static T FindFirstObjectByType<T>() where T : Object
+        /// <summary>The first one found on an active object.</summary>
+        public static T FindAnyObjectByType<T>() where T : Object
         {
             foreach (var go in Engine.AllGameObjects(false))
             {
@@ -75,8 +66,6 @@ namespace UnityEngine
 
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -107,8 +96,6 @@ namespace UnityEngine
             }
         }
 
-        public bool CompareTag(string t) => tag == t;
-
         public void SetActive(bool value) => Engine.SetActive(this, value);
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -127,19 +114,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            foreach (var c in m_Components) if (c is T t) list.Add(t);
-            return list.ToArray();
-        }
-
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive)
@@ -156,17 +130,6 @@ namespace UnityEngine
             var list = new List<T>();
             Collect(m_Transform, includeInactive, list, false);
             return list.ToArray();
-        }
-
-        public T GetComponentInParent<T>()
-        {
-            for (var t = m_Transform; t != null; t = t.m_Parent)
-            {
-                if (!t.m_GameObject.activeInHierarchy) continue;
-                var c = t.m_GameObject.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default;
         }
 
         private static bool Collect<T>(Transform t, bool includeInactive, List<T> list, bool firstOnly)
@@ -188,7 +151,6 @@ namespace UnityEngine
 
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.m_Transform;
-        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
 
         public override string name
         {
@@ -196,16 +158,11 @@ namespace UnityEngine
             set { if (m_GameObject != null) m_GameObject.name = value; else base.name = value; }
         }
 
-        public bool CompareTag(string t) => m_GameObject.CompareTag(t);
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>();
 
         // Hooks the stand-in's own components use (the game's scripts use messages found by name).
         internal virtual void EngineAwake() { }
@@ -225,6 +182,7 @@ namespace UnityEngine
             {
                 if (m_Enabled == value) return;
                 m_Enabled = value;
+                Engine.Touch();
                 if (m_Awoken && !m_Destroyed && m_GameObject != null && m_GameObject.activeInHierarchy)
                 {
                     if (value) Engine.EnableComponent(this);
@@ -242,42 +200,25 @@ namespace UnityEngine
         internal bool m_Started;
         internal Action m_Update, m_LateUpdate;
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
 
         public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(routine);
 
-        public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutine(this, routine);
-
         public void StopAllCoroutines() => Engine.StopAllCoroutines(this);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        internal readonly Type m_Type0;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-        { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
     }
 
-    public enum RuntimeInitializeLoadType
-    {
-        AfterSceneLoad = 0,
-        BeforeSceneLoad = 1,
-        AfterAssembliesLoaded = 2,
-        BeforeSplashScreen = 3,
-        SubsystemRegistration = 4,
-    }
+    public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1, SubsystemRegistration = 4 }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = false)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        public RuntimeInitializeOnLoadMethodAttribute() { loadType = RuntimeInitializeLoadType.AfterSceneLoad; }
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
         public RuntimeInitializeLoadType loadType { get; }
     }

@@ -1,13 +1,12 @@
 // Stand-in for the Unity engine: Transform hierarchy and RectTransform layout.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using M4 = System.Numerics.Matrix4x4;
 using N3 = System.Numerics.Vector3;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform m_Parent;
         internal readonly List<Transform> m_Children = new List<Transform>();
@@ -17,7 +16,6 @@ namespace UnityEngine
 
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
         public int childCount => m_Children.Count;
-        public Transform root { get { var t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
 
         public Transform GetChild(int index)
         {
@@ -45,8 +43,6 @@ namespace UnityEngine
             return false;
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
-
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (ReferenceEquals(p, null) ? m_Parent == null : ReferenceEquals(p, m_Parent)) return;
@@ -61,7 +57,7 @@ namespace UnityEngine
             if (worldPositionStays)
             {
                 Vector3 ps = m_Parent != null ? m_Parent.lossyScale : Vector3.one;
-                m_LocalScale = new Vector3(Div(lossy.x, ps.x), Div(lossy.y, ps.y), Div(lossy.z, ps.z));
+                localScale = new Vector3(Div(lossy.x, ps.x), Div(lossy.y, ps.y), Div(lossy.z, ps.z));
                 position = worldPos;
             }
         }
@@ -82,14 +78,12 @@ namespace UnityEngine
         public void SetAsLastSibling() { var s = Siblings; s.Remove(this); s.Add(this); }
         public void SetAsFirstSibling() { var s = Siblings; s.Remove(this); s.Insert(0, this); }
 
-        public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
+        public virtual Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; Engine.Touch(); } }
+        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = value; Engine.Touch(); } }
+        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; Engine.Touch(); } }
+        public Vector3 localEulerAngles => m_LocalRotation.eulerAngles;
 
-        public virtual Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
-        public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
-        public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-        public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => m_LocalRotation = Quaternion.Euler(value); }
-
-        public Vector3 lossyScale
+        internal Vector3 lossyScale
         {
             get
             {
@@ -107,7 +101,19 @@ namespace UnityEngine
                 * M4.CreateTranslation(localPosition.x, localPosition.y, localPosition.z);
         }
 
-        internal virtual M4 WorldMatrix() => m_Parent != null ? LocalMatrix() * m_Parent.WorldMatrix() : LocalMatrix();
+        private int worldVersion = -1;
+        private M4 world;
+
+        /// <summary>Cached until anything that moves a transform changes (Engine.Touch).</summary>
+        internal M4 WorldMatrix()
+        {
+            if (worldVersion == Engine.LayoutVersion) return world;
+            world = ComputeWorld();
+            worldVersion = Engine.LayoutVersion;
+            return world;
+        }
+
+        internal virtual M4 ComputeWorld() => m_Parent != null ? LocalMatrix() * m_Parent.WorldMatrix() : LocalMatrix();
 
         private static Vector3 Mul(N3 v, M4 m) { var r = N3.Transform(v, m); return new Vector3(r.X, r.Y, r.Z); }
 
@@ -138,13 +144,11 @@ namespace UnityEngine
         internal Vector2 m_SizeDelta = new Vector2(100f, 100f);
         internal Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
 
-        public enum Axis { Horizontal = 0, Vertical = 1 }
-
-        public Vector2 anchorMin { get => m_AnchorMin; set => m_AnchorMin = value; }
-        public Vector2 anchorMax { get => m_AnchorMax; set => m_AnchorMax = value; }
-        public Vector2 anchoredPosition { get => m_AnchoredPosition; set => m_AnchoredPosition = value; }
-        public Vector2 sizeDelta { get => m_SizeDelta; set => m_SizeDelta = value; }
-        public Vector2 pivot { get => m_Pivot; set => m_Pivot = value; }
+        public Vector2 anchorMin { get => m_AnchorMin; set { m_AnchorMin = value; Engine.Touch(); } }
+        public Vector2 anchorMax { get => m_AnchorMax; set { m_AnchorMax = value; Engine.Touch(); } }
+        public Vector2 anchoredPosition { get => m_AnchoredPosition; set { m_AnchoredPosition = value; Engine.Touch(); } }
+        public Vector2 sizeDelta { get => m_SizeDelta; set { m_SizeDelta = value; Engine.Touch(); } }
+        public Vector2 pivot { get => m_Pivot; set { m_Pivot = value; Engine.Touch(); } }
 
         public Vector2 offsetMin
         {
@@ -154,6 +158,7 @@ namespace UnityEngine
                 Vector2 offset = value - offsetMin;
                 m_SizeDelta -= offset;
                 m_AnchoredPosition += Vector2.Scale(offset, Vector2.one - m_Pivot);
+                Engine.Touch();
             }
         }
 
@@ -165,15 +170,16 @@ namespace UnityEngine
                 Vector2 offset = value - offsetMax;
                 m_SizeDelta += offset;
                 m_AnchoredPosition += Vector2.Scale(offset, m_Pivot);
+                Engine.Touch();
             }
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
+        internal void SetSizeWithCurrentAnchors(int i, float size)
         {
-            int i = (int)axis;
             var sd = m_SizeDelta;
             sd[i] = size - ParentSize()[i] * (m_AnchorMax[i] - m_AnchorMin[i]);
             m_SizeDelta = sd;
+            Engine.Touch();
         }
 
         /// <summary>The overlay canvas this rect is the root of, or null.</summary>
@@ -191,9 +197,22 @@ namespace UnityEngine
 
         private Vector2 ParentSize() => m_Parent is RectTransform p ? p.rect.size : Vector2.zero;
 
+        private int rectVersion = -1;
+        private Rect cachedRect;
+
         public Rect rect
         {
             get
+            {
+                if (rectVersion == Engine.LayoutVersion) return cachedRect;
+                cachedRect = ComputeRect();
+                rectVersion = Engine.LayoutVersion;
+                return cachedRect;
+            }
+        }
+
+        private Rect ComputeRect()
+        {
             {
                 Vector2 size;
                 var canvas = ScreenCanvas();
@@ -225,10 +244,11 @@ namespace UnityEngine
             {
                 m_AnchoredPosition = (Vector2)value - AnchorReference();
                 m_LocalPosition.z = value.z;
+                Engine.Touch();
             }
         }
 
-        internal override M4 WorldMatrix()
+        internal override M4 ComputeWorld()
         {
             var canvas = ScreenCanvas();
             if (canvas != null)
@@ -236,28 +256,17 @@ namespace UnityEngine
                 float s = canvas.scaleFactor;
                 return M4.CreateScale(s, s, s) * M4.CreateTranslation(Screen.width / 2f, Screen.height / 2f, 0f);
             }
-            return base.WorldMatrix();
+            return base.ComputeWorld();
         }
 
         /// <summary>Corners: bottom-left, top-left, top-right, bottom-right.</summary>
         public void GetWorldCorners(Vector3[] fourCornersArray)
         {
-            GetLocalCorners(fourCornersArray);
-            for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
-        }
-
-        public void GetLocalCorners(Vector3[] fourCornersArray)
-        {
-            if (fourCornersArray == null || fourCornersArray.Length < 4)
-            {
-                Debug.LogError("Calling GetLocalCorners with an array that is null or has less than 4 elements.");
-                return;
-            }
             var r = rect;
-            fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0f);
-            fourCornersArray[1] = new Vector3(r.xMin, r.yMax, 0f);
-            fourCornersArray[2] = new Vector3(r.xMax, r.yMax, 0f);
-            fourCornersArray[3] = new Vector3(r.xMax, r.yMin, 0f);
+            fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0f));
+            fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
+            fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
+            fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
         }
 
         /// <summary>Whether a screen point falls inside this rect.</summary>
@@ -285,7 +294,6 @@ namespace UnityEngine
 
     public class UnityException : Exception
     {
-        public UnityException() { }
         public UnityException(string message) : base(message) { }
     }
 }

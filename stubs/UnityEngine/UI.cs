@@ -16,7 +16,6 @@ namespace UnityEngine.UI
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
-        public virtual Texture mainTexture => null;
 
         public Canvas canvas
         {
@@ -31,13 +30,8 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual void SetVerticesDirty() { if (!m_Destroyed) dirty.Add(this); }
-        public virtual void SetLayoutDirty() { }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetAllDirty() => SetVerticesDirty();
-
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { }
-        public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { }
+        /// <summary>The mesh is rebuilt (mesh effects run) before the frame ends.</summary>
+        public void SetVerticesDirty() { if (!m_Destroyed) dirty.Add(this); }
 
         internal override void EngineEnable() => SetVerticesDirty();
         internal override void EngineDestroy() => dirty.Remove(this);
@@ -50,39 +44,21 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
-        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
+        public enum Type { Simple = 0, Sliced = 1 }
 
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get => sprite; set => sprite = value; }
         public Type type { get; set; } = Type.Simple;
         public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public float fillAmount { get; set; } = 1f;
-        public int fillOrigin { get; set; }
-        public bool fillClockwise { get; set; } = true;
-        public override Texture mainTexture => sprite != null ? sprite.texture : null;
-
-        public void SetNativeSize()
-        {
-            if (sprite == null) return;
-            rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = sprite.rect.size / (sprite.pixelsPerUnit / 100f);
-        }
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public override Texture mainTexture => texture;
     }
 
     public class Text : MaskableGraphic
     {
         private string m_Text = "";
-        private readonly TextGenerator generator = new TextGenerator();
         private readonly TextGenerator layoutGenerator = new TextGenerator();
 
         public Text() { color = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f); }
@@ -92,7 +68,6 @@ namespace UnityEngine.UI
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; } = FontStyle.Normal;
         public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
-        public bool alignByGeometry { get; set; }
         public bool supportRichText { get; set; } = true;
         public float lineSpacing { get; set; } = 1f;
         public HorizontalWrapMode horizontalOverflow { get; set; } = HorizontalWrapMode.Wrap;
@@ -100,9 +75,7 @@ namespace UnityEngine.UI
         public bool resizeTextForBestFit { get; set; }
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
-        public override Texture mainTexture => null;
 
-        public TextGenerator cachedTextGenerator => generator;
         public TextGenerator cachedTextGeneratorForLayout => layoutGenerator;
 
         /// <summary>Dynamic fonts render at the canvas scale.</summary>
@@ -117,12 +90,8 @@ namespace UnityEngine.UI
 
         public TextGenerationSettings GetGenerationSettings(Vector2 extents) => new TextGenerationSettings
         {
-            font = font, color = color, fontSize = fontSize, lineSpacing = lineSpacing, richText = supportRichText,
-            scaleFactor = pixelsPerUnit, fontStyle = fontStyle, textAnchor = alignment, alignByGeometry = alignByGeometry,
-            resizeTextForBestFit = resizeTextForBestFit, resizeTextMinSize = resizeTextMinSize,
-            resizeTextMaxSize = resizeTextMaxSize, updateBounds = false, verticalOverflow = verticalOverflow,
+            fontSize = fontSize, lineSpacing = lineSpacing, richText = supportRichText, scaleFactor = pixelsPerUnit,
             horizontalOverflow = horizontalOverflow, generationExtents = extents,
-            pivot = rectTransform != null ? rectTransform.pivot : new Vector2(0.5f, 0.5f), generateOutOfBounds = true,
         };
 
         public float preferredWidth => TextMetrics.Width(m_Text, fontSize, supportRichText);
@@ -147,7 +116,7 @@ namespace UnityEngine.UI
         public float colorMultiplier { get; set; }
         public float fadeDuration { get; set; }
 
-        public static ColorBlock defaultColorBlock => new ColorBlock
+        internal static ColorBlock defaultColorBlock => new ColorBlock
         {
             normalColor = new Color32(255, 255, 255, 255), highlightedColor = new Color32(245, 245, 245, 255),
             pressedColor = new Color32(200, 200, 200, 255), selectedColor = new Color32(245, 245, 245, 255),
@@ -158,37 +127,27 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler
     {
-        public enum Transition { None = 0, ColorTint = 1, SpriteSwap = 2, Animation = 3 }
+        public enum Transition { None = 0, ColorTint = 1 }
 
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
         public Transition transition { get; set; } = Transition.ColorTint;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
 
-        /// <summary>Its own flag and every CanvasGroup above it (up to one that ignores its parents).</summary>
-        public virtual bool IsInteractable()
+        /// <summary>Its own flag and every CanvasGroup above it.</summary>
+        internal bool IsInteractable()
         {
             if (!interactable) return false;
             for (var t = transform; t != null; t = t.m_Parent)
-            {
                 foreach (var c in t.m_GameObject.m_Components)
-                {
-                    if (c is CanvasGroup g && g.enabled)
-                    {
-                        if (!g.interactable) return false;
-                        if (g.ignoreParentGroups) return true;
-                    }
-                }
-            }
+                    if (c is CanvasGroup g && g.enabled && !g.interactable) return false;
             return true;
         }
 
-        public virtual void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
-
         public virtual void OnPointerDown(PointerEventData eventData)
         {
-            if (eventData.button == PointerEventData.InputButton.Left && IsInteractable()) Select();
+            if (eventData.button == PointerEventData.InputButton.Left && IsInteractable())
+                EventSystem.current?.SetSelectedGameObject(gameObject);
         }
 
         public virtual void OnPointerUp(PointerEventData eventData) { }
@@ -201,34 +160,24 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable, IPointerClickHandler
     {
         [Serializable]
         public class ButtonClickedEvent : UnityEvent { }
 
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
 
-        private void Press()
-        {
-            if (!IsActive() || !IsInteractable()) return;
-            onClick.Invoke();
-        }
-
         public virtual void OnPointerClick(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            Press();
+            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable()) return;
+            onClick.Invoke();
         }
-
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
     }
 
     public class InputField : Selectable, IPointerClickHandler
     {
-        public enum ContentType { Standard = 0, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum LineType { SingleLine = 0, MultiLineSubmit = 1, MultiLineNewline = 2 }
-        public enum InputType { Standard = 0, AutoCorrect = 1, Password = 2 }
-        public enum CharacterValidation { None = 0, Integer, Decimal, Alphanumeric, Name, EmailAddress }
+        public enum ContentType { Standard = 0, EmailAddress = 6, Password = 7 }
+        public enum LineType { SingleLine = 0, MultiLineNewline = 2 }
 
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
@@ -236,36 +185,20 @@ namespace UnityEngine.UI
         internal static readonly HashSet<InputField> all = new HashSet<InputField>();
         private string m_Text = "";
         private int m_CharacterLimit;
-        private ContentType m_ContentType;
 
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
 
         public Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
+        public ContentType contentType { get; set; }
         public LineType lineType { get; set; } = LineType.SingleLine;
-        public InputType inputType { get; set; }
-        public CharacterValidation characterValidation { get; set; }
         public TouchScreenKeyboardType keyboardType { get; set; }
         public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
         public bool customCaretColor { get; set; }
         public Color selectionColor { get; set; } = new Color(168f / 255f, 206f / 255f, 1f, 192f / 255f);
         public char asteriskChar { get; set; } = '*';
-        public bool readOnly { get; set; }
-        public bool isFocused { get; private set; }
-        public bool multiLine => lineType != LineType.SingleLine;
-
-        public ContentType contentType
-        {
-            get => m_ContentType;
-            set
-            {
-                m_ContentType = value;
-                if (value == ContentType.Password) inputType = InputType.Password;
-                else if (value == ContentType.EmailAddress) { keyboardType = TouchScreenKeyboardType.EmailAddress; characterValidation = CharacterValidation.EmailAddress; }
-            }
-        }
+        internal bool isFocused { get; private set; }
 
         public int characterLimit
         {
@@ -289,8 +222,7 @@ namespace UnityEngine.UI
         }
 
         /// <summary>The text as the field shows it (asterisks for passwords).</summary>
-        internal string DisplayText => inputType == InputType.Password || m_ContentType == ContentType.Password
-            ? new string(asteriskChar, m_Text.Length) : m_Text;
+        internal string DisplayText => contentType == ContentType.Password ? new string(asteriskChar, m_Text.Length) : m_Text;
 
         internal void UpdateLabel()
         {
@@ -307,7 +239,7 @@ namespace UnityEngine.UI
             EventSystem.current?.SetSelectedGameObject(gameObject);
         }
 
-        public void DeactivateInputField()
+        internal void DeactivateInputField()
         {
             if (!isFocused) return;
             isFocused = false;
@@ -322,7 +254,7 @@ namespace UnityEngine.UI
         internal override void EngineEnable() { all.Add(this); UpdateLabel(); }
         internal override void EngineDisable() { all.Remove(this); isFocused = false; }
 
-        /// <summary>Enter on the selected single-line field ends the edit (onEndEdit, onSubmit).</summary>
+        /// <summary>Enter on the selected single-line field ends the edit (onEndEdit).</summary>
         internal static void ProcessKeys()
         {
             if (!Input.GetKeyDown(KeyCode.Return) && !Input.GetKeyDown(KeyCode.KeypadEnter)) return;
@@ -332,32 +264,24 @@ namespace UnityEngine.UI
             if (field == null || !field.isActiveAndEnabled || field.lineType == LineType.MultiLineNewline) return;
             field.isFocused = false;
             field.onEndEdit.Invoke(field.m_Text);
-            field.onSubmit.Invoke(field.m_Text);
         }
     }
 
     [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
-        public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1, AutoHideAndExpandViewport = 2 }
-        [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
+        public enum MovementType { Elastic = 1, Clamped = 2 }
 
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
-        public float elasticity { get; set; } = 0.1f;
         public bool inertia { get; set; } = true;
-        public float decelerationRate { get; set; } = 0.135f;
         public float scrollSensitivity { get; set; } = 1f;
         public Vector2 velocity { get; set; }
-        public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
 
         private RectTransform ViewRect => viewport != null ? viewport : (RectTransform)transform;
-
-        public void StopMovement() => velocity = Vector2.zero;
 
         /// <summary>Content and view bounds in the view's space.</summary>
         private bool Bounds(out Rect view, out Rect contentBounds)
@@ -382,7 +306,7 @@ namespace UnityEngine.UI
         {
             if (!Bounds(out var view, out var cb)) return 0f;
             float cs = cb.size[axis], vs = view.size[axis], cmin = cb.min[axis], vmin = view.min[axis];
-            if (cs <= vs || Mathf.Approximately(cs, vs)) return vmin > cmin ? 1f : 0f;
+            if (cs - vs <= 0.001f) return vmin > cmin ? 1f : 0f;
             return (vmin - cmin) / (cs - vs);
         }
 
@@ -396,17 +320,9 @@ namespace UnityEngine.UI
             var p = content.anchoredPosition;
             p[axis] += delta;
             content.anchoredPosition = p;
-            onValueChanged.Invoke(normalizedPosition);
         }
 
-        public float horizontalNormalizedPosition { get => GetNormalized(0); set => SetNormalized(value, 0); }
         public float verticalNormalizedPosition { get => GetNormalized(1); set => SetNormalized(value, 1); }
-
-        public Vector2 normalizedPosition
-        {
-            get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition);
-            set { SetNormalized(value.x, 0); SetNormalized(value.y, 1); }
-        }
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -416,47 +332,34 @@ namespace UnityEngine.UI
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public class RectMask2D : UIBehaviour
-    {
-        public Vector4 padding { get; set; }
-    }
+    public class RectMask2D : UIBehaviour { }
 
     [RequireComponent(typeof(Canvas))]
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1, ConstantPhysicalSize = 2 }
-        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
+        public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1 }
+        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1 }
 
-        public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
-        public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
-        public ScreenMatchMode screenMatchMode { get; set; } = ScreenMatchMode.MatchWidthOrHeight;
-        public float matchWidthOrHeight { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
+        private ScaleMode m_Mode = ScaleMode.ConstantPixelSize;
+        private Vector2 m_Reference = new Vector2(800f, 600f);
+        private ScreenMatchMode m_Match = ScreenMatchMode.MatchWidthOrHeight;
 
+        public ScaleMode uiScaleMode { get => m_Mode; set { m_Mode = value; Engine.Touch(); } }
+        public Vector2 referenceResolution { get => m_Reference; set { m_Reference = value; Engine.Touch(); } }
+        public ScreenMatchMode screenMatchMode { get => m_Match; set { m_Match = value; Engine.Touch(); } }
+
+        /// <summary>Expand fits the reference resolution inside the screen; MatchWidthOrHeight (weight 0) follows the width.</summary>
         internal float ComputeScale()
         {
-            if (uiScaleMode != ScaleMode.ScaleWithScreenSize) return scaleFactor;
+            if (uiScaleMode != ScaleMode.ScaleWithScreenSize) return 1f;
             float rw = referenceResolution.x > 0 ? referenceResolution.x : 1f, rh = referenceResolution.y > 0 ? referenceResolution.y : 1f;
             float sw = Screen.width / rw, sh = Screen.height / rh;
-            switch (screenMatchMode)
-            {
-                case ScreenMatchMode.Expand: return Math.Min(sw, sh);
-                case ScreenMatchMode.Shrink: return Math.Max(sw, sh);
-                default:
-                    float lw = (float)Math.Log(sw, 2), lh = (float)Math.Log(sh, 2);
-                    return (float)Math.Pow(2, Mathf.Lerp(lw, lh, matchWidthOrHeight));
-            }
+            return screenMatchMode == ScreenMatchMode.Expand ? Math.Min(sw, sh) : sw;
         }
     }
 
-    public abstract class BaseRaycaster : UIBehaviour { }
-
     [RequireComponent(typeof(Canvas))]
-    public class GraphicRaycaster : BaseRaycaster
-    {
-        public bool ignoreReversedGraphics { get; set; } = true;
-    }
+    public class GraphicRaycaster : UIBehaviour { }
 
     [RequireComponent(typeof(RectTransform))]
     public abstract class LayoutGroup : UIBehaviour
@@ -464,7 +367,6 @@ namespace UnityEngine.UI
         internal static readonly HashSet<UIBehaviour> active = new HashSet<UIBehaviour>();
 
         public RectOffset padding { get; set; } = new RectOffset();
-        public TextAnchor childAlignment { get; set; } = TextAnchor.UpperLeft;
 
         internal override void EngineEnable() => active.Add(this);
         internal override void EngineDisable() => active.Remove(this);
@@ -477,9 +379,6 @@ namespace UnityEngine.UI
         public bool childForceExpandHeight { get; set; } = true;
         public bool childControlWidth { get; set; } = true;
         public bool childControlHeight { get; set; } = true;
-        public bool childScaleWidth { get; set; }
-        public bool childScaleHeight { get; set; }
-        public bool reverseArrangement { get; set; }
         internal abstract int MainAxis { get; }
     }
 
@@ -488,15 +387,10 @@ namespace UnityEngine.UI
         internal override int MainAxis => 1;
     }
 
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
-    {
-        internal override int MainAxis => 0;
-    }
-
     [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained = 0, MinSize = 1, PreferredSize = 2 }
+        public enum FitMode { Unconstrained = 0, PreferredSize = 2 }
 
         public FitMode horizontalFit { get; set; } = FitMode.Unconstrained;
         public FitMode verticalFit { get; set; } = FitMode.Unconstrained;
@@ -514,8 +408,6 @@ namespace UnityEngine.UI
             for (int axis = 0; axis < 2; axis++) Apply(layoutRoot, axis);
         }
 
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
-
         private static void Apply(Transform t, int axis)
         {
             var go = t.m_GameObject;
@@ -524,8 +416,7 @@ namespace UnityEngine.UI
             if (fitter != null && fitter.isActiveAndEnabled)
             {
                 var fit = axis == 0 ? fitter.horizontalFit : fitter.verticalFit;
-                if (fit != ContentSizeFitter.FitMode.Unconstrained)
-                    rt.SetSizeWithCurrentAnchors((RectTransform.Axis)axis, fit == ContentSizeFitter.FitMode.PreferredSize ? Preferred(rt, axis) : 0f);
+                if (fit == ContentSizeFitter.FitMode.PreferredSize) rt.SetSizeWithCurrentAnchors(axis, Preferred(rt, axis));
             }
             var group = go.GetComponent<HorizontalOrVerticalLayoutGroup>();
             if (group != null && group.isActiveAndEnabled) Arrange(rt, group, axis);
@@ -570,19 +461,18 @@ namespace UnityEngine.UI
         private static void Arrange(RectTransform rt, HorizontalOrVerticalLayoutGroup g, int axis)
         {
             var kids = Children(rt);
-            if (g.reverseArrangement) kids.Reverse();
             float size = rt.rect.size[axis];
             float padStart = axis == 0 ? g.padding.left : g.padding.top;
             float inner = size - (axis == 0 ? g.padding.horizontal : g.padding.vertical);
             bool control = axis == 0 ? g.childControlWidth : g.childControlHeight;
             bool expand = axis == 0 ? g.childForceExpandWidth : g.childForceExpandHeight;
-            float align = axis == 0 ? ((int)g.childAlignment % 3) * 0.5f : ((int)g.childAlignment / 3) * 0.5f;
+            // Children are aligned to the upper left (childAlignment's default).
             if (axis != g.MainAxis)
             {
                 foreach (var k in kids)
                 {
                     float s = control ? (expand ? inner : Math.Min(inner, Preferred(k, axis))) : k.rect.size[axis];
-                    SetChild(k, axis, padStart + (inner - s) * align, s);
+                    SetChild(k, axis, padStart, s);
                 }
                 return;
             }
@@ -600,7 +490,7 @@ namespace UnityEngine.UI
                 for (int i = 0; i < sizes.Length; i++) sizes[i] += extra / kids.Count;
                 extra = 0f;
             }
-            float pos = padStart + Math.Max(0f, extra) * align;
+            float pos = padStart;
             for (int i = 0; i < kids.Count; i++)
             {
                 SetChild(kids[i], axis, pos, sizes[i]);
@@ -622,37 +512,17 @@ namespace UnityEngine.UI
         }
     }
 
-    public sealed class VertexHelper : IDisposable
+    public sealed class VertexHelper
     {
         private readonly List<UIVertex> verts = new List<UIVertex>();
         private readonly List<int> indices = new List<int>();
 
         public int currentVertCount => verts.Count;
-        public int currentIndexCount => indices.Count;
 
         public void Clear() { verts.Clear(); indices.Clear(); }
         public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = verts[i];
-        public void SetUIVertex(UIVertex vertex, int i) => verts[i] = vertex;
         public void AddVert(UIVertex v) => verts.Add(v);
-
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0)
-        {
-            var v = UIVertex.simpleVert;
-            v.position = position; v.color = color; v.uv0 = uv0;
-            verts.Add(v);
-        }
-
         public void AddTriangle(int idx0, int idx1, int idx2) { indices.Add(idx0); indices.Add(idx1); indices.Add(idx2); }
-
-        public void AddUIVertexQuad(UIVertex[] quad)
-        {
-            int start = verts.Count;
-            foreach (var v in quad) verts.Add(v);
-            AddTriangle(start, start + 1, start + 2);
-            AddTriangle(start + 2, start + 3, start);
-        }
-
-        public void Dispose() => Clear();
     }
 
     public abstract class BaseMeshEffect : UIBehaviour
@@ -668,7 +538,6 @@ namespace UnityEngine.UI
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
         public override void ModifyMesh(VertexHelper vh) { }
     }
 
@@ -703,18 +572,17 @@ namespace UnityEngine.UI
             foreach (var g in list)
             {
                 if (g.m_Destroyed || !g.isActiveAndEnabled) continue;
-                bool any = false;
+                var effects = new List<BaseMeshEffect>();
                 foreach (var c in g.m_GameObject.m_Components)
-                    if (c is BaseMeshEffect e && e.isActiveAndEnabled) { any = true; break; }
-                if (!any) continue;
-                var effects = g.GetComponents<BaseMeshEffect>();
+                    if (c is BaseMeshEffect e && e.isActiveAndEnabled) effects.Add(e);
+                if (effects.Count == 0) continue;
                 vh.Clear();
                 var r = g.rectTransform.rect;
                 Color32 col = g.color;
-                vh.AddVert(new Vector3(r.xMin, r.yMin), col, new Vector4(0f, 0f, 0f, 0f));
-                vh.AddVert(new Vector3(r.xMin, r.yMax), col, new Vector4(0f, 1f, 0f, 0f));
-                vh.AddVert(new Vector3(r.xMax, r.yMax), col, new Vector4(1f, 1f, 0f, 0f));
-                vh.AddVert(new Vector3(r.xMax, r.yMin), col, new Vector4(1f, 0f, 0f, 0f));
+                vh.AddVert(new UIVertex { position = new Vector3(r.xMin, r.yMin, 0f), color = col, uv0 = new Vector4(0f, 0f, 0f, 0f) });
+                vh.AddVert(new UIVertex { position = new Vector3(r.xMin, r.yMax, 0f), color = col, uv0 = new Vector4(0f, 1f, 0f, 0f) });
+                vh.AddVert(new UIVertex { position = new Vector3(r.xMax, r.yMax, 0f), color = col, uv0 = new Vector4(1f, 1f, 0f, 0f) });
+                vh.AddVert(new UIVertex { position = new Vector3(r.xMax, r.yMin, 0f), color = col, uv0 = new Vector4(1f, 0f, 0f, 0f) });
                 vh.AddTriangle(0, 1, 2);
                 vh.AddTriangle(2, 3, 0);
                 foreach (var e in effects)

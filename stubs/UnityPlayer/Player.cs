@@ -48,10 +48,8 @@ namespace UnityPlayer
         private static readonly (RuntimeInitializeLoadType type, int order)[] LoadOrder =
         {
             (RuntimeInitializeLoadType.SubsystemRegistration, 0),
-            (RuntimeInitializeLoadType.AfterAssembliesLoaded, 1),
-            (RuntimeInitializeLoadType.BeforeSplashScreen, 2),
-            (RuntimeInitializeLoadType.BeforeSceneLoad, 3),
-            (RuntimeInitializeLoadType.AfterSceneLoad, 4),
+            (RuntimeInitializeLoadType.BeforeSceneLoad, 1),
+            (RuntimeInitializeLoadType.AfterSceneLoad, 2),
         };
 
         /// <summary>Runs the game's [RuntimeInitializeOnLoadMethod] methods in Unity's order, then one frame.</summary>
@@ -173,7 +171,7 @@ namespace UnityPlayer
             var go = t.gameObject;
             if (!go.activeSelf) return;
             foreach (var c in go.m_Components)
-                if (c is CanvasGroup g && g.enabled) alpha = g.ignoreParentGroups ? g.alpha : alpha * g.alpha;
+                if (c is CanvasGroup g && g.enabled) alpha *= g.alpha;
             if (alpha <= 0.01f) return;
 
             var field = go.GetComponent<InputField>();
@@ -254,11 +252,21 @@ namespace UnityPlayer
                 if (i.Kind == "text" && i.Texts.Any(x => Matches(x, query))) pick = i;
             if (pick != null) return pick;
             foreach (var i in items)
-                if (i.Target.name == query) pick = i;
+                if (NameMatches(i.Target, query)) pick = i;
             if (pick != null) return pick;
             foreach (var go in Engine.AllGameObjects(false))
-                if (go.name == query && go.transform is RectTransform) pick = new Item { Kind = "object", Label = go.name, Target = go };
+                if (NameMatches(go, query) && go.transform is RectTransform) pick = new Item { Kind = "object", Label = go.name, Target = go };
             return pick;
+        }
+
+        /// <summary>A GameObject name, or the end of its hierarchy path as Transform.Find takes it ("BGMRow/Down").</summary>
+        private static bool NameMatches(GameObject go, string query)
+        {
+            var t = go.transform;
+            string[] names = query.Split('/');
+            for (int n = names.Length - 1; n >= 0; n--, t = t.parent)
+                if (t == null || t.gameObject.name != names[n]) return false;
+            return true;
         }
 
         // ---------------- input ----------------
@@ -296,12 +304,23 @@ namespace UnityPlayer
             return "ok";
         }
 
+        /// <summary>Moves the pointer onto the centre of the target (hover), without pressing.</summary>
+        public string Hover(string query)
+        {
+            var item = Find(query);
+            if (item == null) return "! not found: " + query;
+            if (!(item.Target.transform is RectTransform rt)) return "! not on the screen: " + query;
+            Input.QueueMove(rt.ScreenRect().center);
+            Frame();
+            return "ok";
+        }
+
         public string Type(string field, string text)
         {
             var item = Find(field, true);
             if (item == null) return "! not found: " + field;
             var f = item.Target.GetComponent<InputField>();
-            if (!f.IsInteractable() || f.readOnly) return "! disabled: " + field;
+            if (!f.IsInteractable()) return "! disabled: " + field;
             f.ActivateInputField();
             f.text = text;
             f.DeactivateInputField();
@@ -312,9 +331,8 @@ namespace UnityPlayer
         public string Key(string name)
         {
             if (!Enum.TryParse(name, true, out KeyCode key) || !Enum.IsDefined(typeof(KeyCode), key)) return "! unknown key: " + name;
-            Input.QueueKey(key, true);
+            Input.QueueKey(key);
             Frame();
-            Input.QueueKey(key, false);
             Frame();
             return "ok";
         }
@@ -351,6 +369,23 @@ namespace UnityPlayer
             if (!Application.runInBackground) Engine.SendToAll(m => m.OnApplicationPause, !focus);
             Frame();
             return "ok";
+        }
+
+        /// <summary>There is no sound device: lists the playing AudioSources with their clip's peak sample.</summary>
+        public string Audio()
+        {
+            var lines = new List<string>();
+            foreach (var go in Engine.AllGameObjects(false))
+                foreach (var c in go.m_Components)
+                {
+                    if (!(c is AudioSource src) || !src.isPlaying) continue;
+                    var data = new float[src.clip.samples * src.clip.channels];
+                    src.clip.GetData(data, 0);
+                    float peak = data.Length == 0 ? 0f : data.Max(Math.Abs);
+                    lines.Add(string.Format(CultureInfo.InvariantCulture, "{0}: clip={1} volume={2:0.###} loop={3} peak={4:0.###}",
+                        go.name, src.clip.name, src.volume, src.loop ? "true" : "false", peak));
+                }
+            return string.Join("\n", lines);
         }
 
         // ---------------- commands ----------------
@@ -399,6 +434,9 @@ namespace UnityPlayer
                 case "rclick":
                     if (rest.Length == 0) return "! usage: " + cmd + " <label or name>";
                     return Click(Unquote(rest), cmd == "rclick" ? 1 : 0);
+                case "hover":
+                    if (rest.Length == 0) return "! usage: hover <label or name>";
+                    return Hover(Unquote(rest));
                 case "hold":
                 {
                     if (rest.Length == 0) return "! usage: hold <label> [seconds]";
@@ -445,6 +483,15 @@ namespace UnityPlayer
                 case "focus":
                     if (rest != "true" && rest != "false" && rest != "1" && rest != "0") return "! usage: focus true|false";
                     return Focus(rest == "true" || rest == "1");
+                case "audio":
+                    return Audio();
+                case "color":
+                {
+                    // What the eye tells apart where no text changes (a selected 入/切): the target's own Graphic colour.
+                    var item = rest.Length == 0 ? null : Find(Unquote(rest));
+                    var g = item?.Target.GetComponent<Graphic>();
+                    return g == null ? "! not found: " + rest : g.color.ToString();
+                }
                 case "quit":
                     Application.Quit(0);
                     CheckQuit();
@@ -464,12 +511,19 @@ namespace UnityPlayer
             bool inCommand = false;
             try
             {
+                // Lines are read on their own thread. Until the first command, frames run while none is waiting (a game that
+                // drives itself, e.g. -fc-capture, runs the same with stdin open but idle); after it, time moves only inside
+                // commands. At the end of the input, frames run until the game quits.
+                var lines = new System.Collections.Concurrent.BlockingCollection<string>();
+                new Thread(() => { string l; while ((l = Console.In.ReadLine()) != null) lines.Add(l); lines.CompleteAdding(); }) { IsBackground = true }.Start();
                 player.Boot(typeof(DalneLio.Game.GameRoot).Assembly);
-                string line;
-                while ((line = Console.In.ReadLine()) != null)
+                bool driven = false;
+                while (true)
                 {
+                    if (!lines.TryTake(out string line, driven && !lines.IsCompleted ? Timeout.Infinite : 0)) { player.Frame(); continue; }
                     line = line.Trim();
                     if (line.Length == 0 || line.StartsWith("#")) continue;
+                    driven = true;
                     inCommand = true;
                     string reply;
                     try { reply = player.Execute(line); }
@@ -479,7 +533,6 @@ namespace UnityPlayer
                     stdout.WriteLine("#end");
                     inCommand = false;
                 }
-                while (true) player.Frame();
             }
             catch (PlayerQuitException q)
             {

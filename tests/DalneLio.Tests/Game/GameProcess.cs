@@ -73,6 +73,20 @@ namespace DalneLio.Tests.Game
         public void Click(string label) => Do("click " + label);
         public void WaitFor(string text, int seconds = 30) => Do("waitfor " + text + " " + seconds);
 
+        /// <summary>
+        /// A new save's way past the first-run tutorial, as a user takes it: スキップ → ガチャへ, the one 10-pull the
+        /// skipped tutorial still points at, スキップ → 終わる, close the reveal (and the shard tip that follows when the
+        /// pull gave shards), ← 戻る to the title.
+        /// </summary>
+        public void SkipTutorialToTitle()
+        {
+            WaitFor("フリップ・クレスト");
+            foreach (string label in new[] { "スキップ", "ガチャへ", "10 回引く", "スキップ ▶▶", "スキップ", "終わる", "閉じる" }) Click(label);
+            if (!Send("waitfor ▼ 5").StartsWith("! ")) Click("ReadCatcher");
+            Click("← 戻る");
+            WaitFor("デッキ編集");
+        }
+
         public string ReadFile(string name) => File.ReadAllText(Path.Combine(DataDir, name));
 
         public string Log { get { lock (log) return log.ToString(); } }
