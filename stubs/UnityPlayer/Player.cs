@@ -492,6 +492,13 @@ namespace UnityPlayer
                     var g = item?.Target.GetComponent<Graphic>();
                     return g == null ? "! not found: " + rest : g.color.ToString();
                 }
+                case "sprite":
+                {
+                    // Which picture an Image shows (a portrait instead of an initial): its sprite's name, or "none".
+                    var item = rest.Length == 0 ? null : Find(Unquote(rest));
+                    var img = item?.Target.GetComponent<Image>();
+                    return img == null ? "! not found: " + rest : img.sprite != null ? img.sprite.name : "none";
+                }
                 case "quit":
                     Application.Quit(0);
                     CheckQuit();

@@ -17,7 +17,7 @@ namespace DalneLio.Tests.Game
         private readonly StringBuilder log = new StringBuilder();
         public string DataDir { get; }
 
-        private GameProcess(string dataDir, string[] args)
+        private GameProcess(string dataDir, string[] args, float frameSeconds = 0.02f)
         {
             DataDir = dataDir;
             var info = new ProcessStartInfo("dotnet")
@@ -32,7 +32,7 @@ namespace DalneLio.Tests.Game
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"));
             foreach (string a in args) info.ArgumentList.Add(a);
             info.Environment["UNITY_PERSISTENT_DATA_PATH"] = dataDir;
-            info.Environment["UNITY_FIXED_DT"] = "0.02";
+            info.Environment["UNITY_FIXED_DT"] = frameSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture);
             process = Process.Start(info);
             process.StandardInput.AutoFlush = true;
             process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (log) log.AppendLine(e.Data); };
@@ -45,6 +45,17 @@ namespace DalneLio.Tests.Game
             dataDir ??= Path.Combine(Path.GetTempPath(), "dalnelio-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dataDir);
             return new GameProcess(dataDir, args);
+        }
+
+        /// <summary>
+        /// Starts the game on a new data folder as on a slow device: each frame is that many seconds, so long
+        /// animations (a whole battle) take fewer frames.
+        /// </summary>
+        public static GameProcess StartWithFrames(float frameSeconds)
+        {
+            string dataDir = Path.Combine(Path.GetTempPath(), "dalnelio-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dataDir);
+            return new GameProcess(dataDir, new string[0], frameSeconds);
         }
 
         /// <summary>Sends one command and returns its reply (the lines before "#end").</summary>

@@ -44,8 +44,8 @@ namespace DalneLio.Tests.Game
                 lock (log) log.AppendLine(line);
                 if (line.StartsWith("listening on")) break;
             }
-            process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (log) log.AppendLine(e.Data); };
-            process.BeginOutputReadLine();
+            // The first lines were read synchronously, so the rest is read the same way (the two kinds cannot mix).
+            new System.Threading.Thread(() => { string l; while ((l = process.StandardOutput.ReadLine()) != null) lock (log) log.AppendLine(l); }) { IsBackground = true }.Start();
         }
 
         /// <summary>Starts the server with extra options (e.g. "--liveops", file).</summary>
