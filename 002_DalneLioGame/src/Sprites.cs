@@ -22,7 +22,7 @@ public static class Sprites
     public static Sprite Ring => ring != null ? ring : (ring = MakeCircle(256, 0f, true));         // 中抜き（スピナー用）
     public static Sprite RoundedRect => roundedRect != null ? roundedRect : (roundedRect = MakeRoundedRect(96, 28));
 
-    static Sprite MakeCircle(int size, float softness, bool ringOnly)
+    internal static Sprite MakeCircle(int size, float softness, bool ringOnly, float band = 0.08f)
     {
         var tex = new Texture2D(size, size, TextureFormat.RGBA32, false)
         {
@@ -32,8 +32,8 @@ public static class Sprites
         };
         var pixels = new Color32[size * size];
         float r = size * 0.5f;
-        // The ring thickness is 8% of the size. At 256 px that is about 20 px.
-        float edge = size * 0.08f;
+        // The ring thickness is band (8% by default) of the size. At 256 px that is about 20 px.
+        float edge = size * band;
 
         for (int y = 0; y < size; y++)
         {

@@ -76,7 +76,7 @@ namespace DalneLio.Tests.Game
         public string Do(string command)
         {
             string reply = Send(command);
-            Assert.False(reply.StartsWith("! ") || reply.Contains("\n! "), command + " → " + reply + "\n" + Screen());
+            if (reply.StartsWith("! ") || reply.Contains("\n! ")) Assert.Fail(command + " → " + reply + "\n" + Screen());
             return reply;
         }
 
