@@ -184,6 +184,8 @@ namespace DalneLio.GameServer
                 User u = ByEmail(email);
                 if (u == null || TakeCode("reset", email, req.code) == null) return CodeInvalid();
                 SetPassword(u, req.password);
+                // ゲームの画面のとおり、変えるとほかの端末はすべてログアウトする。
+                foreach (Session x in sessions.Values.Where(x => x.UserId == u.Id).ToList()) sessions.Remove(x.Token);
                 return LoggedIn(u, req.platform, false);
             });
             Route<object>(app, "POST", "/api/auth/logout", true, (s, _, ctx) =>

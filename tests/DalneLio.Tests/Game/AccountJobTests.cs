@@ -1,0 +1,260 @@
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace DalneLio.Tests.Game
+{
+    /// <summary>
+    /// The e-mail account jobs against the stand-in server (no --liveops file, so accounts are on): register, log in
+    /// and reset the password; manage the account; the cloud save between two devices (two data folders).
+    /// </summary>
+    public class AccountJobTests
+    {
+        private static JsonElement ReadJson(GameProcess game, string file) => JsonDocument.Parse(game.ReadFile(file)).RootElement;
+
+        private static int Coins(GameProcess game) => ReadJson(game, "save.json").GetProperty("Coins").GetInt32();
+
+        /// <summary>The stand-in mails no code; the code screen shows it as 「開発用のサーバーのコード」.</summary>
+        private static string ShownCode(GameProcess game)
+        {
+            game.WaitFor("開発用のサーバーのコード");
+            return Regex.Match(game.Screen(), @"開発用のサーバーのコード: (\d{6})").Groups[1].Value;
+        }
+
+        /// <summary>Reads Rin's tip, line by line, while one is up (a line types in under a second).</summary>
+        private static void ReadTips(GameProcess game)
+        {
+            while (!game.Send("waitfor ▼ 1.5").StartsWith("! ")) game.Click("ReadCatcher");
+        }
+
+        /// <summary>
+        /// New saves past the tutorial, with today's login bonus taken; the title then suggests an account by
+        /// itself (the sheet slides in). Several devices go side by side.
+        /// </summary>
+        private static void ToAccountPrompt(params GameProcess[] games)
+        {
+            Task.WaitAll(games.Select(game => Task.Run(() =>
+            {
+                game.SkipTutorialToTitle();
+                game.WaitFor("受け取る");
+                game.Click("受け取る");
+                game.Click("閉じる");
+                game.WaitFor("アカウントをお持ちの方はログイン");
+                game.Do("wait 0.3");
+            })).ToArray());
+        }
+
+        /// <summary>The title's account button; the sheet slides in (0.22 s).</summary>
+        private static void OpenAccount(GameProcess game)
+        {
+            game.Click("AccountButton");
+            game.Do("wait 0.3");
+        }
+
+        private static void Register(GameProcess game, string email, string password)
+        {
+            game.Click("メールアドレスで登録");
+            game.Do("type EmailField " + email);
+            game.Do("type PasswordField " + password);
+            game.Click("利用規約とプライバシーポリシーに同意します");
+            game.Click("確認コードを送る");
+            game.Do("type CodeInput " + ShownCode(game));
+            game.WaitFor("登録できました");
+        }
+
+        private static void LogIn(GameProcess game, string email, string password)
+        {
+            game.Click("アカウントをお持ちの方はログイン");
+            game.Do("type EmailField " + email);
+            game.Do("type PasswordField " + password);
+            game.Click("確認コードを送る");
+            game.Do("type CodeInput " + ShownCode(game));
+            game.WaitFor("ログインしました");
+        }
+
+        [Fact]
+        public void Account_RegisterWithWelcomeBonus_ThenResetThePasswordOnAnotherDevice()
+        {
+            using var server = ServerProcess.Start();
+            using var first = GameProcess.Start(null, "-fc-server", server.Url);
+            using var second = GameProcess.Start(null, "-fc-server", server.Url);
+            ToAccountPrompt(first, second);
+            int before = Coins(first);
+
+            // Mistakes: the form names them and keeps the send button off.
+            first.Click("メールアドレスで登録");
+            first.Do("type EmailField abc");
+            first.Do("type PasswordField short");
+            first.Click("利用規約とプライバシーポリシーに同意します");
+            string form = first.Screen();
+            Assert.Contains("text: メールアドレスの形を確かめてください", form);
+            Assert.Contains("text: パスワードは 8 文字以上にしてください", form);
+            Assert.Contains("button: 確認コードを送る [disabled]", form);
+
+            first.Do("type EmailField rin@example.com");
+            first.Do("type PasswordField flipcrest1");
+            first.Click("確認コードを送る");
+            first.Do("type CodeInput " + ShownCode(first));
+            first.WaitFor("登録できました");
+            Assert.Contains("+500 コイン", first.Screen());
+            first.Click("OK");
+            string userId = ReadJson(first, "account.json").GetProperty("sessions")[0].GetProperty("userId").GetString();
+            Assert.Equal(before + 500, Coins(first));
+            Assert.Contains("welcome:" + userId,
+                ReadJson(first, "save.json").GetProperty("ClaimedCampaigns").EnumerateArray().Select(e => e.GetString()));
+
+            // Another device: a wrong password, then 「パスワードを忘れた」 with the code from the mail (the server console).
+            int secondCoins = Coins(second);
+            second.Click("アカウントをお持ちの方はログイン");
+            second.Do("type EmailField rin@example.com");
+            second.Do("type PasswordField wrongpass1");
+            second.Click("確認コードを送る");
+            second.WaitFor("メールアドレスかパスワードが違います");
+            second.Click("パスワードを忘れた");
+            second.Click("コードを送る");
+            second.WaitFor("コードを送りました");
+            const string mailed = @"code: reset \S+ (\d{6})";
+            Assert.True(SpinWait.SpinUntil(() => Regex.IsMatch(server.Log, mailed), 5000));
+            string code = Regex.Match(server.Log, mailed).Groups[1].Value;
+            second.Do("type CodeInput " + code);
+            second.Do("type PasswordField newcrest22");
+            second.Click("パスワードを変えてログイン");
+            second.WaitFor("ログインしました");
+
+            // The same account on the second device, and its welcome bonus is not paid a second time.
+            var session = ReadJson(second, "account.json").GetProperty("sessions")[0];
+            Assert.Equal(userId, session.GetProperty("userId").GetString());
+            Assert.Equal("r***@example.com", session.GetProperty("email").GetString());
+            Assert.Equal(secondCoins, Coins(second));
+        }
+
+        [Fact]
+        public async Task AccountManage_ListsDevices_LogsOutOthers_DeletesWithTheCode()
+        {
+            using var server = ServerProcess.Start();
+            using var game = GameProcess.Start(null, "-fc-server", server.Url);
+            ToAccountPrompt(game);
+            Register(game, "kai@example.com", "flipcrest1");
+            game.Click("OK");
+            ReadTips(game);
+
+            // Another device logs in to the same account (through the server's API).
+            using var http = new HttpClient();
+            async Task<JsonElement> Post(string path, string body)
+            {
+                var reply = await http.PostAsync(server.Url + path, new StringContent(body, Encoding.UTF8, "application/json"));
+                return JsonDocument.Parse(await reply.Content.ReadAsStringAsync()).RootElement;
+            }
+            var sent = await Post("/api/auth/email/login", "{\"email\":\"kai@example.com\",\"password\":\"flipcrest1\",\"platform\":\"win\"}");
+            var other = await Post("/api/auth/email/verify", "{\"email\":\"kai@example.com\",\"purpose\":\"login\",\"platform\":\"win\",\"code\":\""
+                                   + sent.GetProperty("devCode").GetString() + "\"}");
+            async Task<HttpStatusCode> Me(string token)
+            {
+                var get = new HttpRequestMessage(HttpMethod.Get, server.Url + "/api/me");
+                get.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                return (await http.SendAsync(get)).StatusCode;
+            }
+            string otherToken = other.GetProperty("token").GetString();
+            string token = ReadJson(game, "account.json").GetProperty("sessions")[0].GetProperty("token").GetString();
+
+            OpenAccount(game);
+            game.WaitFor("最後に使った日");
+            string manage = game.Screen();
+            Assert.Contains("text: Windows", manage);
+            Assert.Contains("text: k***@example.com", manage);
+
+            // Mistake: nothing to restore yet.
+            game.Click("控えから戻す");
+            game.WaitFor("戻せる控えはありません（ぶつかった時に選ばなかったデータを 30 日残します）");
+
+            game.Click("ほかの端末をログアウト");
+            game.WaitFor("ほかの端末をログアウトしました");
+            game.WaitFor("最後に使った日");
+            Assert.DoesNotContain("text: Windows", game.Screen());
+            Assert.Equal(HttpStatusCode.Unauthorized, await Me(otherToken));
+
+            // Delete: a wrong code is refused, the mailed one deletes the account and this device's data.
+            game.Click("アカウントを削除");
+            game.Click("コードを送る");
+            string code = ShownCode(game);
+            game.Do("type CodeInput " + (code == "000000" ? "111111" : "000000"));
+            game.Click("削除する");
+            game.WaitFor("コードが違うか、期限が切れています");
+            game.Do("type CodeInput " + code);
+            game.Click("削除する");
+            game.WaitFor("アカウントを削除しました。この端末のデータも消しました");
+            Assert.Equal(0, ReadJson(game, "account.json").GetProperty("sessions").GetArrayLength());
+            Assert.Equal(0, ReadJson(game, "save.json").GetProperty("TotalPulls").GetInt32());
+            Assert.Equal(HttpStatusCode.Unauthorized, await Me(token));
+        }
+
+        [Fact]
+        public void CloudSave_PushesAfterASave_ConflictOnAnotherDevice_TakesTheAccount_RestoresTheBackup_LogsOut()
+        {
+            using var server = ServerProcess.Start();
+            using var first = GameProcess.Start(null, "-fc-server", server.Url);
+            using var second = GameProcess.Start(null, "-fc-server", server.Url);
+            ToAccountPrompt(first, second);
+            Register(first, "sora@example.com", "flipcrest1");
+            first.Click("OK");
+            ReadTips(first);
+
+            // A save on the first device (today's free pull) goes up a few seconds later.
+            first.Click("ガチャ");
+            first.Click("今日の無料 1 回");
+            first.Click("スキップ ▶▶");
+            first.Click("閉じる");
+            first.Click("← 戻る");
+            Assert.Contains("text: セーブ: 同期しています…", first.Screen());
+            first.WaitFor("セーブ: 同期済み");
+            var firstSave = ReadJson(first, "save.json");
+            Assert.Equal(11, firstSave.GetProperty("TotalPulls").GetInt32());
+
+            // The second device played on its own (10 pulls), so logging in asks which data to use.
+            int secondCoins = Coins(second);
+            LogIn(second, "sora@example.com", "flipcrest1");
+            second.Click("OK");
+            second.WaitFor("どちらのデータを使いますか？");
+            second.Do("wait 0.1");   // Rin's tip steps back behind the question on the next frame
+            Assert.Contains("text: 11 回", second.Screen());
+
+            // Mistake: 「あとで決める」 leaves it undecided; the question comes back on the next title.
+            second.Click("あとで決める");
+            ReadTips(second);
+            second.WaitFor("セーブ: どちらを使うか未選択");
+            second.Click("ガチャ");
+            second.Click("← 戻る");
+            second.WaitFor("どちらのデータを使いますか？");
+            second.Do("wait 0.1");
+            second.Click("こちらを使う");   // the topmost one: the account's card
+            second.Click("使う");
+            second.WaitFor("アカウントのデータを読み込みました");
+            Assert.Equal(11, ReadJson(second, "save.json").GetProperty("TotalPulls").GetInt32());
+            Assert.Equal(firstSave.GetProperty("Coins").GetInt32(), Coins(second));
+
+            // The device's own data went to the backup; 「控えから戻す」 brings it back.
+            OpenAccount(second);
+            second.Click("控えから戻す");
+            second.WaitFor("控えのデータに戻しますか？");
+            second.Click("戻す");
+            second.WaitFor("控えのデータに戻しました");
+            Assert.Equal(10, ReadJson(second, "save.json").GetProperty("TotalPulls").GetInt32());
+            Assert.Equal(secondCoins, Coins(second));
+
+            // Logging out leaves the data with the account and clears this device.
+            OpenAccount(second);
+            second.Click("ログアウト");
+            second.Click("ログアウト");
+            second.WaitFor("ログアウトしました。この端末のデータを消しました");
+            Assert.Equal(0, ReadJson(second, "account.json").GetProperty("sessions").GetArrayLength());
+            Assert.Equal(0, ReadJson(second, "save.json").GetProperty("TotalPulls").GetInt32());
+        }
+    }
+}
