@@ -17,21 +17,11 @@ namespace DalneLio.Tests.Game
     /// </summary>
     public class AccountJobTests
     {
-        private static JsonElement ReadJson(GameProcess game, string file) => JsonDocument.Parse(game.ReadFile(file)).RootElement;
-
-        private static int Coins(GameProcess game) => ReadJson(game, "save.json").GetProperty("Coins").GetInt32();
-
         /// <summary>The stand-in mails no code; the code screen shows it as 「開発用のサーバーのコード」.</summary>
         private static string ShownCode(GameProcess game)
         {
             game.WaitFor("開発用のサーバーのコード");
             return Regex.Match(game.Screen(), @"開発用のサーバーのコード: (\d{6})").Groups[1].Value;
-        }
-
-        /// <summary>Reads Rin's tip, line by line, while one is up (a line types in under a second).</summary>
-        private static void ReadTips(GameProcess game)
-        {
-            while (!game.Send("waitfor ▼ 1.5").StartsWith("! ")) game.Click("ReadCatcher");
         }
 
         /// <summary>
@@ -86,7 +76,7 @@ namespace DalneLio.Tests.Game
             using var first = GameProcess.Start(null, "-fc-server", server.Url);
             using var second = GameProcess.Start(null, "-fc-server", server.Url);
             ToAccountPrompt(first, second);
-            int before = Coins(first);
+            int before = first.Coins;
 
             // Mistakes: the form names them and keeps the send button off.
             first.Click("メールアドレスで登録");
@@ -105,13 +95,13 @@ namespace DalneLio.Tests.Game
             first.WaitFor("登録できました");
             Assert.Contains("+500 コイン", first.Screen());
             first.Click("OK");
-            string userId = ReadJson(first, "account.json").GetProperty("sessions")[0].GetProperty("userId").GetString();
-            Assert.Equal(before + 500, Coins(first));
+            string userId = first.ReadJson("account.json").GetProperty("sessions")[0].GetProperty("userId").GetString();
+            Assert.Equal(before + 500, first.Coins);
             Assert.Contains("welcome:" + userId,
-                ReadJson(first, "save.json").GetProperty("ClaimedCampaigns").EnumerateArray().Select(e => e.GetString()));
+                first.ReadJson("save.json").GetProperty("ClaimedCampaigns").EnumerateArray().Select(e => e.GetString()));
 
             // Another device: a wrong password, then 「パスワードを忘れた」 with the code from the mail (the server console).
-            int secondCoins = Coins(second);
+            int secondCoins = second.Coins;
             second.Click("アカウントをお持ちの方はログイン");
             second.Do("type EmailField rin@example.com");
             second.Do("type PasswordField wrongpass1");
@@ -129,10 +119,10 @@ namespace DalneLio.Tests.Game
             second.WaitFor("ログインしました");
 
             // The same account on the second device, and its welcome bonus is not paid a second time.
-            var session = ReadJson(second, "account.json").GetProperty("sessions")[0];
+            var session = second.ReadJson("account.json").GetProperty("sessions")[0];
             Assert.Equal(userId, session.GetProperty("userId").GetString());
             Assert.Equal("r***@example.com", session.GetProperty("email").GetString());
-            Assert.Equal(secondCoins, Coins(second));
+            Assert.Equal(secondCoins, second.Coins);
         }
 
         [Fact]
@@ -143,7 +133,7 @@ namespace DalneLio.Tests.Game
             ToAccountPrompt(game);
             Register(game, "kai@example.com", "flipcrest1");
             game.Click("OK");
-            ReadTips(game);
+            game.ReadTips();
 
             // Another device logs in to the same account (through the server's API).
             using var http = new HttpClient();
@@ -162,7 +152,7 @@ namespace DalneLio.Tests.Game
                 return (await http.SendAsync(get)).StatusCode;
             }
             string otherToken = other.GetProperty("token").GetString();
-            string token = ReadJson(game, "account.json").GetProperty("sessions")[0].GetProperty("token").GetString();
+            string token = game.ReadJson("account.json").GetProperty("sessions")[0].GetProperty("token").GetString();
 
             OpenAccount(game);
             game.WaitFor("最後に使った日");
@@ -190,8 +180,8 @@ namespace DalneLio.Tests.Game
             game.Do("type CodeInput " + code);
             game.Click("削除する");
             game.WaitFor("アカウントを削除しました。この端末のデータも消しました");
-            Assert.Equal(0, ReadJson(game, "account.json").GetProperty("sessions").GetArrayLength());
-            Assert.Equal(0, ReadJson(game, "save.json").GetProperty("TotalPulls").GetInt32());
+            Assert.Equal(0, game.ReadJson("account.json").GetProperty("sessions").GetArrayLength());
+            Assert.Equal(0, game.ReadJson("save.json").GetProperty("TotalPulls").GetInt32());
             Assert.Equal(HttpStatusCode.Unauthorized, await Me(token));
         }
 
@@ -204,7 +194,7 @@ namespace DalneLio.Tests.Game
             ToAccountPrompt(first, second);
             Register(first, "sora@example.com", "flipcrest1");
             first.Click("OK");
-            ReadTips(first);
+            first.ReadTips();
 
             // A save on the first device (today's free pull) goes up a few seconds later.
             first.Click("ガチャ");
@@ -214,11 +204,11 @@ namespace DalneLio.Tests.Game
             first.Click("← 戻る");
             Assert.Contains("text: セーブ: 同期しています…", first.Screen());
             first.WaitFor("セーブ: 同期済み");
-            var firstSave = ReadJson(first, "save.json");
+            var firstSave = first.ReadJson("save.json");
             Assert.Equal(11, firstSave.GetProperty("TotalPulls").GetInt32());
 
             // The second device played on its own (10 pulls), so logging in asks which data to use.
-            int secondCoins = Coins(second);
+            int secondCoins = second.Coins;
             LogIn(second, "sora@example.com", "flipcrest1");
             second.Click("OK");
             second.WaitFor("どちらのデータを使いますか？");
@@ -227,7 +217,7 @@ namespace DalneLio.Tests.Game
 
             // Mistake: 「あとで決める」 leaves it undecided; the question comes back on the next title.
             second.Click("あとで決める");
-            ReadTips(second);
+            second.ReadTips();
             second.WaitFor("セーブ: どちらを使うか未選択");
             second.Click("ガチャ");
             second.Click("← 戻る");
@@ -236,8 +226,8 @@ namespace DalneLio.Tests.Game
             second.Click("こちらを使う");   // the topmost one: the account's card
             second.Click("使う");
             second.WaitFor("アカウントのデータを読み込みました");
-            Assert.Equal(11, ReadJson(second, "save.json").GetProperty("TotalPulls").GetInt32());
-            Assert.Equal(firstSave.GetProperty("Coins").GetInt32(), Coins(second));
+            Assert.Equal(11, second.ReadJson("save.json").GetProperty("TotalPulls").GetInt32());
+            Assert.Equal(firstSave.GetProperty("Coins").GetInt32(), second.Coins);
 
             // The device's own data went to the backup; 「控えから戻す」 brings it back.
             OpenAccount(second);
@@ -245,16 +235,16 @@ namespace DalneLio.Tests.Game
             second.WaitFor("控えのデータに戻しますか？");
             second.Click("戻す");
             second.WaitFor("控えのデータに戻しました");
-            Assert.Equal(10, ReadJson(second, "save.json").GetProperty("TotalPulls").GetInt32());
-            Assert.Equal(secondCoins, Coins(second));
+            Assert.Equal(10, second.ReadJson("save.json").GetProperty("TotalPulls").GetInt32());
+            Assert.Equal(secondCoins, second.Coins);
 
             // Logging out leaves the data with the account and clears this device.
             OpenAccount(second);
             second.Click("ログアウト");
             second.Click("ログアウト");
             second.WaitFor("ログアウトしました。この端末のデータを消しました");
-            Assert.Equal(0, ReadJson(second, "account.json").GetProperty("sessions").GetArrayLength());
-            Assert.Equal(0, ReadJson(second, "save.json").GetProperty("TotalPulls").GetInt32());
+            Assert.Equal(0, second.ReadJson("account.json").GetProperty("sessions").GetArrayLength());
+            Assert.Equal(0, second.ReadJson("save.json").GetProperty("TotalPulls").GetInt32());
         }
     }
 }

@@ -7,7 +7,7 @@ namespace DalneLio.Tests.Game
     public class DeckEditJobTests
     {
         static JsonElement[] Decks(GameProcess game) =>
-            JsonDocument.Parse(game.ReadFile("save.json")).RootElement.GetProperty("Decks").EnumerateArray().ToArray();
+            game.ReadJson("save.json").GetProperty("Decks").EnumerateArray().ToArray();
 
         [Fact]
         public void DeckEdit_FromTitle_FiltersEditsSavesAutoBuildsAndDeletes()

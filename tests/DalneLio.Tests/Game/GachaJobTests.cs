@@ -12,12 +12,6 @@ namespace DalneLio.Tests.Game
         private static int OwnedCount(string save) =>
             Regex.Matches(Regex.Match(save, "\"Owned\": \\[(.*?)\\]", RegexOptions.Singleline).Groups[1].Value, "\"").Count / 2;
 
-        /// <summary>The first time shards are held, a tip about the exchange follows the reveal; a tap reads it.</summary>
-        private static void CloseShardTip(GameProcess game)
-        {
-            if (!game.Send("waitfor ▼ 5").StartsWith("! ")) game.Click("ReadCatcher");
-        }
-
         [Fact]
         public void Gacha_TenThenSingle_PaysCoinsKeepsCardsShardsAndPity_ThenRefusesWithoutCoins()
         {
@@ -42,7 +36,7 @@ namespace DalneLio.Tests.Game
             game.Click("スキップ");
             game.Click("終わる");
             game.Click("閉じる");
-            CloseShardTip(game);
+            game.ReadTips();   // the exchange tip, the first time shards are held
             string screen = game.Screen();
             Assert.Contains("text: SSR 確定まであと " + (60 - pity) + " 回", screen);
             Assert.Contains("button: 10 回引く / 900 / SR以上 保証 [disabled]", screen);
@@ -52,7 +46,7 @@ namespace DalneLio.Tests.Game
             game.Click("1 回引く");
             game.Click("スキップ ▶▶");
             game.Click("閉じる");
-            CloseShardTip(game);
+            game.ReadTips();
             save = game.ReadFile("save.json");
             Assert.Equal(0, Field(save, "Coins"));
             Assert.Equal(11, Field(save, "TotalPulls"));

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace DalneLio.Tests.Game
@@ -93,12 +96,43 @@ namespace DalneLio.Tests.Game
         {
             WaitFor("フリップ・クレスト");
             foreach (string label in new[] { "スキップ", "ガチャへ", "10 回引く", "スキップ ▶▶", "スキップ", "終わる", "閉じる" }) Click(label);
-            if (!Send("waitfor ▼ 5").StartsWith("! ")) Click("ReadCatcher");
+            ReadTips();
             Click("← 戻る");
             WaitFor("デッキ編集");
         }
 
         public string ReadFile(string name) => File.ReadAllText(Path.Combine(DataDir, name));
+
+        /// <summary>A JSON file of the data folder (save.json, online.json, account.json).</summary>
+        public JsonElement ReadJson(string file) => JsonDocument.Parse(ReadFile(file)).RootElement;
+
+        /// <summary>The coins in save.json.</summary>
+        public int Coins => ReadJson("save.json").GetProperty("Coins").GetInt32();
+
+        /// <summary>Reads Rin's tip, line by line, while one is up (a line types in under 2 s).</summary>
+        public void ReadTips()
+        {
+            while (!Send("waitfor ▼ 2").StartsWith("! ")) Click("ReadCatcher");
+        }
+
+        /// <summary>
+        /// One move as a user makes it on their turn: the rightmost hand card, then cells until the game takes one
+        /// (no "そこには置けません"), empty cells next to a stone first. The stones (the four in the middle at the
+        /// start) grow from the battle log and the move made; returns the cell taken.
+        /// </summary>
+        public string PlayMove(HashSet<string> stones)
+        {
+            foreach (Match m in Regex.Matches(Screen(), "を([a-h][1-8])に置いた")) stones.Add(m.Groups[1].Value);
+            Click("Card");
+            var cells = from y in "12345678" from x in "abcdefgh" let c = $"{x}{y}" where !stones.Contains(c)
+                        orderby stones.Any(s => Math.Abs(s[0] - x) <= 1 && Math.Abs(s[1] - y) <= 1) descending select c;
+            foreach (string cell in cells.ToList())
+            {
+                Click("Cell_" + cell);
+                if (!Screen().Contains("そこには置けません")) { stones.Add(cell); return cell; }
+            }
+            throw new Xunit.Sdk.XunitException("no cell took the piece\n" + Screen());
+        }
 
         public string Log { get { lock (log) return log.ToString(); } }
 

@@ -36,23 +36,13 @@ namespace DalneLio.Tests.Game
             return "http://127.0.0.1:" + port;
         }
 
-        private static JsonElement Save(GameProcess game) => JsonDocument.Parse(game.ReadFile("save.json")).RootElement;
-
-        private static int Coins(GameProcess game) => Save(game).GetProperty("Coins").GetInt32();
-
-        /// <summary>Reads Rin's tip, line by line, while one is up.</summary>
-        private static void ReadTips(GameProcess game)
-        {
-            while (!game.Send("waitfor ▼ 2").StartsWith("! ")) game.Click("ReadCatcher");
-        }
-
         /// <summary>Takes the login bonus that pops up on the title, and the tip that follows it.</summary>
         private static void TakeLoginBonus(GameProcess game)
         {
             game.WaitFor("受け取る", 10);
             game.Click("受け取る");
             game.Click("閉じる");
-            ReadTips(game);
+            game.ReadTips();
         }
 
         /// <summary>The unread count on the title's おしらせ button (0 when the badge is hidden).</summary>
@@ -120,10 +110,10 @@ namespace DalneLio.Tests.Game
             using (var game = GameProcess.Start(dataDir, "-fc-server", server.Url))
             {
                 game.WaitFor("ログインボーナス", 10);
-                int before = Coins(game);
+                int before = game.Coins;
                 game.Click("受け取る");
                 Assert.Contains($"text: +{LoginBonus.Table[0]} コインを受け取りました（連続 1 日）", game.Screen());
-                JsonElement save = Save(game);
+                JsonElement save = game.ReadJson("save.json");
                 after = save.GetProperty("Coins").GetInt32();
                 Assert.Equal(before + LoginBonus.Table[0], after);
                 Assert.Equal(1, save.GetProperty("LoginStreak").GetInt32());
@@ -137,7 +127,7 @@ namespace DalneLio.Tests.Game
                 again.WaitFor("デッキ編集");
                 again.Do("wait 2");
                 Assert.DoesNotContain("ログインボーナス", again.Screen());
-                Assert.Equal(after, Coins(again));
+                Assert.Equal(after, again.Coins);
             }
         }
 
@@ -152,7 +142,7 @@ namespace DalneLio.Tests.Game
             using var game = GameProcess.Start(null, "-fc-server", server.Url);
             game.SkipTutorialToTitle();
             TakeLoginBonus(game);
-            int coins = Coins(game);
+            int coins = game.Coins;
 
             game.Click("開催中");
             Assert.Contains("text: 対戦でもらえるコインが 2 倍", game.Screen());
@@ -161,8 +151,8 @@ namespace DalneLio.Tests.Game
             Assert.Contains("text: 受け取りました　+300 コイン", board);
             Assert.Contains("button: 受け取り済み [disabled]", board);
             Assert.StartsWith("! disabled", game.Send("click 受け取り済み"));
-            Assert.Equal(coins + 300, Coins(game));
-            Assert.Contains("gift", Save(game).GetProperty("ClaimedCampaigns").EnumerateArray().Select(e => e.GetString()));
+            Assert.Equal(coins + 300, game.Coins);
+            Assert.Contains("gift", game.ReadJson("save.json").GetProperty("ClaimedCampaigns").EnumerateArray().Select(e => e.GetString()));
             game.Click("閉じる");
 
             // A CPU battle (ふつう) surrendered after five moves of one's own pays half the loss, doubled.
@@ -171,31 +161,14 @@ namespace DalneLio.Tests.Game
             for (int i = 0; i < global::DalneLio.Game.GameRoot.SurrenderMinMoves; i++)
             {
                 game.WaitFor("手札から駒を選んでください");
-                PlayMove(game, stones);
+                game.PlayMove(stones);
             }
             game.Click("降参");
             game.Click("降参する");
             int pay = Rewards.Calculate(Difficulty.Normal, BattleOutcome.Surrender, false, 200);
             Assert.Equal(2 * Rewards.Calculate(Difficulty.Normal, BattleOutcome.Surrender), pay);
             game.WaitFor("降参しました　+" + pay + " コイン");
-            Assert.Equal(coins + 300 + pay, Coins(game));
-        }
-
-        /// <summary>
-        /// One move: the hand card, then cells until the game takes one, empty cells next to a stone first.
-        /// </summary>
-        private static void PlayMove(GameProcess game, HashSet<string> stones)
-        {
-            foreach (Match m in Regex.Matches(game.Screen(), "を([a-h][1-8])に置いた")) stones.Add(m.Groups[1].Value);
-            game.Click("Card");
-            var cells = from y in "12345678" from x in "abcdefgh" let c = $"{x}{y}" where !stones.Contains(c)
-                        orderby stones.Any(s => Math.Abs(s[0] - x) <= 1 && Math.Abs(s[1] - y) <= 1) descending select c;
-            foreach (string cell in cells.ToList())
-            {
-                game.Click("Cell_" + cell);
-                if (!game.Screen().Contains("そこには置けません")) { stones.Add(cell); return; }
-            }
-            throw new Xunit.Sdk.XunitException("no cell took the piece\n" + game.Screen());
+            Assert.Equal(coins + 300 + pay, game.Coins);
         }
 
         [Fact]

@@ -1,4 +1,4 @@
-using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -27,26 +27,11 @@ namespace DalneLio.Tests.Game
 
         private static string MyCode(GameProcess game) => Regex.Match(game.Screen(), @"コード (FC-[0-9A-Z]{8})").Groups[1].Value;
 
-        private static readonly string[] Cells = "abcdefgh".SelectMany(c => "12345678".Select(r => c + "" + r)).ToArray();
-
-        private static JsonElement ReadJson(GameProcess game, string file) => JsonDocument.Parse(game.ReadFile(file)).RootElement;
-
-        /// <summary>
-        /// One move as a user makes it: wait for the turn, pick a hand card, then try the squares until one takes
-        /// the piece (an illegal square only flashes "そこには置けません").
-        /// </summary>
-        private static void PlayOneMove(GameProcess game)
+        /// <summary>One move as a user makes it: wait for the turn, then <see cref="GameProcess.PlayMove"/>.</summary>
+        private static void PlayOneMove(GameProcess game, HashSet<string> stones)
         {
             game.WaitFor("手札から駒を選んでください", 120);
-            game.Click("Card");
-            game.WaitFor("光る輪のマスに置こう", 0);
-            // The middle of the board first, where the pieces are early on.
-            foreach (string cell in Cells.OrderBy(c => Math.Abs(c[0] - 'd' - 0.5) + Math.Abs(c[1] - '4' - 0.5)))
-            {
-                game.Click("Cell_" + cell);
-                if (game.Send("waitfor そこには置けません 0").StartsWith("! ")) return;
-            }
-            Assert.Fail("no square took the piece\n" + game.Screen());
+            game.PlayMove(stones);
         }
 
         [Fact]
@@ -57,14 +42,15 @@ namespace DalneLio.Tests.Game
             {
                 using var user = GameProcess.Start(null, "-fc-server", server.Url);
                 OpenOnline(user);
-                int coinsBefore = ReadJson(user, "save.json").GetProperty("Coins").GetInt32();
+                int coinsBefore = user.Coins;
 
                 user.Click("相手を探す");
                 user.WaitFor("やめる");
                 using var bot = GameProcess.Start(null, "-fc-online-bot", server.Url, "-fc-bot-name", "ボットA");
                 user.WaitFor("降参", 120);
                 user.Click("速さ ×1");
-                for (int i = 0; i < Rewards.OnlineMinMoves; i++) PlayOneMove(user);
+                var stones = new HashSet<string> { "d4", "e4", "d5", "e5" };
+                for (int i = 0; i < Rewards.OnlineMinMoves; i++) PlayOneMove(user, stones);
                 user.Click("降参");
                 user.Click("降参する");
                 user.WaitFor("あなたが降参しました", 60);
@@ -74,11 +60,11 @@ namespace DalneLio.Tests.Game
                 int reward = Rewards.OnlineReward(false, false, Rewards.OnlineMinMoves, true);
                 Assert.Equal(15, reward);
                 Assert.Contains("text: +" + reward, user.Screen());
-                Assert.Equal(coinsBefore + reward, ReadJson(user, "save.json").GetProperty("Coins").GetInt32());
+                Assert.Equal(coinsBefore + reward, user.Coins);
                 string matchId = Regex.Match(server.Log, @"match ([0-9a-f]{32}) over: resign").Groups[1].Value;
                 Assert.NotEqual("", matchId);
                 Assert.Equal(new[] { matchId },
-                    ReadJson(user, "online.json").GetProperty("rewardedMatches").EnumerateArray().Select(e => e.GetString()));
+                    user.ReadJson("online.json").GetProperty("rewardedMatches").EnumerateArray().Select(e => e.GetString()));
                 Assert.Equal(0, bot.WaitForExit(60));
                 Assert.Contains("[OnlineBot] result winner=me reason=resign", bot.Log);
 
@@ -89,7 +75,7 @@ namespace DalneLio.Tests.Game
                 server = null;
                 user.WaitFor("× つながりません", 120);
                 user.WaitFor("再試行");
-                Assert.Equal(coinsBefore + reward, ReadJson(user, "save.json").GetProperty("Coins").GetInt32());
+                Assert.Equal(coinsBefore + reward, user.Coins);
             }
             finally { server?.Dispose(); }
         }
@@ -116,7 +102,7 @@ namespace DalneLio.Tests.Game
             game.Click("決める");
             game.WaitFor("名前を変えました");
             Assert.Contains("text: ルナ", game.Screen());
-            Assert.Equal("ルナ", ReadJson(game, "online.json").GetProperty("accounts")[0].GetProperty("name").GetString());
+            Assert.Equal("ルナ", game.ReadJson("online.json").GetProperty("accounts")[0].GetProperty("name").GetString());
 
             game.Do("type InputField abc");
             game.Click("フォローする");

@@ -29,7 +29,7 @@ namespace DalneLio.Tests.Game
             game.WaitFor("あとで", 10);
             game.Do("wait 0.3");   // the sheet slides in
             game.Click("あとで");
-            while (!game.Send("waitfor ▼ 1.5").StartsWith("! ")) game.Click("ReadCatcher");
+            game.ReadTips();
         }
 
         [Fact]

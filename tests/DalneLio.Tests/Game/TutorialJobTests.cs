@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
 using Xunit;
 
 namespace DalneLio.Tests.Game
@@ -23,12 +22,12 @@ namespace DalneLio.Tests.Game
             Assert.Equal(before, game.ReadFile("save.json"));
             Assert.Equal("はじめまして、旅の人。わたしは灯火の巫女、リンです。", Bubble(game.Screen()));
 
-            var pointers = FollowTutorial(game, () => Save(game).GetProperty("TutorialStep").GetInt32() == 99);
+            var pointers = FollowTutorial(game, () => game.ReadJson("save.json").GetProperty("TutorialStep").GetInt32() == 99);
             Assert.Contains("長押し", pointers);
             Assert.Contains("タップ", pointers);
             game.WaitFor("第1章 1-2");
 
-            var save = Save(game);
+            var save = game.ReadJson("save.json");
             Assert.False(save.GetProperty("TutorialSkipped").GetBoolean());
             Assert.Empty(save.GetProperty("TipsSeen").EnumerateArray());
             Assert.Equal(10, save.GetProperty("TotalPulls").GetInt32());
@@ -51,10 +50,10 @@ namespace DalneLio.Tests.Game
             game.Click("スキップ");
             game.WaitFor("案内を飛ばして、すぐガチャを引きますか？");
             game.Click("ガチャへ"); // 飛ばしても 10 連だけは案内する
-            FollowTutorial(game, () => Save(game).GetProperty("TutorialStep").GetInt32() == 99);
-            Assert.True(Save(game).GetProperty("TutorialSkipped").GetBoolean());
+            FollowTutorial(game, () => game.ReadJson("save.json").GetProperty("TutorialStep").GetInt32() == 99);
+            Assert.True(game.ReadJson("save.json").GetProperty("TutorialSkipped").GetBoolean());
             game.Click("閉じる");
-            FollowTutorial(game, () => Save(game).GetProperty("TipsSeen").EnumerateArray().Any(t => t.GetString() == "exchange"));
+            FollowTutorial(game, () => game.ReadJson("save.json").GetProperty("TipsSeen").EnumerateArray().Any(t => t.GetString() == "exchange"));
             game.Click("← 戻る");
 
             string saved = game.ReadFile("save.json");
@@ -63,12 +62,10 @@ namespace DalneLio.Tests.Game
             var pointers = FollowTutorial(game, () => game.Screen().Contains("練習のため報酬はありません"));
             Assert.Contains("長押し", pointers);
             Assert.Equal(saved, game.ReadFile("save.json"));
-            Assert.Equal(1000 - 900, Save(game).GetProperty("Coins").GetInt32());
+            Assert.Equal(1000 - 900, game.Coins);
             game.Click("タイトルへ");
             game.WaitFor("対戦開始");
         }
-
-        private static JsonElement Save(GameProcess game) => JsonDocument.Parse(game.ReadFile("save.json")).RootElement;
 
         /// <summary>案内の層（暗幕から後ろ）の行。出ていなければ null。</summary>
         private static List<string> Overlay(string screen)
