@@ -357,7 +357,7 @@ namespace DalneLio.Game
                 new Vector2(0f, (skillTop + skillBottom) / 2f), new Vector2(width, skillTop - skillBottom),
                 TextAnchor.UpperLeft);
             skills.lineSpacing = 1.05f;
-            UIKit.FitWrappedText(skills, CardView.SkillDescription(card), 18, 28);
+            UIKit.FitWrappedText(skills, CardView.SkillDescription(card, false), 18, 28);
 
             if (hasFlavor)
             {

@@ -44,6 +44,9 @@ namespace DalneLio.Tests.Game
             game.Click("セイレ");
             game.Click("詳しく見る");
             game.WaitFor("キャラ詳細");
+            // The detail (listed below the gallery's side panel) shows the flavour once, in its own block.
+            string detail = game.Screen();
+            Assert.Single(Regex.Matches(detail.Substring(detail.IndexOf("button: 詳しく見る")), "深い海の底から響く歌声。"));
             game.Do("key Escape");
             game.Do("wait 0.5");
             Assert.DoesNotContain("キャラ詳細", game.Screen());
