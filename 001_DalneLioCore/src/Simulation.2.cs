@@ -356,7 +356,7 @@ namespace DalneLio.Core
                 }
 
                 CardDefinition def = CardDatabase.Get(id);
-                // Only Set-role cards are compared. When none exist the result is null.
+                // Only Attack-role cards are compared. When none exist the result is null.
                 if (def.Role != Role.Attack)
                 {
                     continue;

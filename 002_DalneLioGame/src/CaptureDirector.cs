@@ -1043,11 +1043,11 @@ namespace DalneLio.Game
                     if (pull.Rarity == Rarity.SSR) ++promoted;
                     else if (pull.Rarity == Rarity.SR) ++pickups;
                 }
-                // Seeds with no Orange card are skipped; when none of the 400 has one, seed 1 is
+                // Seeds with no SSR card are skipped; when none of the 400 has one, seed 1 is
                 // returned.
                 if (promoted == 0) continue;
-                // Exactly one Orange scores 40 and two or more score 30; Purple adds 10 each up to
-                // 3, and new cards add 8 each up to 4. For example, 1 Orange, 2 Purple and 5 new
+                // Exactly one SSR scores 40 and two or more score 30; SR adds 10 each up to
+                // 3, and new cards add 8 each up to 4. For example, 1 SSR, 2 SR and 5 new
                 // gives 40 + 20 + 32 = 92.
                 int score = (promoted == 1 ? 40 : 30)
                           + Mathf.Min(pickups, 3) * 10

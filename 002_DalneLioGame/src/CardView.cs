@@ -153,7 +153,7 @@ namespace DalneLio.Game
             portraitRing.sprite = hasPortrait ? PieceSprites.ThinRing : Sprites.Ring;
 
             roleText.text = RoleNames.JapaneseName(card.Role) + "タイプ";
-            // Defense is green, Support is the accent colour, and every other role is red.
+            // Heal is green, Support is the accent colour, and every other role is red.
             roleText.color = card.Role == Role.Heal ? Theme.HealGreen
                            : card.Role == Role.Support ? Theme.Accent : Theme.Danger;
             powerText.text = card.Power.ToString();
@@ -213,7 +213,7 @@ namespace DalneLio.Game
             SetFaceVisible(false);
             background.color = Theme.Panel;
             rarityFrame.color = Theme.PanelBorder;
-            // SetRarity is not called for the back, so a UR shimmer left from an earlier face is
+            // SetRarity is not called for the back, so an SSR shimmer left from an earlier face is
             // switched off here.
             var shimmer = rarityFrame.GetComponent<RainbowShimmer>();
             if (shimmer != null) shimmer.enabled = false;
@@ -223,7 +223,7 @@ namespace DalneLio.Game
         private void SetRarity(Rarity r)
         {
             rarityFrame.color = RarityStyle.Color(r);
-            // Any rarity other than UR disables a shimmer left over from a previous UR card on
+            // Any rarity other than SSR disables a shimmer left over from a previous SSR card on
             // this reused view.
             var shimmer = rarityFrame.GetComponent<RainbowShimmer>();
             if (r == Rarity.SSR)

@@ -123,7 +123,7 @@ namespace DalneLio.Game
                 return;
             }
 
-            // Blink only replaces Normal; other moods are shown as they are during a blink.
+            // Blink only replaces Base; other moods are shown as they are during a blink.
             PortraitMood target = mood == PortraitMood.Base && blinkLeft > 0f
                 ? PortraitMood.Blink
                 : mood;

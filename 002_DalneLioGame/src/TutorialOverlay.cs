@@ -152,7 +152,7 @@ namespace DalneLio.Game {
         void OnDimClicked() {
             if (beat == null) return;
             // A click first completes the typing line, then advances to the next line, and only on
-            // the last line of a ReadOnly beat fires the callback.
+            // the last line of a Read beat fires the callback.
             if (IsTyping) { CompleteLine(); return; }
             if (lineIndex + 1 < lines.Count) { lineIndex++; ShowLine(false); return; }
             // The callback is cleared before it is invoked, so it fires at most once even if it
@@ -176,7 +176,7 @@ namespace DalneLio.Game {
             float dt = Time.unscaledDeltaTime;
             time += dt;
             if (IsTyping) { shown = Mathf.Min(visibleTotal, shown + CharsPerSecond * dt); Render(); }
-            // The transparent full-screen catcher only exists for ReadOnly beats so that a click
+            // The transparent full-screen catcher only exists for Read beats so that a click
             // anywhere advances; otherwise clicks inside the hole reach the game.
             readCatcher.gameObject.SetActive(beat.Kind == TutorialBeatKind.Read);
 
@@ -236,7 +236,7 @@ namespace DalneLio.Game {
             }
 
             bool atLast = lineIndex + 1 >= lines.Count;
-            // The next mark shows between lines, and also on the last line of a ReadOnly beat,
+            // The next mark shows between lines, and also on the last line of a Read beat,
             // where a click finishes the beat.
             bool markNext = !IsTyping && (beat.Kind == TutorialBeatKind.Read || !atLast);
             // Blinks visible for 65% of each second.
