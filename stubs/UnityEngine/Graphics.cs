@@ -1,8 +1,6 @@
 // Stand-in for the Unity engine: textures, sprites, fonts and text metrics, camera and canvas.
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
 using System.Text.RegularExpressions;
 
 namespace UnityEngine
@@ -65,7 +63,7 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
-    /// <summary>PNG decoding for Texture2D.</summary>
+    /// <summary>PNG decoding for Texture2D, handed on to BigGustave.</summary>
     public static class ImageConversion
     {
         public static bool LoadImage(this Texture2D tex, byte[] data)
@@ -73,7 +71,16 @@ namespace UnityEngine
             if (tex == null || data == null) return false;
             try
             {
-                var px = Png.Decode(data, out int w, out int h);
+                var png = BigGustave.Png.Open(data);
+                int w = png.Width, h = png.Height;
+                var px = new Color32[w * h];
+                // BigGustave's row 0 is the top row; the texture's is the bottom row.
+                for (int y = 0; y < h; y++)
+                    for (int x = 0; x < w; x++)
+                    {
+                        var p = png.GetPixel(x, y);
+                        px[(h - 1 - y) * w + x] = new Color32(p.R, p.G, p.B, p.A);
+                    }
                 tex.SetData(px, w, h);
                 return true;
             }
@@ -83,169 +90,6 @@ namespace UnityEngine
             }
         }
 
-    }
-
-    internal static class Png
-    {
-        private static readonly byte[] Signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
-        private static uint[] crcTable;
-
-        private static uint Crc(byte[] type, byte[] data)
-        {
-            if (crcTable == null)
-            {
-                var t = new uint[256];
-                for (uint n = 0; n < 256; n++)
-                {
-                    uint c = n;
-                    for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
-                    t[n] = c;
-                }
-                crcTable = t;
-            }
-            uint crc = 0xFFFFFFFFu;
-            foreach (var b in type) crc = crcTable[(crc ^ b) & 0xFF] ^ (crc >> 8);
-            foreach (var b in data) crc = crcTable[(crc ^ b) & 0xFF] ^ (crc >> 8);
-            return crc ^ 0xFFFFFFFFu;
-        }
-
-        private static void WriteBE(Stream s, uint v)
-        {
-            s.WriteByte((byte)(v >> 24)); s.WriteByte((byte)(v >> 16)); s.WriteByte((byte)(v >> 8)); s.WriteByte((byte)v);
-        }
-
-        private static void Chunk(Stream s, string type, byte[] data)
-        {
-            var t = System.Text.Encoding.ASCII.GetBytes(type);
-            WriteBE(s, (uint)data.Length);
-            s.Write(t, 0, 4);
-            s.Write(data, 0, data.Length);
-            WriteBE(s, Crc(t, data));
-        }
-
-        /// <summary>RGBA8 PNG, rows top to bottom.</summary>
-        internal static byte[] Encode(Color32[] px, int w, int h)
-        {
-            var raw = new byte[(w * 4 + 1) * h];
-            int o = 0;
-            for (int y = 0; y < h; y++)
-            {
-                int row = y;
-                raw[o++] = 0;
-                for (int x = 0; x < w; x++)
-                {
-                    var c = px[row * w + x];
-                    raw[o++] = c.r; raw[o++] = c.g; raw[o++] = c.b; raw[o++] = c.a;
-                }
-            }
-            byte[] z;
-            using (var ms = new MemoryStream())
-            {
-                using (var zs = new ZLibStream(ms, CompressionLevel.Fastest, true)) zs.Write(raw, 0, raw.Length);
-                z = ms.ToArray();
-            }
-            var ihdr = new byte[13];
-            ihdr[0] = (byte)(w >> 24); ihdr[1] = (byte)(w >> 16); ihdr[2] = (byte)(w >> 8); ihdr[3] = (byte)w;
-            ihdr[4] = (byte)(h >> 24); ihdr[5] = (byte)(h >> 16); ihdr[6] = (byte)(h >> 8); ihdr[7] = (byte)h;
-            ihdr[8] = 8; ihdr[9] = 6;
-            using (var s = new MemoryStream())
-            {
-                s.Write(Signature, 0, 8);
-                Chunk(s, "IHDR", ihdr);
-                Chunk(s, "IDAT", z);
-                Chunk(s, "IEND", Array.Empty<byte>());
-                return s.ToArray();
-            }
-        }
-
-        private static int BE(byte[] b, int i) => (b[i] << 24) | (b[i + 1] << 16) | (b[i + 2] << 8) | b[i + 3];
-
-        /// <summary>8-bit non-interlaced PNG (grey, grey+alpha, RGB, RGBA, palette) to bottom-up pixels.</summary>
-        internal static Color32[] Decode(byte[] data, out int w, out int h)
-        {
-            for (int i = 0; i < 8; i++) if (data[i] != Signature[i]) throw new InvalidDataException("not a PNG");
-            int pos = 8, colorType = 0, bitDepth = 0, interlace = 0;
-            w = h = 0;
-            byte[] palette = null, trns = null;
-            var idat = new MemoryStream();
-            while (pos + 8 <= data.Length)
-            {
-                int len = BE(data, pos);
-                string type = System.Text.Encoding.ASCII.GetString(data, pos + 4, 4);
-                int start = pos + 8;
-                if (type == "IHDR")
-                {
-                    w = BE(data, start); h = BE(data, start + 4);
-                    bitDepth = data[start + 8]; colorType = data[start + 9]; interlace = data[start + 12];
-                }
-                else if (type == "PLTE") { palette = new byte[len]; Array.Copy(data, start, palette, 0, len); }
-                else if (type == "tRNS") { trns = new byte[len]; Array.Copy(data, start, trns, 0, len); }
-                else if (type == "IDAT") idat.Write(data, start, len);
-                else if (type == "IEND") break;
-                pos = start + len + 4;
-            }
-            if (bitDepth != 8 || interlace != 0) throw new NotSupportedException("only 8-bit non-interlaced PNG");
-            int channels = colorType switch { 0 => 1, 2 => 3, 3 => 1, 4 => 2, 6 => 4, _ => throw new NotSupportedException("colour type") };
-            int stride = w * channels;
-            var raw = new byte[(stride + 1) * h];
-            idat.Position = 0;
-            using (var zs = new ZLibStream(idat, CompressionMode.Decompress))
-            {
-                int read = 0;
-                while (read < raw.Length)
-                {
-                    int n = zs.Read(raw, read, raw.Length - read);
-                    if (n <= 0) throw new InvalidDataException("truncated PNG");
-                    read += n;
-                }
-            }
-            var cur = new byte[stride];
-            var prev = new byte[stride];
-            var px = new Color32[w * h];
-            for (int y = 0; y < h; y++)
-            {
-                int f = raw[y * (stride + 1)];
-                Array.Copy(raw, y * (stride + 1) + 1, cur, 0, stride);
-                for (int i = 0; i < stride; i++)
-                {
-                    int a = i >= channels ? cur[i - channels] : 0;
-                    int b = prev[i];
-                    int c = i >= channels ? prev[i - channels] : 0;
-                    int v = cur[i];
-                    switch (f)
-                    {
-                        case 1: v += a; break;
-                        case 2: v += b; break;
-                        case 3: v += (a + b) / 2; break;
-                        case 4:
-                            int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
-                            v += pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
-                            break;
-                    }
-                    cur[i] = (byte)v;
-                }
-                int row = (h - 1 - y) * w;
-                for (int x = 0; x < w; x++)
-                {
-                    int i = x * channels;
-                    Color32 col;
-                    switch (colorType)
-                    {
-                        case 0: col = new Color32(cur[i], cur[i], cur[i], trns != null && trns.Length >= 2 && trns[1] == cur[i] ? (byte)0 : (byte)255); break;
-                        case 2: col = new Color32(cur[i], cur[i + 1], cur[i + 2], 255); break;
-                        case 3:
-                            int k = cur[i];
-                            col = new Color32(palette[k * 3], palette[k * 3 + 1], palette[k * 3 + 2], trns != null && k < trns.Length ? trns[k] : (byte)255);
-                            break;
-                        case 4: col = new Color32(cur[i], cur[i], cur[i], cur[i + 1]); break;
-                        default: col = new Color32(cur[i], cur[i + 1], cur[i + 2], cur[i + 3]); break;
-                    }
-                    px[row + x] = col;
-                }
-                var t = prev; prev = cur; cur = t;
-            }
-            return px;
-        }
     }
 
     public sealed class Sprite : Object

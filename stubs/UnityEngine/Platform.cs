@@ -322,12 +322,9 @@ namespace UnityEngine
             {
                 try
                 {
-                    var px = new Color32[w * h];
-                    var bg = new Color32(0, 0, 0, 255);
-                    for (int i = 0; i < px.Length; i++) px[i] = bg;
                     string dir = Path.GetDirectoryName(path);
                     if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                    File.WriteAllBytes(path, Png.Encode(px, w, h));
+                    File.WriteAllBytes(path, BigGustave.PngBuilder.Create(w, h, false).Save());
                 }
                 catch (Exception e) { Debug.LogException(e); }
             }
