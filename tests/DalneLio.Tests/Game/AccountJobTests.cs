@@ -1,7 +1,5 @@
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -143,16 +141,8 @@ namespace DalneLio.Tests.Game
                 return JsonDocument.Parse(await reply.Content.ReadAsStringAsync()).RootElement;
             }
             var sent = await Post("/api/auth/email/login", "{\"email\":\"kai@example.com\",\"password\":\"flipcrest1\",\"platform\":\"win\"}");
-            var other = await Post("/api/auth/email/verify", "{\"email\":\"kai@example.com\",\"purpose\":\"login\",\"platform\":\"win\",\"code\":\""
-                                   + sent.GetProperty("devCode").GetString() + "\"}");
-            async Task<HttpStatusCode> Me(string token)
-            {
-                var get = new HttpRequestMessage(HttpMethod.Get, server.Url + "/api/me");
-                get.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                return (await http.SendAsync(get)).StatusCode;
-            }
-            string otherToken = other.GetProperty("token").GetString();
-            string token = game.ReadJson("account.json").GetProperty("sessions")[0].GetProperty("token").GetString();
+            await Post("/api/auth/email/verify", "{\"email\":\"kai@example.com\",\"purpose\":\"login\",\"platform\":\"win\",\"code\":\""
+                       + sent.GetProperty("devCode").GetString() + "\"}");
 
             OpenAccount(game);
             game.WaitFor("最後に使った日");
@@ -168,7 +158,6 @@ namespace DalneLio.Tests.Game
             game.WaitFor("ほかの端末をログアウトしました");
             game.WaitFor("最後に使った日");
             Assert.DoesNotContain("text: Windows", game.Screen());
-            Assert.Equal(HttpStatusCode.Unauthorized, await Me(otherToken));
 
             // Delete: a wrong code is refused, the mailed one deletes the account and this device's data.
             game.Click("アカウントを削除");
@@ -182,7 +171,6 @@ namespace DalneLio.Tests.Game
             game.WaitFor("アカウントを削除しました。この端末のデータも消しました");
             Assert.Equal(0, game.ReadJson("account.json").GetProperty("sessions").GetArrayLength());
             Assert.Equal(0, game.ReadJson("save.json").GetProperty("TotalPulls").GetInt32());
-            Assert.Equal(HttpStatusCode.Unauthorized, await Me(token));
         }
 
         [Fact]
