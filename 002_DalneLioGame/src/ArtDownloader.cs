@@ -20,7 +20,7 @@ namespace DalneLio.Game
     public sealed class ArtDownloader : MonoBehaviour
     {
         /// <summary>手元の目録のファイル名（<see cref="Application.persistentDataPath"/> の直下）。</summary>
-        public const string LocalManifestFile = "art-manifest.json";
+        private const string LocalManifestFile = "art-manifest.json";
 
         private const float ManifestTimeoutSeconds = 15f;
         private const long MaxManifestBytes = 1024 * 1024;
@@ -32,7 +32,7 @@ namespace DalneLio.Game
         public static string ArtRoot => Path.Combine(Application.persistentDataPath, "Art");
 
         /// <summary>いまの同期の様子。</summary>
-        public ArtSyncState State { get; private set; }
+        private ArtSyncState State { get; set; }
 
         /// <summary>ダウンロード中の絵の数（バージョン表記の横に添える）。届き終わると空。</summary>
         public string StatusText => State == ArtSyncState.Downloading && remaining > 0 ? "絵を取り寄せ中 あと" + remaining + "枚" : "";

@@ -24,7 +24,7 @@ namespace DalneLio.Game
     /// </summary>
     public sealed class AutoUpdater : MonoBehaviour
     {
-        public const string PrefAutoUpdate = "fc.update.auto";
+        private const string PrefAutoUpdate = "fc.update.auto";
 
         private const float ManifestTimeoutSeconds = 15f;
         private const long MaxManifestBytes = 1024 * 1024;

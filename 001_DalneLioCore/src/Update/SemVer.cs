@@ -12,9 +12,6 @@ namespace DalneLio.Core.Update
 
         public SemVer(int major, int minor, int patch)
         {
-            if (major < 0) throw new ArgumentOutOfRangeException(nameof(major));
-            if (minor < 0) throw new ArgumentOutOfRangeException(nameof(minor));
-            if (patch < 0) throw new ArgumentOutOfRangeException(nameof(patch));
             Major = major;
             Minor = minor;
             Patch = patch;

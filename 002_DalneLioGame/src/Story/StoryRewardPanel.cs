@@ -82,7 +82,6 @@ namespace DalneLio.Game.Story
                     UIKit.CreateText("Text", shard.transform, "かけら +" + reward.GiftShards, 21, RarityStyle.Shard,
                         new Vector2(14f, 0f), new Vector2(150f, 34f), TextAnchor.MiddleCenter, FontStyle.Bold);
                 }
-                Sfx.PlayGacha((int)gift.Rarity, 0.2f);
             }
 
             UIKit.CreateButton("Close", panel, "ストーリーへ", new Vector2(0f, -248f), new Vector2(320f, 80f),
