@@ -155,7 +155,8 @@ namespace DalneLio.Core.Net
                 // ベース（scheme://host）が 接頭辞 の ホスト と 一致 し，URL が 接頭辞 の 配下 でなければ
                 // 拒否（例: news.example.evil.example は host が 違うので 通らない）。
                 if (prefix.StartsWith(baseUrl + "/", StringComparison.Ordinal)
-                    && url.StartsWith(prefix, StringComparison.Ordinal))
+                    && url.StartsWith(prefix, StringComparison.Ordinal)
+                    && u.AbsoluteUri.StartsWith(prefix, StringComparison.Ordinal))
                 {
                     return true;
                 }

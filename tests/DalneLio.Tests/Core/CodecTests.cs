@@ -96,6 +96,14 @@ namespace DalneLio.Tests
             Assert.False(SemVer.TryParse(text, out _));
         }
 
+        [Theory]
+        [InlineData("https://news.example/dalnelio-releases/v1.2.0", true)]
+        [InlineData("https://news.example/dalnelio-releases/../elsewhere", false)]
+        public void NewsLink_IsAllowedOnlyWhenItResolvesUnderTheAllowedPath(string url, bool allowed)
+        {
+            Assert.Equal(allowed, NewsRules.IsAllowedLink(url));
+        }
+
         [Fact]
         public void ArtManifest_RoundTripsAndRefusesBrokenJson()
         {
