@@ -512,9 +512,11 @@ namespace DalneLio.Game.Account
 
             // ここでは閉じない。控えに残せていないうちに触れる余地を作らない
             overlay?.SetBusy(true, "アカウントのデータを読み込んでいます…");
+            string userId = AccountStore.Current.userId;
             // この端末のデータをサーバーの控えに入れる
             client.PutSaveBackup(SaveStore.ToCloudJson(), r =>
             {
+                if (!SameUser(userId)) return;
                 if (!r.Ok)
                 {
                     // 反映していない。触れる状態へ戻して、選びなおせるようにする
