@@ -63,7 +63,11 @@ namespace DalneLio.Game
             }
 
             // Reuses an existing component so attaching again does not stack effects.
-            var portrait = image.GetComponent<LivePortrait>() ?? image.gameObject.AddComponent<LivePortrait>();
+            var portrait = image.GetComponent<LivePortrait>();
+            if (portrait == null)
+            {
+                portrait = image.gameObject.AddComponent<LivePortrait>();
+            }
             // Same image and card: keeps phase and blink timing so a rebuilt view does not jump.
             if (portrait.image == image && portrait.cardId == cardId)
             {
