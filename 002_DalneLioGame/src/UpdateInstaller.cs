@@ -27,7 +27,9 @@ namespace DalneLio.Game
 
         const int WaitOldMs = 60000;  // 古い版が終わるのを、親とは別に自分でも1分まで待つ
         const int CopyRetries = 10;
-        const float OverallTimeout = 600f; // これを過ぎたら何が動いていようと入れ替えは終わりにする
+        const float OverallTimeout = 600f; // これを過ぎたら写すのをやめ、戻してから入れ替えは終わりにする
+
+        static volatile bool timedOut; // 時間切れを、別の処理の写す係へ知らせる
 
         UpdatePaths paths;
         string target;
@@ -136,9 +138,14 @@ namespace DalneLio.Game
             // いつまでも終わらないときは、こちらから終わりにする
             if (Time.realtimeSinceStartup - startTime > OverallTimeout)
             {
-                // The background task is not cancelled. Quitting the app ends it, however far it
-                // has got.
-                Finish("入れ替えが時間内に終わりませんでした");
+                // A running task is asked to stop. It rolls back and then completes, and the
+                // result is reported above.
+                if (work == null) Finish("入れ替えが時間内に終わりませんでした");
+                else if (!timedOut)
+                {
+                    timedOut = true;
+                    Debug.LogWarning("[Installer] 時間切れなので、写すのをやめて戻します");
+                }
             }
         }
 
@@ -408,6 +415,7 @@ namespace DalneLio.Game
                 {
                     var dest = Path.Combine(target, rel);
                     Directory.CreateDirectory(Path.GetDirectoryName(dest));
+                    if (timedOut) throw new IOException("入れ替えが時間内に終わりませんでした");
                     // The file is recorded as changed before the copy starts, so a copy that fails
                     // halfway is still restored from the backup or deleted.
                     changed.Add(rel);
