@@ -196,10 +196,10 @@ namespace DalneLio.Core
             score -= ConditionalSkillWaste(card, pos, s, me, result.Flips);
 
             // カードを手元に残す価値。盤面が空いているほど大きく見る。
-            int emptiesAfterMove = Empties(s.Board);
+            int emptiesBefore = Empties(s.Board);
             // Integer division first: 40 empties give 40/2=20, 20/4=5, capped at 1, so the full
             // 0.8; 6 empties give 3/4=0.75, times 0.8 = 0.6.
-            float freedom = KeepWeight * Math.Min(1f, (emptiesAfterMove / 2) / 4f);
+            float freedom = KeepWeight * Math.Min(1f, (emptiesBefore / 2) / 4f);
             score -= TypicalValue(card) * freedom;
 
             // コンボスキルが生きる形に、味方の札を並べる手。
@@ -256,7 +256,7 @@ namespace DalneLio.Core
         /// Count(0) and Count(1) are the two players' pieces, so the rest of the 64 squares are
         /// empty.
         /// </summary>
-        private static int Empties(Board b) { return 64 - b.Count(0) - b.Count(1); }
+        private static int Empties(Board b) { return Board.CellCount - b.Count(0) - b.Count(1); }
 
         /// <summary>
         /// 毒・能力上昇・防御を乗せたスキルの見積もり（before と after の差）。
@@ -287,13 +287,13 @@ namespace DalneLio.Core
             float oldGain = (oldMoves > 0 ? bme.AttackBuffPercent : 0) * Math.Min(oldMoves, foeFlipsLeft);
             float newGain = ame.AttackBuffPercent * Math.Min(ame.AttackBuffMoves, foeFlipsLeft);
             if (newGain > oldGain)
-                value += (newGain - oldGain) / 100f * ExpectedHandDamage(ame) * HealWeight;
+                value += (newGain - oldGain) / 100f * ExpectedHandDamage(ame) * BuffWeight;
 
             // 防御。新たに積もった分が、相手の山札の期待ダメージを軽減する分。
             int addedScale = ame.ShieldPercent - bme.ShieldPercent;
             // No shield value once the board is full, since no further hits can land.
             if (addedScale > 0 && empties > 0)
-                value += addedScale / 100f * ExpectedDeckDamage(afoe) * HealWeight * shieldShare;
+                value += addedScale / 100f * ExpectedDeckDamage(afoe) * ShieldWeight * shieldShare;
 
             return value;
         }
@@ -355,9 +355,9 @@ namespace DalneLio.Core
         private static float ComboBoardValue(Board board, int me)
         {
             float total = 0f;
-            for (int i = 0; i < 64; i++)
+            for (int i = 0; i < Board.CellCount; i++)
             {
-                BoardPos p = new BoardPos(i % 8, i / 8);
+                BoardPos p = new BoardPos(i % Board.Size, i / Board.Size);
                 Piece piece = board.Get(p);
                 CardDefinition def;
                 if (piece.IsEmpty || !CardDatabase.TryGet(piece.CardId, out def)) continue;
@@ -398,9 +398,9 @@ namespace DalneLio.Core
                 case SkillEffect.AttackBuff:
                     // Percentage buffs and shields are valued against a nominal 700 points of
                     // damage.
-                    return sk.Value / 100f * sk.Turns * 700f * HealWeight;
+                    return sk.Value / 100f * sk.Turns * 700f * BuffWeight;
                 case SkillEffect.Shield:
-                    return sk.Value / 100f * 700f * HealWeight;
+                    return sk.Value / 100f * 700f * ShieldWeight;
                 default:
                     return 0f;
             }
@@ -445,9 +445,9 @@ namespace DalneLio.Core
 
         private static bool HasEmpty(Board board, bool cornersOnly)
         {
-            for (int i = 0; i < 64; i++)
+            for (int i = 0; i < Board.CellCount; i++)
             {
-                BoardPos p = new BoardPos(i % 8, i / 8);
+                BoardPos p = new BoardPos(i % Board.Size, i / Board.Size);
                 if (cornersOnly ? !p.IsCorner : !p.IsEdge) continue;
                 if (board.Get(p).IsEmpty) return true;
             }

@@ -58,7 +58,7 @@ namespace DalneLio.Core
 
             // The stored minute is converted back to milliseconds. A value of 0 means the prompt
             // was never shown.
-            long last = (long)p.RegisterPromptAtMin * 60000L;
+            long last = p.RegisterPromptAtMin * 60000L;
             // If the stored time is later than now, for example after the clock was moved back,
             // the interval check is skipped and the prompt is allowed again.
             if (p.RegisterPromptAtMin > 0 && nowMs - last < IntervalMs && nowMs >= last)

@@ -31,7 +31,7 @@ namespace DalneLio.Core
         public int Index
         {
             // Row-major index, e.g. (3, 4) gives 35. It does no bounds check.
-            get { return Y * 8 + X; }
+            get { return Y * Board.Size + X; }
         }
 
         public bool Equals(BoardPos other)

@@ -64,7 +64,7 @@ namespace DalneLio.Core
         private static string Check(CampaignDto c)
         {
             if (c == null) return "中身がありません";
-            if (!NewsRules.IsValidId(c.id)) return "id は英小文字・数字・_ と - の 1〜" + 40 + " 文字にしてください";
+            if (!NewsRules.IsValidId(c.id)) return "id は英小文字・数字・_ と - の 1〜" + NewsRules.MaxIdLength + " 文字にしてください";
             if (!CampaignKinds.IsKnown(c.kind)) return "種類は " + string.Join(" / ", CampaignKinds.All) + " のどれかにしてください";
 
             // 見出しは必須（中央枠の目立つ所）
@@ -77,7 +77,7 @@ namespace DalneLio.Core
             if (NewsRules.Clean(c.body, int.MaxValue, true).Length > MaxBodyLength) return "説明は " + MaxBodyLength + " 文字までにしてください";
 
             // 時刻（2020-01-01 UTC より前は Unix ミリ秒の書き間違いとみなす）
-            if (c.startsAtMs < 1577836800000L) return "始まり（startsAtMs）は Unix ミリ秒で書いてください";
+            if (c.startsAtMs < NewsRules.MinTimeMs) return "始まり（startsAtMs）は Unix ミリ秒で書いてください";
             // An item must end strictly after it starts; equal times would give a window that
             // IsActive can never be inside.
             if (c.endsAtMs <= c.startsAtMs) return "終わり（endsAtMs）を始まりより後にしてください（キャンペーンは必ず終わりを決める）";
@@ -311,7 +311,7 @@ namespace DalneLio.Core
         {
             // A fixed +9 hours is added and the result read as UTC, so the time shown is JST with
             // no DST, whatever the device time zone.
-            var t = DateTimeOffset.FromUnixTimeMilliseconds(ms + 9L * 60 * 60 * 1000).UtcDateTime;   // JST
+            var t = DateTimeOffset.FromUnixTimeMilliseconds(ms + GameDay.JstOffsetMs).UtcDateTime;   // JST
             return t.Month + "/" + t.Day + " " + t.Hour + ":" + t.Minute.ToString("00");
         }
     }

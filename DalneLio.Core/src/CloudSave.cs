@@ -33,7 +33,7 @@ namespace DalneLio.Core
 
             // A save written by a build this one cannot read must never be overwritten from here: two
             // different builds sharing a login could otherwise destroy each other's progress.
-            if (serverVersion > 1) return CloudSyncAction.Blocked;
+            if (serverVersion > PlayerProfile.CurrentVersion) return CloudSyncAction.Blocked;
 
             // Same revision on both sides means nothing changed in the cloud since this device
             // last met it, so only local edits matter.

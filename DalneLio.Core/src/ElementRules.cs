@@ -1,6 +1,6 @@
 namespace DalneLio.Core;
 
-/// <summary>属性関係: 炎は風に有利、風は水に有利、水は炎に有利（PLAN.md §6.3）</summary>
+/// <summary>属性関係: 炎は風に有利、風は水に有利、水は炎に有利</summary>
 public static class ElementRules
 {
     /// <summary>

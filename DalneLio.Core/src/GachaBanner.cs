@@ -347,7 +347,7 @@ namespace DalneLio.Core
             }
             if (!NewsRules.IsValidId(d.id))
             {
-                return "id は英小文字・数字・_ と - の 1〜" + 40 + " 文字にしてください";
+                return "id は英小文字・数字・_ と - の 1〜" + NewsRules.MaxIdLength + " 文字にしてください";
             }
             // Length is measured after cleaning with no limit, so over-long text is rejected
             // instead of silently truncated.
@@ -369,13 +369,13 @@ namespace DalneLio.Core
             }
             // 0 means "any time". Any other value must be at or above the same lower bound used
             // for endsAtMs.
-            if (d.startsAtMs < 0 || (d.startsAtMs != 0 && d.startsAtMs < 1577836800000L))
+            if (d.startsAtMs < 0 || (d.startsAtMs != 0 && d.startsAtMs < NewsRules.MinTimeMs))
             {
                 return "公開の始まり（startsAtMs）は Unix ミリ秒で書いてください（いつでもなら 0）";
             }
             // The end must be strictly after the start. With a start of 0, any end at or above the
             // bound is accepted.
-            if (d.endsAtMs != 0 && (d.endsAtMs < 1577836800000L || d.endsAtMs <= d.startsAtMs))
+            if (d.endsAtMs != 0 && (d.endsAtMs < NewsRules.MinTimeMs || d.endsAtMs <= d.startsAtMs))
             {
                 return "公開の終わり（endsAtMs）が始まりより前か、ミリ秒ではありません（無期限は 0）";
             }
@@ -478,7 +478,7 @@ namespace DalneLio.Core
             }
 
             List<string> f = d.featured ?? new List<string>();
-            if (f.Count > 6)
+            if (f.Count > MaxFeatured)
             {
                 return "バナーに描くキャラは 6 体までにしてください";
             }

@@ -277,13 +277,13 @@ namespace DalneLio.Core
             {
                 // Each line's anchor is the player's own piece at the far end; a piece shared by
                 // two lines can trigger its combo more than once.
-                var din = s.Board.Get(line.Anchor);
-                CardDefinition anchorKit;
+                var anchorPiece = s.Board.Get(line.Anchor);
+                CardDefinition anchorCard;
                 // Pieces with no card, such as flipped ones, fail this lookup and so trigger
                 // nothing.
-                if (CardDatabase.TryGet(din.CardId, out anchorKit)
-                    && anchorKit.ComboSkill != null
-                    && ConditionMet(anchorKit.ComboSkill, line.Anchor, me, flipped.Count))
+                if (CardDatabase.TryGet(anchorPiece.CardId, out anchorCard)
+                    && anchorCard.ComboSkill != null
+                    && ConditionMet(anchorCard.ComboSkill, line.Anchor, me, flipped.Count))
                 {
                     result.CombosTriggered++;
                     ApplySkill(ctx: new ResolveContext
@@ -291,7 +291,7 @@ namespace DalneLio.Core
                         State = s, Player = player, Me = me, Opp = opp, Events = events,
                         Flips = flipped.Count, Result = result, BuffPercent = buffPercent,
                         CrestPercent = rules.HasCrests ? rules.CrestsHeld(s.Board, player) * rules.CrestPowerPercent : 0,
-                    }, source: anchorKit, skill: anchorKit.ComboSkill, isCombo: true, cell: line.Anchor);
+                    }, source: anchorCard, skill: anchorCard.ComboSkill, isCombo: true, cell: line.Anchor);
                 }
             }
 
@@ -319,7 +319,7 @@ namespace DalneLio.Core
                 {
                     Type = BattleEventType.CrestLit,
                     Actor = ctx.Player, Target = ownersBefore[i], Pos = c,
-                    Message = ctx.Me.Name + "が" + c + "の紋章を灯した" + (ownersBefore[i] == -1 ? "" : "（奪った）"),
+                    Message = ctx.Me.Name + "が" + c + "の紋章を灯した" + (ownersBefore[i] == Piece.NoOwner ? "" : "（奪った）"),
                 });
 
                 // With strike damage at 0, crests still light and still count for power, but deal

@@ -22,7 +22,7 @@ namespace DalneLio.Core
         public List<string> Owned = new List<string>();
         public int Shards;                          // ダブりのカードから得る
 
-        /// <summary>確定枠までの引き回数（10連を引くたび+1、確定で0 戻す）。0〜StartingCoins。</summary>
+        /// <summary>確定枠までの引き回数（10連を引くたび+1、確定で0 戻す）。0〜GachaBanner.MaxPityLimit。</summary>
         public int PityCount;                       // v11
         /// <summary>累計引き回数（10連1回＝1）。</summary>
         public int TotalPulls;                      // v11
@@ -192,9 +192,7 @@ namespace DalneLio.Core
             if (Coins > MaxCoins) Coins = MaxCoins;
             if (Shards < 0) Shards = 0;
             if (PityCount < 0) PityCount = 0;
-            // PityCount is capped with StartingCoins as the ceiling, the same bound stated in its
-            // summary.
-            if (PityCount > StartingCoins) PityCount = StartingCoins;
+            if (PityCount > GachaBanner.MaxPityLimit) PityCount = GachaBanner.MaxPityLimit;
             if (TotalPulls < 0) TotalPulls = 0;
             // A zero day means never, so only nonzero values are checked and invalid ones fall
             // back to zero.

@@ -22,8 +22,7 @@ namespace DalneLio.Core
         public const int OnlineWinCoins = 100;
         public const int OnlineLoseCoins = 30;
         /// <summary>
-        /// Online resigns before this many moves give no coins; OnlineReward uses the literal 5, so
-        /// both must change together.
+        /// Online resigns before this many moves give no coins.
         /// </summary>
         public const int OnlineMinMoves = 5;
 
@@ -159,7 +158,7 @@ namespace DalneLio.Core
             // Coins are capped at 10000, and any existing welcome claim stops a second grant
             // whatever user id it was made for.
             if (profile == null || string.IsNullOrEmpty(userId) || coins <= 0) return 0;
-            if (coins > 10000) coins = 10000;
+            if (coins > DalneLio.Core.Net.AuthRules.WelcomeBonusMax) coins = DalneLio.Core.Net.AuthRules.WelcomeBonusMax;
 
             var claim = DalneLio.Core.Net.AuthRules.WelcomeClaimId(userId);
             if (profile.ClaimedCampaigns == null) profile.ClaimedCampaigns = new List<string>();
@@ -174,7 +173,7 @@ namespace DalneLio.Core
         {
             // A resign before the fifth move pays nothing; a later resign pays a flat 15 before
             // the boost, below the loss amount.
-            if (resigned && movesPlayed < 5) return 0;
+            if (resigned && movesPlayed < OnlineMinMoves) return 0;
             return Campaigns.Boost(won ? OnlineWinCoins : draw ? OnlineLoseCoins : (resigned ? 15 : OnlineLoseCoins), coinPercent);
         }
     }

@@ -406,7 +406,7 @@ namespace DalneLio.Core
                 if (e.Type == BattleEventType.CrestLit)
                 {
                     r.CrestLits++;
-                    if (e.Target != -1)
+                    if (e.Target != Piece.NoOwner)
                     {
                         r.CrestSteals++;
                     }

@@ -196,7 +196,7 @@ namespace DalneLio.Core
                       L("f_bors", "山の上で、王が黒い炎に包まれておる。気をつけるんじゃ。"))));
 
             // 1-4 紅い刃
-            s.Add(Stage(1, 4, "紅い刃", Difficulty.Easy, null, new StoryRule(110, -1),
+            s.Add(Stage(1, 4, "紅い刃", Difficulty.Easy, null, new StoryRule(110, StoryRule.RandomFirst),
                 Deck(1, 4, "f_akane", "f_akane", "f_garo", "f_ryuu", "f_bors", "f_rin", "f_hibana", "a_kai", "g_hayate"),
                 Lines(L("f_akane", "ここから先は、カエン様の玉座。通すわけにはいかない！"),
                       L("f_rin", "アカネさんの刃、いつもより重そう……。"),
@@ -205,7 +205,7 @@ namespace DalneLio.Core
                       L("f_akane", "頼む。カエン様の紋章も、どうか裏返してくれ。"))));
 
             // 1-5 灰の玉座: 章1のボス戦。
-            s.Add(Stage(1, 5, "灰の玉座", Difficulty.Normal, "f_kaen", new StoryRule(120, -1),
+            s.Add(Stage(1, 5, "灰の玉座", Difficulty.Normal, "f_kaen", new StoryRule(120, StoryRule.RandomFirst),
                 Deck(1, 5, "f_kaen", "f_kaen", "f_benika", "f_baldo", "f_koharu", "f_kagerou", "f_akane", "f_garo", "f_rin"),
                 Lines(L("f_kaen", "白い石か。この黒い炎で、すべて灰にしてくれる。"),
                       L("f_rin", "王さま、目をさまして！　山の火が泣いています！"),
@@ -256,7 +256,7 @@ namespace DalneLio.Core
                       L("a_fuka", "セイレの歌が、海の底から聞こえてきやがる。"))));
 
             // 2-4 深い海の歌
-            s.Add(Stage(2, 4, "深い海の歌", Difficulty.Normal, null, new StoryRule(115, -1),
+            s.Add(Stage(2, 4, "深い海の歌", Difficulty.Normal, null, new StoryRule(115, StoryRule.RandomFirst),
                 Deck(2, 4, "a_seire", "a_seire", "a_marina", "a_shizuku", "a_kai", "a_yuki", "a_nami", "a_fuka", "f_garo"),
                 Lines(L("a_seire", "深い深い海の底へ、いっしょに沈みましょう……。"),
                       L("a_shinju", "この歌を聞くと、力が抜けちゃう。負けないで！")),
@@ -264,7 +264,7 @@ namespace DalneLio.Core
                       L("a_seire", "女王さまは、都の奥の大貝の間にいらっしゃるわ。"))));
 
             // 2-5 七つの潮の女王: 章2のボス戦。
-            s.Add(Stage(2, 5, "七つの潮の女王", Difficulty.Hard, "a_shinju", new StoryRule(120, -1),
+            s.Add(Stage(2, 5, "七つの潮の女王", Difficulty.Hard, "a_shinju", new StoryRule(120, StoryRule.RandomFirst),
                 Deck(2, 5, "a_mio", "a_mio", "a_yura", "a_shinju", "a_marina", "a_shizuku", "a_seire", "a_fuka", "a_kai"),
                 Lines(L("a_mio", "わらわの潮は、すべて黒く満ちた。もう引くことはない。"),
                       L("a_shinju", "女王さま！　ぼくです、シンジュです！"),
@@ -312,7 +312,7 @@ namespace DalneLio.Core
                       L("g_kazami", "上の階で、旅の剣士が道をふさいでいる。"))));
 
             // 3-4 つむじ風の剣士
-            s.Add(Stage(3, 4, "つむじ風の剣士", Difficulty.Hard, null, new StoryRule(115, -1),
+            s.Add(Stage(3, 4, "つむじ風の剣士", Difficulty.Hard, null, new StoryRule(115, StoryRule.RandomFirst),
                 Deck(3, 4, "g_tsumuji", "g_tsumuji", "g_arashi", "g_kazami", "g_tayori", "g_hayate", "g_raiden", "g_sora", "g_fuu"),
                 Lines(L("g_tsumuji", "オレは旅の剣士ツムジ。この塔で、黒い風につかまった。"),
                       L("g_tsumuji", "体が勝手に動くんだ……止めてくれ、旅人！"),
@@ -321,7 +321,7 @@ namespace DalneLio.Core
                       L("g_tsumuji", "この上にアラシがいる。オレも、いっしょにのぼるぜ。"))));
 
             // 3-5 嵐の頂: 章3のボス戦。
-            s.Add(Stage(3, 5, "嵐の頂", Difficulty.Hard, "g_tsumuji", new StoryRule(130, -1),
+            s.Add(Stage(3, 5, "嵐の頂", Difficulty.Hard, "g_tsumuji", new StoryRule(130, StoryRule.RandomFirst),
                 Deck(3, 5, "g_arashi", "g_arashi", "g_haruka", "g_kazami", "g_tayori", "g_sora", "g_raiden", "g_hayate", "g_fuu"),
                 Lines(L("g_arashi", "よくぞ来た。だが、黒い嵐はもう止まらぬ。"),
                       L("g_sora", "アラシさま！　風の声を、思い出してください！"),

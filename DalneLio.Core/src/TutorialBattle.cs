@@ -3,7 +3,7 @@ namespace DalneLio.Core;
 using System.Collections.Generic;
 
 /// <summary>
-/// チュートリアルの固定戦（1-1「灯火の巫女との出会い」、PLAN.md §4.4.1）。
+/// チュートリアルの固定戦（1-1「灯火の巫女との出会い」）。
 /// ステージ・シード・デッキ・CPU を固定する。
 /// </summary>
 public static class TutorialBattle
@@ -30,7 +30,7 @@ public static class TutorialBattle
         var state = GameEngine.CreateGame(PlayerDeck, stage.EnemyDeck, Seed, 0, playerName, stage.EnemyName,
             false, true, events, null);
         // The HP rule is applied to player index 1, the CPU side; player 0 is the human.
-        new StoryRule(EnemyHpPercent, -1).ApplyTo(state, 1);
+        new StoryRule(EnemyHpPercent, StoryRule.RandomFirst).ApplyTo(state, 1);
         return state;
     }
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 /// <summary>
 /// プロフィールの <c>tutorial_step</c>/<c>tips_seen</c> を読むガード
-/// （PLAN.md §4.4.3、契約: docs/api.md）。
+/// （契約: docs/api.md）。
 /// 状態の意味と値の確定はここ一箇所に置く。
 /// </summary>
 public static class TutorialProgress
@@ -192,7 +192,7 @@ public static class TutorialProgress
     public const int MaxTips = 32;
 
     /// <summary>
-    /// ヒントの台帳本文（PLAN.md §4.4.3・AXIS-JA.md §4.6.3）。
+    /// ヒントの台帳本文。
     /// </summary>
     private static readonly Dictionary<string, StoryLine[]> _tipLines = new()
     {

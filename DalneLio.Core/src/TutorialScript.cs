@@ -11,7 +11,6 @@ public static class TutorialScript
     /// <summary>案内役の guide id。</summary>
     public const string GuideId = "f_rin";
 
-    /// <summary>PLAN.md §4.4.2。</summary>
     public const int StepTitle = 1;
     /// <summary>
     /// Several beats can share one step number; the step only advances once every beat carrying it

@@ -137,7 +137,7 @@ namespace DalneLio.Core.Net
         /// </summary>
         private static string DisplayName(UserDto u, string fallback)
         {
-            string name = NetText.SanitizeName(u.name, 12);
+            string name = NetText.SanitizeName(u.name, NetText.MaxNameLength);
             return name.Length > 0 ? name : fallback;
         }
 
@@ -187,7 +187,7 @@ namespace DalneLio.Core.Net
             return new UserDto
             {
                 userId = u.userId ?? "",
-                name   = NetText.SanitizeName(u.name, 12),
+                name   = NetText.SanitizeName(u.name, NetText.MaxNameLength),
                 code   = u.code ?? "",
                 status = u.status ?? "",
                 wins = u.wins, losses = u.losses,

@@ -103,8 +103,8 @@ namespace DalneLio.Core.Net
             List<string> cards = (deck.cards != null) ? deck.cards : new List<string>();
 
             // Exactly 16 cards required. Example: 14 gives "あと2枚必要です", 18 gives "2枚多すぎます".
-            if (cards.Count < 16) v.Add(DeckProblem.TooFewCards, "あと" + (16 - cards.Count) + "枚必要です", "");
-            else if (cards.Count > 16) v.Add(DeckProblem.TooManyCards, "" + (cards.Count - 16) + "枚多すぎます", "");
+            if (cards.Count < DeckRules.DeckSize) v.Add(DeckProblem.TooFewCards, "あと" + (DeckRules.DeckSize - cards.Count) + "枚必要です", "");
+            else if (cards.Count > DeckRules.DeckSize) v.Add(DeckProblem.TooManyCards, "" + (cards.Count - DeckRules.DeckSize) + "枚多すぎます", "");
 
             var seen = new List<string>();
             foreach (string cardId in cards)
@@ -128,7 +128,7 @@ namespace DalneLio.Core.Net
                 int copies = 0;
                 foreach (string other in cards) if (other == cardId) copies++;
                 // At most 2 copies per card; a third copy adds TooManyCopies.
-                if (copies > 2)
+                if (copies > DeckRules.MaxCopies)
                     v.Add(DeckProblem.TooManyCopies, def.ShortName + "は2枚までです", cardId);
             }
 

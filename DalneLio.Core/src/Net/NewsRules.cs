@@ -111,9 +111,7 @@ namespace DalneLio.Core.Net
         /// <summary>リンク として 受け取れる か（既定拒否）。</summary>
         public static bool IsAllowedLink(string url)
         {
-            // This literal matches MaxUrlLength; changing one without the other makes Validate and
-            // this check disagree.
-            if (string.IsNullOrEmpty(url) || url.Length > 300)
+            if (string.IsNullOrEmpty(url) || url.Length > MaxUrlLength)
             {
                 return false;
             }

@@ -112,7 +112,7 @@ namespace DalneLio.Core.Net
         /// <summary>このビルドのキャラ一覧と一致するか。</summary>
         public static bool Matches(string sent)
         {
-            return Of(sent) == "0f577108b39e";
+            return Of(sent) == CardDatabase.CatalogVersion;
         }
 
         /// <summary>

@@ -271,7 +271,7 @@ namespace DalneLio.Core.Net
                 throw new FormatException("知らないリーダーです: " + d.deck.leaderId);
             }
 
-            var def = NetDeck.ToDefinition(d.deck, "online");
+            var def = NetDeck.ToDefinition(d.deck, NetDeck.OnlineDeckId);
             foreach (var id in def.Cards)
             {
                 CheckCard(id);

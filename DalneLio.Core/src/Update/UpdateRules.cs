@@ -17,7 +17,7 @@ namespace DalneLio.Core.Update
         // 更新ファイルの大きさの上限（300 MiB）
         public const long MaxFileSize = 300L * 1024 * 1024;
 
-        // 上げにいった先のファイルへついた失敗回数は、版が変わったら捨てる（NT69）。
+        // 上げにいった先のファイルへついた失敗回数は、版が変わったら捨てる。
         public const int MaxFailures = 2;
 
         public const string GitHubHost = "github.com";
@@ -72,7 +72,7 @@ namespace DalneLio.Core.Update
             };
         }
 
-        /// <summary>落としに行ってよい URL（NT68 #11）。
+        /// <summary>落としに行ってよい URL。
         /// https は GitHub と版の情報と同じ host、http はローカル検査だけ。</summary>
         public static bool IsAllowedUrl(string url, string manifestUrl, bool allowLocalHttp)
         {
@@ -89,7 +89,7 @@ namespace DalneLio.Core.Update
             return allowLocalHttp && u.Scheme == Uri.UriSchemeHttp && IsLocalHost(u.Host);
         }
 
-        /// <summary>版の情報そのものを取りに行ってよい URL（NT72 #8）。
+        /// <summary>版の情報そのものを取りに行ってよい URL。
         /// https ならよく、http はローカル検査だけ。</summary>
         public static bool IsAllowedManifestUrl(string url, bool allowLocalHttp)
         {
@@ -246,7 +246,7 @@ namespace DalneLio.Core.Update
             catch (ArgumentException) { return s; }  // 壊れた文字列
         }
 
-        /// <summary>ZIP の項目と、その親のフォルダの名前（NT76 #1）。
+        /// <summary>ZIP の項目と、その親のフォルダの名前。
         /// 名前は NormalizeEntryName でそろえる。</summary>
         public static HashSet<string> AllowedExtractedPaths(IEnumerable<string> entryNames)
         {
@@ -280,7 +280,7 @@ namespace DalneLio.Core.Update
             return false;
         }
 
-        /// <summary>絶対パスのリンクをたどって展開する（NT76 #1）。
+        /// <summary>絶対パスのリンクをたどって展開する。
         /// リンクが多すぎる、先が空か NUL を含むときは null。</summary>
         public static string ResolveLinks(string absPath, Func<string, string> readLink,
             int maxLinks = 40)
@@ -317,7 +317,7 @@ namespace DalneLio.Core.Update
             return "/" + string.Join("/", done);
         }
 
-        /// <summary>path が root そのものかその下か（NT76 #1）</summary>
+        /// <summary>path が root そのものかその下か</summary>
         public static bool IsUnixPathWithin(string root, string path)
         {
             if (string.IsNullOrEmpty(root) || string.IsNullOrEmpty(path)) return false;
@@ -350,7 +350,7 @@ namespace DalneLio.Core.Update
         {
             uri = null;
             if (string.IsNullOrEmpty(url)) return false;
-            foreach (char ch in url)  // 書き方のゆれは読み手がちがう（NT68 #11）
+            foreach (char ch in url)  // 書き方のゆれは読み手がちがう
                 if (ch == '\\' || char.IsWhiteSpace(ch) || char.IsControl(ch)) return false;
             Uri u;
             if (!Uri.TryCreate(url, UriKind.Absolute, out u)) return false;
