@@ -198,7 +198,7 @@ public sealed class BattleScreen : MonoBehaviour
 
         // ストーリー：相手の初期HPを戦いごとに変える
         if (this.setup.CpuHpPercent > 0 && this.setup.CpuHpPercent != 100)
-            new StoryRule(this.setup.CpuHpPercent, -1).ApplyTo(state, 1);
+            new StoryRule(this.setup.CpuHpPercent, StoryRule.RandomFirst).ApplyTo(state, 1);
 
         // Both AIs take their seeds from the game seed in different ways, so they differ from each
         // other but stay the same for a given seed.
@@ -260,7 +260,7 @@ public sealed class BattleScreen : MonoBehaviour
         UIKit.CreateText("Affinity", turnPanel.transform,
             Colored(Element.Flame) + " ▶ " + Colored(Element.Gale) + " ▶ " + Colored(Element.Aqua) + " ▶ " + Colored(Element.Flame),
             26, Theme.Text, new Vector2(0f, -104f), new Vector2(360f, 36f), TextAnchor.MiddleCenter, FontStyle.Bold);
-        UIKit.CreateText("AffinityNote", turnPanel.transform, "有利 ×" + 1.03f.ToString("0.##") + "　不利 ×" + 0.98f.ToString("0.##") + "（相手リーダーの属性で判定）", 15, Theme.SubText, new Vector2(0f, -134f), new Vector2(370f, 26f), TextAnchor.MiddleCenter);
+        UIKit.CreateText("AffinityNote", turnPanel.transform, "有利 ×" + ElementRules.AdvantageMultiplier.ToString("0.##") + "　不利 ×" + ElementRules.DisadvantageMultiplier.ToString("0.##") + "（相手リーダーの属性で判定）", 15, Theme.SubText, new Vector2(0f, -134f), new Vector2(370f, 26f), TextAnchor.MiddleCenter);
 
         // 属性表の範囲（チュートリアルの指し先）
         affinityArea = UIKit.CreateRect("AffinityArea", turnPanel.transform);
@@ -1210,7 +1210,7 @@ public sealed class BattleScreen : MonoBehaviour
         Subscribe();
         SetDeadline(m.deadlineMs, m.serverNowMs, Time.realtimeSinceStartup);
         SyncAll();
-        log.Add("オンライン対戦開始！ " + NetText.SanitizeName(state.Players[0].Deck.Name, 16) + " vs " + NetText.SanitizeName(state.Players[1].Deck.Name, 16), Theme.Accent);
+        log.Add("オンライン対戦開始！ " + NetText.SanitizeName(state.Players[0].Deck.Name, NetDeck.MaxDeckNameLength) + " vs " + NetText.SanitizeName(state.Players[1].Deck.Name, NetDeck.MaxDeckNameLength), Theme.Accent);
         log.Add("あなたは白（○）、" + onlineInfo.OpponentName + "は黒（●）", Theme.Accent);
         if (m.resumed) log.Add("対戦に戻りました", Theme.Accent);
         else log.Add(Label(state.Current) + "の先攻です", Theme.Accent);
@@ -1680,7 +1680,7 @@ public sealed class BattleScreen : MonoBehaviour
 
         // The count is rounded up, so 0.2 s left shows as 1 and the display reaches 0 only when
         // the time is truly over. A value of -1 means there is no deadline.
-        int myLeft = deadlineAt > 0f ? Mathf.Max(0, Mathf.CeilToInt(deadlineAt - now)) : -1;
+        int turnSecondsLeft = deadlineAt > 0f ? Mathf.Max(0, Mathf.CeilToInt(deadlineAt - now)) : -1;
         int turn = state.Current;
         for (int p = 0; p < 2; p++)
         {
@@ -1693,9 +1693,9 @@ public sealed class BattleScreen : MonoBehaviour
                 int grace = opponentGraceUntil > 0f ? Mathf.Max(0, Mathf.CeilToInt(opponentGraceUntil - now)) : 0;
                 panels[1].SetTimer(grace > 0 ? "切断 " + grace : "切断", true);
             }
-            else if (p == turn && myLeft >= 0)
+            else if (p == turn && turnSecondsLeft >= 0)
             {
-                panels[p].SetTimer("残り " + myLeft, myLeft <= UrgentSeconds);
+                panels[p].SetTimer("残り " + turnSecondsLeft, turnSecondsLeft <= UrgentSeconds);
             }
             else panels[p].SetTimer(null, false);
         }

@@ -74,7 +74,7 @@ namespace DalneLio.Game.Account
 
         // ---------- 登録とログイン ----------
 
-        /// <summary>登録の案内（7-3）。確認のコードをメールへ送ります。</summary>
+        /// <summary>登録の案内。確認のコードをメールへ送ります。</summary>
         public void Register(string email, string password, string name, bool newsletter,
             Action<AccountResult<CodeSentResponse>> done)
         {
@@ -82,7 +82,7 @@ namespace DalneLio.Game.Account
             {
                 email = email,
                 password = password,
-                name = NetText.SanitizeName(name, 12),
+                name = NetText.SanitizeName(name, NetText.MaxNameLength),
                 termsVersion = 1,
                 privacyVersion = 1,
                 newsletter = newsletter,
@@ -98,7 +98,7 @@ namespace DalneLio.Game.Account
             Send<CodeSentResponse>("POST", "/api/auth/email/login", JsonUtility.ToJson(body), null, done);
         }
 
-        /// <summary>コードの確かめ（7-4）。purposeは verify / login / delete の三つ。</summary>
+        /// <summary>コードの確かめ。purposeは verify / login / delete の三つ。</summary>
         public void Verify(string email, string code, string purpose,
             Action<AccountResult<AuthResponse>> done)
         {
@@ -109,7 +109,7 @@ namespace DalneLio.Game.Account
                 r => OnLoggedIn(r, AuthRules.MaskEmail(AuthRules.NormalizeEmail(email)), done));
         }
 
-        /// <summary>パスワードを忘れたときの案内（7-5）。</summary>
+        /// <summary>パスワードを忘れたときの案内。</summary>
         public void Reset(string email, Action<AccountResult<CodeSentResponse>> done)
         {
             Send<CodeSentResponse>("POST", "/api/auth/email/reset",
@@ -187,11 +187,11 @@ namespace DalneLio.Game.Account
         public void LogoutOthers(Action<AccountResult<string>> done)
             => SendAuthed<string>("DELETE", "/api/auth/sessions", null, done);
 
-        /// <summary>消去の確かめのコードをメールへ送ります（7-6）。</summary>
+        /// <summary>消去の確かめのコードをメールへ送ります。</summary>
         public void SendDeleteCode(Action<AccountResult<CodeSentResponse>> done)
             => SendAuthed<CodeSentResponse>("POST", "/api/account/delete/code", "{}", done);
 
-        /// <summary>アカウントを消します（7-6）。うまくいけば手もとのログインも消します。</summary>
+        /// <summary>アカウントを消します。うまくいけば手もとのログインも消します。</summary>
         public void DeleteAccount(string code, Action<AccountResult<string>> done)
         {
             SendAuthed<string>("POST", "/api/account/delete",
@@ -204,7 +204,7 @@ namespace DalneLio.Game.Account
                 });
         }
 
-        // ---------- 遊びの記録の預かり（7-1） ----------
+        // ---------- 遊びの記録の預かり ----------
 
         /// <summary>サーバーに預けた遊びの記録を取ります。</summary>
         public void GetSave(Action<AccountResult<SaveDto>> done)
@@ -403,7 +403,7 @@ namespace DalneLio.Game.Account
             return r;
         }
 
-        /// <summary>サーバーの答えを、画面に出す書きものに直します（7-8）。</summary>
+        /// <summary>サーバーの答えを、画面に出す書きものに直します。</summary>
         private static string MessageFor(int status, string code, string serverMessage)
         {
             // These two codes always get fixed text, even when the server sends its own message.

@@ -145,9 +145,9 @@ namespace DalneLio.Game.Account
             var data = LiveOpsClient.Instance != null ? LiveOpsClient.Instance.Data : null;
             // A negative or missing LiveOps value falls back to 500. Larger values are capped at
             // 10000. For example, 25000 shows as 10000, and 0 hides the bonus badge.
-            if (data != null && data.welcomeBonusCoins >= 0) return Math.Min(data.welcomeBonusCoins, 10000);
+            if (data != null && data.welcomeBonusCoins >= 0) return Math.Min(data.welcomeBonusCoins, AuthRules.WelcomeBonusMax);
             // 体験サーバの値が無い時は、初期値 500 を使う。
-            return 500;
+            return AuthRules.WelcomeBonusDefault;
         }
 
         static AccountSheet Create(Transform overlayRoot, AccountReason reason, Action onLoggedIn, Action onClosed, bool capture)
@@ -366,10 +366,10 @@ namespace DalneLio.Game.Account
             stepText.text = "1/2 入力";
             if (string.IsNullOrEmpty(nickname)) nickname = GuestName();
 
-            emailField = Field("Email", "メールアドレス", 290f, "you@example.com", 254, email, false, out emailProblem);
+            emailField = Field("Email", "メールアドレス", 290f, "you@example.com", AuthRules.EmailMaxLength, email, false, out emailProblem);
             emailField.contentType = InputField.ContentType.EmailAddress;
-            passwordField = Field("Password", "パスワード（8 文字以上）", 160f, "", 128, password, true, out passwordProblem);
-            nameField = Field("Name", "ニックネーム（あとで変えられます）", 16f, "", 12, nickname, false, out nameProblem);
+            passwordField = Field("Password", "パスワード（8 文字以上）", 160f, "", AuthRules.PasswordMaxLength, password, true, out passwordProblem);
+            nameField = Field("Name", "ニックネーム（あとで変えられます）", 16f, "", NetText.MaxNameLength, nickname, false, out nameProblem);
 
             consentBox = CheckRow("Consent", -76f, "利用規約とプライバシーポリシーに同意します", consent, v => { consent = v; RefreshSubmit(); });
             LinkButton("Terms", "利用規約", new Vector2(-150f, -126f), TermsUrl);
@@ -422,7 +422,7 @@ namespace DalneLio.Game.Account
                 devCode = r.Value != null ? r.Value.devCode ?? "" : "";
                 // If the server gives no positive wait, the wait defaults to 60 s. This matches
                 // the help text.
-                var after = r.Value != null && r.Value.resendAfterSec > 0 ? r.Value.resendAfterSec : 60;
+                var after = r.Value != null && r.Value.resendAfterSec > 0 ? r.Value.resendAfterSec : AuthRules.ResendAfterSeconds;
                 resendAt = Time.realtimeSinceStartup + after;
                 // This marks that a code really went out. Only then may SaveDraft keep the code
                 // screen.
@@ -442,7 +442,7 @@ namespace DalneLio.Game.Account
             // This must match the per-field checks in RefreshSubmit. Submit is refused here too,
             // in case the button was invoked while disabled.
             return AuthRules.NormalizeEmail(emailField.text) != null && AuthRules.PasswordProblem(passwordField.text, emailField.text) == null
-                && NetText.SanitizeName(nameField.text, 12).Length > 0 && consent;
+                && NetText.SanitizeName(nameField.text, NetText.MaxNameLength).Length > 0 && consent;
         }
 
         void RefreshSubmit()
@@ -451,7 +451,7 @@ namespace DalneLio.Game.Account
             {
                 SetProblem(emailProblem, emailField, AuthRules.NormalizeEmail(emailField.text) == null ? "メールアドレスの形を確かめてください" : null);
                 SetProblem(passwordProblem, passwordField, AuthRules.PasswordProblem(passwordField.text, emailField.text));
-                SetProblem(nameProblem, nameField, NetText.SanitizeName(nameField.text, 12).Length == 0 ? "ニックネームを入れてください" : null);
+                SetProblem(nameProblem, nameField, NetText.SanitizeName(nameField.text, NetText.MaxNameLength).Length == 0 ? "ニックネームを入れてください" : null);
                 if (submitButton != null) submitButton.interactable = !busy && RegisterValid();
                 return;
             }
@@ -494,9 +494,9 @@ namespace DalneLio.Game.Account
         {
             titleText.text = "ログイン";
             stepText.text = "1/2 入力";
-            emailField = Field("Email", "メールアドレス", 230f, "you@example.com", 254, email, false, out emailProblem);
+            emailField = Field("Email", "メールアドレス", 230f, "you@example.com", AuthRules.EmailMaxLength, email, false, out emailProblem);
             emailField.contentType = InputField.ContentType.EmailAddress;
-            passwordField = Field("Password", "パスワード", 100f, "", 128, "", true, out passwordProblem);
+            passwordField = Field("Password", "パスワード", 100f, "", AuthRules.PasswordMaxLength, "", true, out passwordProblem);
             submitButton = UIKit.CreateButton("Submit", body, "確認コードを送る", new Vector2(0, -40f), new Vector2(520, 84f), Theme.ButtonPrimary, () =>
             {
                 // Login reads the inputs at press time. Unlike register, nothing is checked here
@@ -525,7 +525,7 @@ namespace DalneLio.Game.Account
             stepText.text = "1/2 メール";
             var note = UIKit.CreateText("Note", body, "", 23, Theme.Text, new Vector2(0, 300f), new Vector2(PanelW - 180f, 70f), TextAnchor.MiddleCenter, FontStyle.Normal);
             UIKit.FitWrappedText(note, "登録したメールアドレスに、再設定のコードを送ります。", 18, 23);
-            emailField = Field("Email", "メールアドレス", 190f, "you@example.com", 254, email, false, out emailProblem);
+            emailField = Field("Email", "メールアドレス", 190f, "you@example.com", AuthRules.EmailMaxLength, email, false, out emailProblem);
             emailField.contentType = InputField.ContentType.EmailAddress;
             submitButton = UIKit.CreateButton("Submit", body, "コードを送る", new Vector2(0, 40f), new Vector2(520, 84f), Theme.ButtonPrimary, () =>
             {
@@ -548,7 +548,7 @@ namespace DalneLio.Game.Account
             sent.supportRichText = false;
             UIKit.FitWrappedText(sent, $"{AuthRules.MaskEmail(AuthRules.NormalizeEmail(email) ?? email)} にコードを送りました", 16, 22);
             BuildCodeBoxes(200f, false);
-            passwordField = Field("Password", "新しいパスワード（8 文字以上）", 50f, "", 128, "", true, out passwordProblem);
+            passwordField = Field("Password", "新しいパスワード（8 文字以上）", 50f, "", AuthRules.PasswordMaxLength, "", true, out passwordProblem);
             passwordField.onValueChanged.AddListener(_ => RefreshSubmit());
             submitButton = UIKit.CreateButton("Submit", body, "パスワードを変えてログイン", new Vector2(0, -100f), new Vector2(560, 84f), Theme.ButtonPrimary, () => SubmitResetConfirm(), 28);
             inputs.Add(submitButton);
@@ -612,7 +612,7 @@ namespace DalneLio.Game.Account
         void BuildCodeBoxes(float y, bool autoSubmit)
         {
             var start = -295f;
-            for (var i = 0; i < 6; i++)
+            for (var i = 0; i < AuthRules.CodeLength; i++)
             {
                 var box = UIKit.CreatePanel("Box" + i, body, new Vector2(start + i * 118f, y), new Vector2(100f, 116f), Theme.Background);
                 // 次に打つ場所は枠線の太さと色を変える
@@ -624,14 +624,14 @@ namespace DalneLio.Game.Account
             }
             // InputField は欄の中だけ表示して受け取る。見た目（下線・選択の網）は出さない。
             var inputGo = UIKit.CreatePanel("CodeInput", body, new Vector2(0, y), new Vector2(708f, 120f), new Color(0, 0, 0, 0), true);
-            var textImg = UIKit.CreateText("Text", inputGo.transform, "", 20, new Color(0, 0, 0, 0), TextAnchor.MiddleCenter, FontStyle.Normal);
-            UIKit.Stretch(textImg.rectTransform, 0, 0, 0, 0);
-            textImg.supportRichText = false;
+            var codeText = UIKit.CreateText("Text", inputGo.transform, "", 20, new Color(0, 0, 0, 0), TextAnchor.MiddleCenter, FontStyle.Normal);
+            UIKit.Stretch(codeText.rectTransform, 0, 0, 0, 0);
+            codeText.supportRichText = false;
             // 打った値は InputField が持つ。
             codeField = inputGo.gameObject.AddComponent<InputField>();
             codeField.targetGraphic = inputGo;
             codeField.transition = Selectable.Transition.None;
-            codeField.textComponent = textImg;
+            codeField.textComponent = codeText;
             // The limit is above 6 so a pasted string with spaces or dashes arrives whole before
             // DigitsOnly trims it.
             codeField.characterLimit = 16; // 貼り付けの途中を受け取り、数字だけ残す
@@ -654,7 +654,7 @@ namespace DalneLio.Game.Account
                 // The code is sent automatically only on register and login screens, and only at
                 // exactly six digits. A failed check clears the field (see OnVerified), so the
                 // same code is not sent again.
-                if (autoSubmit && digits.Length == 6) SubmitCode(digits);
+                if (autoSubmit && digits.Length == AuthRules.CodeLength) SubmitCode(digits);
             });
             // Focus is given at once so the keyboard opens on the code boxes, except in capture
             // mode.
@@ -666,12 +666,12 @@ namespace DalneLio.Game.Account
         public static string DigitsOnly(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";
-            var sb = new StringBuilder(6);
+            var sb = new StringBuilder(AuthRules.CodeLength);
             foreach (var c in s)
             {
                 // Input stops at six digits. For example, "１２3-4567" becomes "123456": full-width
                 // digits map to half-width, other characters are dropped, and the extra 7 is cut.
-                if (sb.Length >= 6) break;
+                if (sb.Length >= AuthRules.CodeLength) break;
                 if (c >= '0' && c <= '9') sb.Append(c);
                 else if (c >= '０' && c <= '９') sb.Append((char)('0' + (c - '０'))); // 全角
             }
@@ -777,7 +777,7 @@ namespace DalneLio.Game.Account
             var name = finished != null ? finished.name : nickname;
             var hello = UIKit.CreateText("Hello", body, "", 30, Theme.Text, new Vector2(0, 250f), new Vector2(PanelW - 160f, 90f), TextAnchor.MiddleCenter, FontStyle.Bold);
             hello.supportRichText = false;
-            UIKit.FitWrappedText(hello, "ようこそ、" + NetText.SanitizeName(name, 12) + " さん！", 22, 30);
+            UIKit.FitWrappedText(hello, "ようこそ、" + NetText.SanitizeName(name, NetText.MaxNameLength) + " さん！", 22, 30);
             if (bonusGranted > 0)
             {
                 var rin = UIKit.CreateText("Rin", body, "", 24, Theme.SubText, new Vector2(0, 160f), new Vector2(PanelW - 160f, 50f), TextAnchor.MiddleCenter, FontStyle.Normal);
@@ -797,7 +797,7 @@ namespace DalneLio.Game.Account
             titleText.text = "アカウント";
             var account = AccountStore.Current;
             var card = UIKit.CreatePanel("Card", body, new Vector2(0, 268f), new Vector2(PanelW - 160f, 120f), Theme.PanelLight);
-            var name = UIKit.CreateText("Name", card.transform, NetText.SanitizeName(account != null ? account.name : "", 12), 32, Theme.Text, new Vector2(-110f, 22f), new Vector2(620, 46), TextAnchor.MiddleLeft, FontStyle.Bold);
+            var name = UIKit.CreateText("Name", card.transform, NetText.SanitizeName(account != null ? account.name : "", NetText.MaxNameLength), 32, Theme.Text, new Vector2(-110f, 22f), new Vector2(620, 46), TextAnchor.MiddleLeft, FontStyle.Bold);
             name.supportRichText = false;
             var email = UIKit.CreateText("Email", card.transform, account != null && account.email.Length > 0 ? account.email : "メールアドレスなし", 22, Theme.SubText, new Vector2(-110f, -24f), new Vector2(620, 34), TextAnchor.MiddleLeft, FontStyle.Normal);
             email.supportRichText = false;
@@ -990,7 +990,7 @@ namespace DalneLio.Game.Account
                 SetBusy(false);
                 if (!r.Ok) { SetStatus(r.Message, false); return; }
                 devCode = r.Value != null ? r.Value.devCode ?? "" : "";
-                var after = r.Value != null && r.Value.resendAfterSec > 0 ? r.Value.resendAfterSec : 60;
+                var after = r.Value != null && r.Value.resendAfterSec > 0 ? r.Value.resendAfterSec : AuthRules.ResendAfterSeconds;
                 resendAt = Time.realtimeSinceStartup + after;
                 // A resend from the delete screen only updates the status, so the typed code and
                 // boxes are kept.
@@ -1078,8 +1078,8 @@ namespace DalneLio.Game.Account
                         else
                         {
                             // 送れずに残した: タイトル画面なら、その場で 1 回だけ出す
-                            if (root != null && root.CurrentScreen is TitleScreen keep && !keep.HasNotice)
-                                keep.ShowNoticeNow("ログアウトしました。アカウントに送れていない変更があるので、この端末のデータは残しています");
+                            if (root != null && root.CurrentScreen is TitleScreen title && !title.HasNotice)
+                                title.ShowNoticeNow("ログアウトしました。アカウントに送れていない変更があるので、この端末のデータは残しています");
                             else root?.PostNotice("ログアウトしました。アカウントに送れていない変更があるので、この端末のデータは残しています");
                         }
                     });
@@ -1154,7 +1154,7 @@ namespace DalneLio.Game.Account
         /// ニックネームの初期値（前に使った名前、なければ番号つきの名前）
         string GuestName()
         {
-            var saved = NetText.SanitizeName(OnlineAccountStore.Data.lastName, 12);
+            var saved = NetText.SanitizeName(OnlineAccountStore.Data.lastName, NetText.MaxNameLength);
             // The upper bound of int Random.Range is exclusive, so guest names end in 100–999.
             return saved.Length > 0 ? saved : "プレイヤー" + UnityEngine.Random.Range(100, 1000);
         }
@@ -1163,7 +1163,7 @@ namespace DalneLio.Game.Account
         {
             if (emailField != null) email = emailField.text.Trim();
             if (passwordField != null) password = passwordField.text;
-            if (nameField != null) nickname = NetText.SanitizeName(nameField.text, 12);
+            if (nameField != null) nickname = NetText.SanitizeName(nameField.text, NetText.MaxNameLength);
         }
 
         /// 場面を作り直す前に、入力中の値を受け取っておく（やり直させない・作る前に行う）

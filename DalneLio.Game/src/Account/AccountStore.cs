@@ -147,7 +147,7 @@ namespace DalneLio.Game.Account
                 server = server,
                 userId = r.user.userId ?? "",
                 token = r.token,
-                name = NetText.SanitizeName(r.user.name, 12),
+                name = NetText.SanitizeName(r.user.name, NetText.MaxNameLength),
                 code = r.user.code ?? "",
                 email = maskedEmail ?? "",
                 loginAtMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
@@ -194,7 +194,7 @@ namespace DalneLio.Game.Account
             if (session == null || u == null) return;
 
             bool changed = false;
-            string name = NetText.SanitizeName(u.name, 12);
+            string name = NetText.SanitizeName(u.name, NetText.MaxNameLength);
             // An empty name after cleaning, or an empty code, is ignored rather than wiping the
             // stored value. A null email means unchanged, while an empty string clears it.
             if (name.Length > 0 && name != session.name)

@@ -131,7 +131,7 @@ namespace DalneLio.Game.Account
             // Each save pushes the upload 3 s further out, so a burst of saves sends a single
             // upload. localSeq is still counted while pushing is off, so in-flight uploads can
             // detect it.
-            pushAt = Time.unscaledTime + 3f;
+            pushAt = Time.unscaledTime + CloudSaveRules.PushDelaySeconds;
         }
 
         void Update()
@@ -293,7 +293,7 @@ namespace DalneLio.Game.Account
             string json = SaveStore.ToCloudJson();
             // The size check counts UTF-8 bytes, not characters. A save over 65536 bytes sets
             // blocked, which stops all later pushes until OnAccountChanged clears it.
-            if (Encoding.UTF8.GetByteCount(json) > 65536)
+            if (Encoding.UTF8.GetByteCount(json) > AuthRules.SaveMaxBytes)
             {
                 Debug.LogError($"[CloudSave] セーブが大きすぎて送れません（{Encoding.UTF8.GetByteCount(json)} バイト）");
                 blocked = true;
@@ -319,7 +319,7 @@ namespace DalneLio.Game.Account
                     syncedAtMs = NowMs();
                     // The follow-up push is skipped once blocked or a conflict is pending, because
                     // PushPending would refuse it anyway.
-                    if (dirty && !blocked && !conflictPending) pushAt = Time.unscaledTime + 3f;
+                    if (dirty && !blocked && !conflictPending) pushAt = Time.unscaledTime + CloudSaveRules.PushDelaySeconds;
                     done?.Invoke(true);
                     return;
                 }
@@ -417,7 +417,7 @@ namespace DalneLio.Game.Account
                 done?.Invoke("控えを読めませんでした"); return;
             }
             // このアプリより新しい版のセーブは入れない
-            if (CloudSaveRules.ReadVersion(backup.data) > 1)
+            if (CloudSaveRules.ReadVersion(backup.data) > PlayerProfile.CurrentVersion)
             {
                 done?.Invoke("控えは新しい版で保存されています。アプリを更新してから戻してください"); return;
             }
@@ -426,11 +426,11 @@ namespace DalneLio.Game.Account
             string userId = AccountStore.Current.userId;
             // Unsent local changes are uploaded first, so the restore's backupPrevious keeps the
             // newest device data as the backup copy.
-            PushBeforeLogout(ok1 =>
+            PushBeforeLogout(pushed =>
             {
                 if (!SameUser(userId)) return;
                 var mark = AccountStore.CurrentMark;
-                if (!ok1 || mark == null || mark.rev <= 0)
+                if (!pushed || mark == null || mark.rev <= 0)
                 {
                     done?.Invoke("この端末の変更をアカウントに送れませんでした。通信を確かめて、もう一度押してください");
                     return;

@@ -20,14 +20,14 @@ namespace DalneLio.Game.Battle
         public System.Action<BoardPos> CellExited;
         public System.Action<BoardPos> CellLongPressed;
 
-        readonly CellView[] cells = new CellView[64];
+        readonly CellView[] cells = new CellView[Board.CellCount];
         BoardPos? lastMove;
 
         public static BoardView Create(Transform parent, Vector2 center)
         {
             // 94 * 8 = 752; the frame adds 17 per side and the grid inset 2, so the grid shows as
             // thin lines between cells.
-            const float board = CellSize * 8; // 752
+            const float board = CellSize * Board.Size; // 752
 
             var frame = UIKit.CreatePanel("Board", parent, center,
                 new Vector2(board + 34, board + 34), Theme.BoardFrame);
@@ -39,18 +39,18 @@ namespace DalneLio.Game.Battle
 
             var view = frame.gameObject.AddComponent<BoardView>();
 
-            for (int row = 0; row < 8; row++)
+            for (int row = 0; row < Board.Size; row++)
             {
-                for (int col = 0; col < 8; col++)
+                for (int col = 0; col < Board.Size; col++)
                 {
                     var pos = new BoardPos(col, row);
                     // Row 0 is the top: row 0, col 0 sits at (-329, 329), matching
                     // CellLocalPosition.
-                    var center2 = new Vector2(
+                    var cellCenter = new Vector2(
                         (col - 3.5f) * CellSize,
                         (3.5f - row) * CellSize);
                     var bg = (col + row) % 2 == 0 ? Theme.BoardCell : Theme.BoardCellAlt;
-                    var cell = CellView.Create(frame.transform, pos, center2, CellSize, bg);
+                    var cell = CellView.Create(frame.transform, pos, cellCenter, CellSize, bg);
                     cell.Clicked = p =>
                     {
                         view.CellClicked?.Invoke(p);
@@ -104,8 +104,8 @@ namespace DalneLio.Game.Battle
         /// </summary>
         public void SyncFrom(Board board)
         {
-            for (int row = 0; row < 8; row++)
-                for (int col = 0; col < 8; col++)
+            for (int row = 0; row < Board.Size; row++)
+                for (int col = 0; col < Board.Size; col++)
                 {
                     var pos = new BoardPos(col, row);
                     cells[pos.Index].SetPiece(board.Get(pos));

@@ -275,9 +275,9 @@ namespace DalneLio.Game.Battle
                 scale = Mathf.LerpUnclamped(offBoardScale, 1f, MotionEase.OutBack(p, 2.4f));
 
                 // 土台の下から離れる最初の一瞬だけ、置いたときの縦はずみを残す。
-                float land = (1f - p) * (1f - p);
-                squashY = 1f + 0.24f * land;
-                squashX = 1f - 0.14f * land;
+                float placeBounce = (1f - p) * (1f - p);
+                squashY = 1f + 0.24f * placeBounce;
+                squashX = 1f - 0.14f * placeBounce;
                 flash = 0.7f * (1f - MotionEase.Range(t, 0f, apex * 0.6f));
             }
             else if (t < land)

@@ -30,19 +30,19 @@ namespace DalneLio.Game.Battle
             // negative.
             ft.speed = Mathf.Max(0.1f, speed);
 
-            var main2 = UIKit.CreateText("Main", go, main, size, color, TextAnchor.MiddleCenter, FontStyle.Bold);
-            UIKit.Stretch(main2.rectTransform, 0f, 0f, 0f, 0f);
-            UIKit.AddOutline(main2, new Color(0, 0, 0, 0.85f), 2.5f);
-            UIKit.AddShadow(main2, new Color(0, 0, 0, 0.5f), 4f);
+            var mainText = UIKit.CreateText("Main", go, main, size, color, TextAnchor.MiddleCenter, FontStyle.Bold);
+            UIKit.Stretch(mainText.rectTransform, 0f, 0f, 0f, 0f);
+            UIKit.AddOutline(mainText, new Color(0, 0, 0, 0.85f), 2.5f);
+            UIKit.AddShadow(mainText, new Color(0, 0, 0, 0.5f), 4f);
 
             if (!string.IsNullOrEmpty(sub))
             {
                 // The subtitle uses half the main size but never less than 14, and sits just above
                 // the main text.
-                var stext = UIKit.CreateText("Sub", go, sub, Mathf.Max(14, size / 2),
+                var subText = UIKit.CreateText("Sub", go, sub, Mathf.Max(14, size / 2),
                     subColor ?? Theme.Accent, new Vector2(0f, size * 0.95f), new Vector2(420f, size),
                     TextAnchor.MiddleCenter, FontStyle.Bold);
-                UIKit.AddOutline(stext, new Color(0, 0, 0, 0.85f), 2f);
+                UIKit.AddOutline(subText, new Color(0, 0, 0, 0.85f), 2f);
             }
             return ft;
         }

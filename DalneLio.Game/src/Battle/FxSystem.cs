@@ -323,8 +323,8 @@ namespace DalneLio.Game.Battle
                 if (s.Time >= s.Duration) { s.Target.anchoredPosition = s.Home; shakes.RemoveAt(i); continue; }
                 // Falls linearly from 1 to 0, and it is squared below, so the jolt dies off
                 // quickly near the end.
-                var green = 1f - s.Time / s.Duration;          // linear ease-out to 0
-                var offset = new Vector2(UnityEngine.Random.Range(-1f, 1f), UnityEngine.Random.Range(-1f, 1f)) * s.Strength * green * green;
+                var falloff = 1f - s.Time / s.Duration;          // linear ease-out to 0
+                var offset = new Vector2(UnityEngine.Random.Range(-1f, 1f), UnityEngine.Random.Range(-1f, 1f)) * s.Strength * falloff * falloff;
                 s.Target.anchoredPosition = s.Home + offset;
             }
         }
@@ -357,7 +357,6 @@ namespace DalneLio.Game.Battle
             // 60–120 units off the straight line.
             var bulge = d.magnitude * UnityEngine.Random.Range(0.12f, 0.24f) * (UnityEngine.Random.value < 0.5f ? -1f : 1f);
             var control = (from + to) * 0.5f + n * bulge;
-            var white = new Color(1f, 1f, 1f, 0.95f);
             var t = 0f;
             var prev = from;
             while (t < flight)
@@ -377,7 +376,7 @@ namespace DalneLio.Game.Battle
                 var glow = FxParticle.Make(FxSprites.Glow, pos, size * 1.6f, color, 0.07f);
                 glow.EndColor = Theme.WithAlpha(color, 0.3f);
                 Emit(glow);
-                Emit(FxParticle.Make(FxSprites.Glow, pos, size * 0.7f, white, 0.06f));
+                Emit(FxParticle.Make(FxSprites.Glow, pos, size * 0.7f, White, 0.06f));
                 var head = FxParticle.Make(FxSprites.Spark, pos, size, Color.Lerp(color, Color.white, 0.5f), 0.08f);
                 head.Size = new Vector2(size * 2.6f, size * 0.7f);
                 head.Rotation = Mathf.Atan2(vel.y, vel.x) * Mathf.Rad2Deg;

@@ -12,7 +12,7 @@ namespace DalneLio.Game.Battle
         /// There are always exactly four slots, created once in Create. Hand entries past the
         /// fourth are never shown.
         /// </summary>
-        readonly CardView[] slots = new CardView[4];
+        readonly CardView[] slots = new CardView[GameEngine.HandSize];
 
         public Action<int> CardClicked;   // 手札スロットが左クリック
         public Action<int, bool> CardHovered;   // スロット index, 入退場
@@ -31,7 +31,7 @@ namespace DalneLio.Game.Battle
             var root = UIKit.CreateRect("Hand", parent);
             UIKit.Place(root, center, new Vector2(852f, 225f));
             var view = root.gameObject.AddComponent<HandView>();
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < GameEngine.HandSize; i++)
             {
                 // The loop index is copied per iteration so each callback captures its own slot
                 // number rather than the final value of i.

@@ -13,9 +13,9 @@ namespace DalneLio.Game.Battle
         {
             // The HP-zero reason is chosen if either player is dead; otherwise the match ended
             // because neither side could place, and HP decides.
-            bool timeout = s.Players[0].IsDead || s.Players[1].IsDead;
+            bool hpZero = s.Players[0].IsDead || s.Players[1].IsDead;
             var overlay = BuildPanel(parent, s, s.Winner,
-                timeout ? "HPが0になり決着しました" : "両者とも置けなくなり、HPの多い方の勝ちです",
+                hpZero ? "HPが0になり決着しました" : "両者とも置けなくなり、HPの多い方の勝ちです",
                 s.Players[0].Name, s.Players[1].Name, out var panel);
 
             // Settling the battle (coins, no-reward check) happens inside BuildReward, so each
