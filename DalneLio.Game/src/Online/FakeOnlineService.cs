@@ -181,7 +181,7 @@ namespace DalneLio.Game.Online
         {
             // Cleaned now but checked inside the delayed reply, so an empty name fails only after
             // the fake delay.
-            var clean = NetText.SanitizeName(name, 12);
+            var clean = NetText.SanitizeName(name, NetText.MaxNameLength);
             After(0.2f, () =>
             {
                 if (clean.Length == 0) { done?.Invoke(OnlineResult<UserDto>.Fail("名前を入れてください")); return; }
@@ -337,12 +337,12 @@ namespace DalneLio.Game.Online
         {
             matchCount++;
             // 相手のデッキ。プリセットの1つで代用する
-            var hostDeck = NetDeck.FromDefinition(DeckPresets.All[random.Next(DeckPresets.All.Count)]);
+            var rivalDeck = NetDeck.FromDefinition(DeckPresets.All[random.Next(DeckPresets.All.Count)]);
             var seed = random.Next(1, int.MaxValue);
-            var makerIsMe = random.Next(2);
+            var firstSeat = random.Next(2);
             var me = Copy(Me);
             me.status = "in_match";
-            core = MatchCore.CreateGame("fake_m" + matchCount, me, myDeck, rival, hostDeck, seed, makerIsMe, ClockMs);
+            core = MatchCore.CreateGame("fake_m" + matchCount, me, myDeck, rival, rivalDeck, seed, firstSeat, ClockMs);
             // The opponent AI seed comes from the match seed, so a given match replays its AI
             // moves.
             opponentAi = new AIPlayer(Difficulty.Normal, seed ^ 0x5F3759DF);

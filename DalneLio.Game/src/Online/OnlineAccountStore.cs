@@ -113,7 +113,7 @@ namespace DalneLio.Game.Online
                 userId = r.userId ?? "",
                 token = r.token ?? "",
                 code = r.code ?? "",
-                name = NetText.SanitizeName(r.name, 12),
+                name = NetText.SanitizeName(r.name, NetText.MaxNameLength),
             };
             Data.accounts.Add(a);
             // An empty sanitized name leaves the remembered lastName untouched.
@@ -126,7 +126,7 @@ namespace DalneLio.Game.Online
         public static void UpdateAccount(OnlineAccount a, UserDto me)
         {
             if (a == null || me == null) return;
-            string name = NetText.SanitizeName(me.name, 12);
+            string name = NetText.SanitizeName(me.name, NetText.MaxNameLength);
             bool changed = false;
             // Empty values from the server never overwrite what is stored; only real changes
             // trigger a write.

@@ -29,7 +29,7 @@ namespace DalneLio.Game.Online
         // ボットの名前。無ければ毎回ちがうものを作る（同じ名前が重ならないように）
         public static string NameFromArgs()
         {
-            string n = NetText.SanitizeName(OnlineConfig.GetArg(ArgName), 12);
+            string n = NetText.SanitizeName(OnlineConfig.GetArg(ArgName), NetText.MaxNameLength);
             if (n.Length > 0) return n;
             // Mixing tick count and process ID keeps two bots started at the same moment from
             // getting the same number; names fall in 100 to 999.

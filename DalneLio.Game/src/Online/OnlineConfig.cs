@@ -72,7 +72,7 @@ namespace DalneLio.Game.Online
         }
 
         // WebSocket の接続先。トークンと版を付ける
-        public static Uri SocketUri(string server, string token, int protocol = 2)
+        public static Uri SocketUri(string server, string token, int protocol = NetProtocol.Version)
         {
             return new Uri(NormalizeServer(server) + "/ws?token="
                 + Uri.EscapeDataString(token ?? "") + "&v=" + protocol);

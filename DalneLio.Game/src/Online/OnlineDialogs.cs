@@ -61,7 +61,7 @@ namespace DalneLio.Game.Online
                 20, Theme.SubText, new Vector2(0f, 78f), new Vector2(600f, 30f),
                 TextAnchor.MiddleCenter, FontStyle.Normal);
             InputField field = CreateInputField(panel.transform, new Vector2(0f, 10f),
-                new Vector2(520f, 66f), "名前を入れる", 12, 28);
+                new Vector2(520f, 66f), "名前を入れる", NetText.MaxNameLength, 28);
             field.text = currentName ?? "";
             Text message = UIKit.CreateText("Message", panel.transform, "",
                 20, Theme.Danger, new Vector2(0f, -48f), new Vector2(600f, 30f),
@@ -74,7 +74,7 @@ namespace DalneLio.Game.Online
                 new Vector2(220f, 72f), Theme.ButtonPrimary, delegate
                 {
                     if (answered) return;
-                    string n = NetText.SanitizeName(field.text, 12);
+                    string n = NetText.SanitizeName(field.text, NetText.MaxNameLength);
                     // Names that sanitize to nothing keep the dialog open with a message instead
                     // of calling onOk.
                     if (n.Length == 0)
@@ -189,7 +189,7 @@ namespace DalneLio.Game.Online
             onDecline = decline;
             InviteId = invite != null ? (invite.inviteId ?? "") : "";
             UserDto from = invite != null && invite.from != null ? invite.from : new UserDto();
-            string name = NetText.SanitizeName(from.name, 12);
+            string name = NetText.SanitizeName(from.name, NetText.MaxNameLength);
             if (name.Length == 0) name = "だれか";
             string code = NetText.SanitizeName(from.code, 16);
             // A missing invite or non-positive timeout gives a 30-second window.
@@ -208,7 +208,7 @@ namespace DalneLio.Game.Online
             UIKit.FitWrappedText(UIKit.CreateText("Body", panel, "", 24, Theme.Text,
                 new Vector2(0f, -2f), new Vector2(660f, 66f), TextAnchor.MiddleCenter, FontStyle.Normal),
                 "から対戦を申し込まれました。\n" +
-                "使うデッキ：" + NetText.SanitizeName(deckName, 16), 18, 24);
+                "使うデッキ：" + NetText.SanitizeName(deckName, NetDeck.MaxDeckNameLength), 18, 24);
             countdownText = UIKit.CreateText("Countdown", panel, "", 22, Theme.SubText,
                 new Vector2(0f, -62f), new Vector2(660f, 30f), TextAnchor.MiddleCenter, FontStyle.Normal);
 

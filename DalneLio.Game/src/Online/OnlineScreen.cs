@@ -327,7 +327,7 @@ namespace DalneLio.Game.Online
             int selected = OnlineAccountStore.Data.deckSlot;
             // Three slots are always drawn. Slots beyond the saved decks, or holding null, show an
             // empty placeholder panel.
-            for (int slot = 0; slot < 3; slot++)
+            for (int slot = 0; slot < PlayerProfile.MaxMyDecks; slot++)
             {
                 int i = slot;
                 Vector2 pos = new Vector2(-272f + slot * 272f, 0f);
@@ -339,7 +339,7 @@ namespace DalneLio.Game.Online
                 }
                 MyDeck d = decks[slot];
                 bool playable = DeckRules.IsPlayable(d, SaveStore.Profile);
-                string name = NetText.SanitizeName(d.Name, 16);
+                string name = NetText.SanitizeName(d.Name, NetDeck.MaxDeckNameLength);
                 if (name.Length == 0)
                 {
                     name = "マイデッキ" + (slot + 1);
@@ -634,7 +634,7 @@ namespace DalneLio.Game.Online
             UIKit.CreateText("Status", p, statusText, 18, status == "offline" ? Theme.SubText : dotColor,
                 new Vector2(-356f, -20f), new Vector2(120f, 26f), TextAnchor.MiddleCenter);
 
-            string name = NetText.SanitizeName(u.name, 12);
+            string name = NetText.SanitizeName(u.name, NetText.MaxNameLength);
             if (name.Length == 0)
             {
                 name = "（名前なし）";
@@ -713,7 +713,7 @@ namespace DalneLio.Game.Online
                 }
                 if (r.Ok)
                 {
-                    string name = r.Value != null ? NetText.SanitizeName(r.Value.name, 12) : "";
+                    string name = r.Value != null ? NetText.SanitizeName(r.Value.name, NetText.MaxNameLength) : "";
                     SetFollowMessage((name.Length > 0 ? name : "相手") + " をフォローしました", false);
                     followField.text = "";
                     // The followed user is added locally only if missing, so the row appears at
@@ -739,7 +739,7 @@ namespace DalneLio.Game.Online
             {
                 return;
             }
-            string name = NetText.SanitizeName(u.name, 12);
+            string name = NetText.SanitizeName(u.name, NetText.MaxNameLength);
             confirmDialog = ConfirmDialog.Show(rt,
                 (name.Length > 0 ? name : "この人") + " のフォローを解除しますか？",
                 "解除する", "やめる",
@@ -813,7 +813,7 @@ namespace DalneLio.Game.Online
                 ShowNotice("サーバーにつながりません");
                 return;
             }
-            string name = NetText.SanitizeName(u.name, 12);
+            string name = NetText.SanitizeName(u.name, NetText.MaxNameLength);
             OpenWaiting((name.Length > 0 ? name : "相手") + " の返事を待っています…", InviteWaitGiveUp);
         }
 
@@ -1011,7 +1011,7 @@ namespace DalneLio.Game.Online
             UIKit.BestFit(pillText, 16, 24);
 
             UserDto me = service.Me;
-            string name = me != null ? NetText.SanitizeName(me.name, 12) : "";
+            string name = me != null ? NetText.SanitizeName(me.name, NetText.MaxNameLength) : "";
             nameText.text = name.Length > 0 ? name : (conn == OnlineConnection.Failed ? "—" : "読み込み中…");
             UIKit.BestFit(nameText, 22, 38);
             codeText.text = me != null && !string.IsNullOrEmpty(me.code)
@@ -1035,7 +1035,7 @@ namespace DalneLio.Game.Online
             {
                 // The idle status shows the deck only when connected. When offline the line is
                 // left empty.
-                queueText.text = online ? "デッキ：" + NetText.SanitizeName(SelectedDeck().name, 16) : "";
+                queueText.text = online ? "デッキ：" + NetText.SanitizeName(SelectedDeck().name, NetDeck.MaxDeckNameLength) : "";
                 UIKit.GetButtonLabel(queueButton).text = "相手を探す";
                 SetEnabled(queueButton, online && waiting == null && !VersionBlocked, Theme.ButtonPrimary);
             }
@@ -1313,8 +1313,8 @@ namespace DalneLio.Game.Online
             }
             CheckVersionGate(false);
             // ボタンの見た目が状態とズレたら作り直す。
-            bool times = "やめる" == UIKit.GetButtonLabel(queueButton).text;
-            if (times != service.InQueue)
+            bool buttonShowsCancel = "やめる" == UIKit.GetButtonLabel(queueButton).text;
+            if (buttonShowsCancel != service.InQueue)
             {
                 Refresh();
                 BuildDeckGrid();
@@ -1462,22 +1462,22 @@ namespace DalneLio.Game.Online
             onClick = null;
             primary = false;
             // Falls back to a generic label when no version string is known.
-            string where = up != null && !string.IsNullOrEmpty(up.BandVersion) ? "v" + up.BandVersion : "新しい版";
+            string versionLabel = up != null && !string.IsNullOrEmpty(up.BandVersion) ? "v" + up.BandVersion : "新しい版";
             // When the updater is missing, the None case is used, so the Ready, Blocked and Failed
             // branches only run with a non-null instance.
             switch (up != null ? up.BandKind : UpdateBandKind.None)
             {
                 case UpdateBandKind.Ready:
-                    detail = where + " に更新できます。更新すると、また対戦できます";
+                    detail = versionLabel + " に更新できます。更新すると、また対戦できます";
                     buttonLabel = "再起動して更新";
                     onClick = up.ApplyAndRestart;
                     primary = true;
                     break;
                 case UpdateBandKind.Downloading:
-                    detail = where + " をダウンロードしています（" + up.ProgressPercent + "%）。終わると、ここから更新できます";
+                    detail = versionLabel + " をダウンロードしています（" + up.ProgressPercent + "%）。終わると、ここから更新できます";
                     break;
                 case UpdateBandKind.Installing:
-                    detail = where + " に更新しています…";
+                    detail = versionLabel + " に更新しています…";
                     break;
                 case UpdateBandKind.Blocked:
                 case UpdateBandKind.Failed:

@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using DalneLio.Core.Net;
 using UnityEngine;
 using Random = UnityEngine.Random;
-using JsonUtil = UnityEngine.JsonUtility;
 
 namespace DalneLio.Game.Online
 {
@@ -85,7 +84,7 @@ namespace DalneLio.Game.Online
         {
             server = OnlineConfig.NormalizeServer(serverUrl);
             httpBase = OnlineConfig.HttpBase(server);
-            this.defaultName = NetText.SanitizeName(defaultName, 12);
+            this.defaultName = NetText.SanitizeName(defaultName, NetText.MaxNameLength);
             http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         }
 
@@ -274,9 +273,9 @@ namespace DalneLio.Game.Online
                 }
                 // This client speaks protocol 2. If the server's minimum is higher, the app itself
                 // is too old. versionMismatch then stops automatic retries.
-                if (2 < v.minProtocol)
+                if (NetProtocol.Version < v.minProtocol)
                 {
-                    Debug.LogWarning("[Online] アプリの通信の版 " + 2
+                    Debug.LogWarning("[Online] アプリの通信の版 " + NetProtocol.Version
                                      + " はサーバー（" + v.version + "、" + v.minProtocol + "〜" + v.protocol + "）より古い");
                     versionMismatch = true;
                     LastError = OutdatedClientMessage;
@@ -354,7 +353,7 @@ namespace DalneLio.Game.Online
         {
             // Name choice falls back in order: the last saved name, then the constructor default,
             // then a random name from 100 to 999, for example "プレイヤー427".
-            string name = NetText.SanitizeName(OnlineAccountStore.Data.lastName, 12);
+            string name = NetText.SanitizeName(OnlineAccountStore.Data.lastName, NetText.MaxNameLength);
             if (name.Length == 0)
             {
                 name = defaultName;
@@ -363,7 +362,7 @@ namespace DalneLio.Game.Online
             {
                 name = "プレイヤー" + Random.Range(100, 1000);
             }
-            string body = JsonUtil.ToJson(new NameRequest { name = name });
+            string body = JsonUtility.ToJson(new NameRequest { name = name });
             SendHttp("POST", "/api/register", body, false, r =>
             {
                 RegisterResponse res = IsOk(r) ? Parse<RegisterResponse>(r.Body) : null;
@@ -379,7 +378,7 @@ namespace DalneLio.Game.Online
                 SetMe(new UserDto
                 {
                     userId = res.userId,
-                    name = NetText.SanitizeName(res.name, 12),
+                    name = NetText.SanitizeName(res.name, NetText.MaxNameLength),
                     code = res.code,
                     status = "online"
                 });
@@ -393,7 +392,7 @@ namespace DalneLio.Game.Online
             Socket s = new Socket(gen);
             socket = s;
             Uri uri = OnlineConfig.SocketUri(server, account != null ? account.token : "",
-                serverProtocol > 0 ? Math.Min(2, serverProtocol) : 2);
+                serverProtocol > 0 ? Math.Min(NetProtocol.Version, serverProtocol) : NetProtocol.Version);
             StartSocket(s, uri);
         }
 
@@ -599,7 +598,7 @@ namespace DalneLio.Game.Online
             {
                 return false;
             }
-            s.Send(JsonUtil.ToJson(msg));
+            s.Send(JsonUtility.ToJson(msg));
             return true;
         }
 
@@ -612,8 +611,8 @@ namespace DalneLio.Game.Online
             bool ok = Send(new QueueMsg
             {
                 deck = deck ?? new DeckDto(),
-                catalogVersion = "0f577108b39e",
-                protocol = 2,
+                catalogVersion = Core.CardDatabase.CatalogVersion,
+                protocol = NetProtocol.Version,
                 appVersion = AppVersion
             });
             if (!ok)
@@ -639,8 +638,8 @@ namespace DalneLio.Game.Online
             {
                 toUserId = toUserId ?? "",
                 deck = deck ?? new DeckDto(),
-                catalogVersion = "0f577108b39e",
-                protocol = 2,
+                catalogVersion = Core.CardDatabase.CatalogVersion,
+                protocol = NetProtocol.Version,
                 appVersion = AppVersion
             });
         }
@@ -652,8 +651,8 @@ namespace DalneLio.Game.Online
                 inviteId = inviteId ?? "",
                 accept = accept,
                 deck = deck ?? new DeckDto(),
-                catalogVersion = "0f577108b39e",
-                protocol = 2,
+                catalogVersion = Core.CardDatabase.CatalogVersion,
+                protocol = NetProtocol.Version,
                 appVersion = AppVersion
             });
         }
@@ -697,7 +696,7 @@ namespace DalneLio.Game.Online
             // The name is cleaned and checked before the account check, so an empty name is
             // reported even when offline. Status 0 in these local failures means no request was
             // made.
-            string cleaned = NetText.SanitizeName(name, 12);
+            string cleaned = NetText.SanitizeName(name, NetText.MaxNameLength);
             if (cleaned.Length == 0)
             {
                 done?.Invoke(OnlineResult<UserDto>.Fail("名前を入れてください", "", 0));
@@ -707,7 +706,7 @@ namespace DalneLio.Game.Online
             {
                 return;
             }
-            string body = JsonUtil.ToJson(new NameRequest { name = cleaned });
+            string body = JsonUtility.ToJson(new NameRequest { name = cleaned });
             SendHttp("PUT", "/api/me", body, true, r =>
             {
                 if (!IsOk(r))
@@ -725,7 +724,7 @@ namespace DalneLio.Game.Online
                 }
                 // The cleaned name is remembered so that a later re-registration after a token
                 // rejection reuses it.
-                OnlineAccountStore.Data.lastName = NetText.SanitizeName(me.name, 12);
+                OnlineAccountStore.Data.lastName = NetText.SanitizeName(me.name, NetText.MaxNameLength);
                 SetMe(me);
                 done?.Invoke(OnlineResult<UserDto>.Success(Me));
             });
@@ -750,7 +749,7 @@ namespace DalneLio.Game.Online
             {
                 return;
             }
-            string body = JsonUtil.ToJson(new FollowRequest { code = normalized });
+            string body = JsonUtility.ToJson(new FollowRequest { code = normalized });
             SendHttp("POST", "/api/follow", body, true, r =>
             {
                 if (!IsOk(r))
@@ -846,7 +845,7 @@ namespace DalneLio.Game.Online
         {
             // Every path that sets Me goes through here, so Me.name is always cleaned to at most
             // 12 characters.
-            me.name = NetText.SanitizeName(me.name, 12);
+            me.name = NetText.SanitizeName(me.name, NetText.MaxNameLength);
             Me = me;
             OnlineAccountStore.UpdateAccount(account, me);
             Raise(MeChanged);
@@ -1166,7 +1165,7 @@ namespace DalneLio.Game.Online
             }
             try
             {
-                return JsonUtil.FromJson<T>(json);
+                return JsonUtility.FromJson<T>(json);
             }
             catch (Exception e)
             {

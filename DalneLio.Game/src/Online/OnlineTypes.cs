@@ -41,7 +41,7 @@ namespace DalneLio.Game.Online
             {
                 // Name is cleaned and capped at 12 before display; a null opponent or a name that
                 // cleans to nothing falls back to the fixed label.
-                var name = NetText.SanitizeName(Opponent != null ? Opponent.name : "", 12);
+                var name = NetText.SanitizeName(Opponent != null ? Opponent.name : "", NetText.MaxNameLength);
                 return name.Length > 0 ? name : "相手";
             }
         }
