@@ -91,10 +91,10 @@ namespace DalneLio.Game.Audio
             pending = null;
             AdoptReady();
 
-            AudioClip ready;
-            if (clips.TryGetValue(id, out ready) && ready != null)
+            AudioClip clip;
+            if (clips.TryGetValue(id, out clip) && clip != null)
             {
-                StartClip(ready);
+                StartClip(clip);
             }
             else
             {
@@ -352,7 +352,7 @@ namespace DalneLio.Game.Audio
                 {
                     // Render output is taken as mono at 22050 Hz; a different rate would shift
                     // pitch and tempo.
-                    AudioClip clip = AudioClip.Create("Bgm_" + id, mono.Length, 1, 22050, false);
+                    AudioClip clip = AudioClip.Create("Bgm_" + id, mono.Length, 1, BgmComposer.Rate, false);
                     clip.SetData(mono, 0);
                     clips[id] = clip;
                 }

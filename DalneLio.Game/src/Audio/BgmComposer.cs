@@ -134,11 +134,11 @@ namespace DalneLio.Game.Audio
 
                 double energy = 0;
                 // Ducking needs both a kick-driven envelope and a non-zero Duck on this patch.
-                bool shallowDuck = duck != null && patch.Duck > 0f;
+                bool ducked = duck != null && patch.Duck > 0f;
                 for (int i = 0; i < len; i++)
                 {
                     float dry = voiceBuf[i] * patch.Gain;
-                    if (shallowDuck)
+                    if (ducked)
                     {
                         // Duck of 1 with a full envelope silences the track; Duck above 1 would
                         // flip its sign.
@@ -480,18 +480,18 @@ namespace DalneLio.Game.Audio
         {
             float tau = Math.Max(0.2f, p.Decay)
                       * (float)Math.Pow(261.63f / freq, 0.35f); // high keys die faster
-            float idx0 = 0.3f + 1.5f * p.Brightness * vel;
+            float modIndex = 0.3f + 1.5f * p.Brightness * vel;
             float env = 1f;
             float bell = 0.28f * p.Brightness;
 
-            float modDecay = (float)Math.Exp(-1.0 / (tau * Rate));
+            float envDecay = (float)Math.Exp(-1.0 / (tau * Rate));
             float indexDecay = (float)Math.Exp(-1.0 / (0.45 * Rate));   // bright strike, warms up
             float bellDecay  = (float)Math.Exp(-1.0 / (0.035 * Rate));
 
             // The 14th-partial bell is added only when it stays under 0.45·Rate, so it does not
             // alias.
             bool hasBell = freq * 14f < Rate * 0.45f;
-            int attU = 45;
+            int attackSamp = 45;
             int releaseSamp = Math.Max(1, total - gate);
             double pC = 0.0;
             double cInc = freq / (double)Rate;
@@ -502,22 +502,22 @@ namespace DalneLio.Game.Audio
                 if (idx >= buf.Length) break;
 
                 double modPh = Math.Sin(TwoPi * pC);
-                // Two-operator FM with a 1:1 ratio. The index decays from idx0 + 0.25 toward 0.25,
+                // Two-operator FM with a 1:1 ratio. The index decays from modIndex + 0.25 toward 0.25,
                 // so the strike is bright and then mellows.
-                float y = (float)Math.Sin(TwoPi * pC + (idx0 + 0.25f) * modPh);
+                float y = (float)Math.Sin(TwoPi * pC + (modIndex + 0.25f) * modPh);
 
                 if (hasBell)
                     y += bell * (float)Math.Sin(TwoPi * 14.0 * pC);
 
                 float e = env;
-                if (i < attU) e *= (float)(i) / attU;
+                if (i < attackSamp) e *= (float)(i) / attackSamp;
                 if (i >= gate) e *= ReleaseCurve((float)(i - gate) / releaseSamp);
 
                 buf[idx] += y * e * vel;
 
                 pC += cInc; if (pC >= 1.0) pC -= 1.0;
-                env   *= modDecay;
-                idx0  *= indexDecay;
+                env   *= envDecay;
+                modIndex *= indexDecay;
                 bell  *= bellDecay;
             }
         }
@@ -544,7 +544,7 @@ namespace DalneLio.Game.Audio
             bool hasB = freq * 3.93f < Rate * 0.45f;
             bool hasC = freq * 9.2f < Rate * 0.45f;
 
-            int attU = 34;
+            int attackSamp = 34;
             int releaseSamp = Math.Max(1, total - gate);
             double pA = 0.0;
             double aInc = freq / (double)Rate;
@@ -561,7 +561,7 @@ namespace DalneLio.Game.Audio
                 if (hasC) y += buzz2 * (float)Math.Sin(TwoPi * 9.2 * pA);
 
                 float e = 1f;
-                if (i < attU) e *= (float)i / attU;
+                if (i < attackSamp) e *= (float)i / attackSamp;
                 if (i >= gate) e *= ReleaseCurve((float)(i - gate) / releaseSamp);
                 if (p.Tremolo > 0f) e *= 1f - p.Tremolo * 0.5f * (1f - (float)Math.Cos(TwoPi * lfoP));
                 // The last sample is forced to zero so a cut-off tail cannot leave a step.
@@ -623,7 +623,7 @@ namespace DalneLio.Game.Audio
             float prevIn = 0f, aState = 0f, lpOut = 0f;
             int head = 0;
 
-            int attU = 34;
+            int attackSamp = 34;
             int releaseSamp = Math.Max(1, total - gate);
 
             for (int i = 0; i < total; i++)
@@ -643,7 +643,7 @@ namespace DalneLio.Game.Audio
                 if (++head >= D) head = 0;
 
                 float e = 1f;
-                if (i < attU) e = (float)i / attU;
+                if (i < attackSamp) e = (float)i / attackSamp;
                 if (i >= gate) e *= ReleaseCurve((float)(i - gate) / releaseSamp);
                 if (i == total - 1) e = 0f;
 
@@ -671,7 +671,7 @@ namespace DalneLio.Game.Audio
             float amp = 1f, pitch = 1f, click = 1f;
             // Brighter kick patches are tuned a little higher.
             float baseHz = p.Brightness > 0.75f ? 52f : 46f;
-            int attU = 23;
+            int attackSamp = 23;
 
             for (int i = 0; i < total; i++)
             {
@@ -684,7 +684,7 @@ namespace DalneLio.Game.Audio
                 // Soft saturation: gain 1.3 at low level, falling toward 1.0 when |y| = 1.
                 y = y * 1.3f / (1f + 0.3f * Math.Abs(y)); // soft saturation
                 y += 0.25f * click * (float)Math.Sin(TwoPi * phase * 6.0);
-                float a = i < attU ? (float)i / attU : 1f;
+                float a = i < attackSamp ? (float)i / attackSamp : 1f;
 
                 buf[idx] += y * a * Edge(i, total) * vel;
 
@@ -704,7 +704,7 @@ namespace DalneLio.Game.Audio
             float hpC = OnePole(1400f);
             float lpC = OnePole(6500f);
             double pA = 0.0, pB = 0.0;
-            int attU = 23;
+            int attackSamp = 23;
 
             for (int i = 0; i < total; i++)
             {
@@ -723,7 +723,7 @@ namespace DalneLio.Game.Audio
                 pB += 330.0 / Rate;
 
                 float y = body * tone * 0.7f + lp * noise * 1.1f;
-                float a = i < attU ? (float)i / attU : 1f;
+                float a = i < attackSamp ? (float)i / attackSamp : 1f;
 
                 buf[idx] += y * a * Edge(i, total) * vel;
 
@@ -739,7 +739,7 @@ namespace DalneLio.Game.Audio
             float env = 1f;
             float lowA = 0f, lowB = 0f;
             float c = OnePole(4000f);
-            int attU = 18;
+            int attackSamp = 18;
 
             for (int i = 0; i < total; i++)
             {
@@ -752,7 +752,7 @@ namespace DalneLio.Game.Audio
                 lowB += c * (hp - lowB);
                 // Two cascaded one-pole high-passes at 4 kHz keep only the top of the spectrum.
                 float y = (hp - lowB) * 1.6f;
-                float a = i < attU ? (float)i / attU : 1f;
+                float a = i < attackSamp ? (float)i / attackSamp : 1f;
 
                 buf[idx] += y * env * a * Edge(i, total) * vel;
 
@@ -768,7 +768,7 @@ namespace DalneLio.Game.Audio
             float hpLow = 0f, lp = 0f;
             float hpC = OnePole(3800f);
             float lpC = OnePole(8500f);
-            int attU = 67;
+            int attackSamp = 67;
 
             for (int i = 0; i < total; i++)
             {
@@ -779,7 +779,7 @@ namespace DalneLio.Game.Audio
                 hpLow += hpC * (w - hpLow);
                 float hp = w - hpLow;
                 lp += lpC * (hp - lp);
-                float a = i < attU ? (float)i / attU : 1f;
+                float a = i < attackSamp ? (float)i / attackSamp : 1f;
 
                 buf[idx] += lp * env * a * Edge(i, total) * vel;
 
@@ -797,7 +797,7 @@ namespace DalneLio.Game.Audio
             float lp = 0f;
             float lpC = OnePole(2500f);
             double phase = 0.0;
-            int attU = 23;
+            int attackSamp = 23;
 
             for (int i = 0; i < total; i++)
             {
@@ -807,7 +807,7 @@ namespace DalneLio.Game.Audio
                 phase += freq * (1.0 + 0.6 * pitch) / Rate;
                 lp += lpC * (nz.Next() - lp);
                 float y = (float)Math.Sin(TwoPi * phase) * amp + lp * noise;
-                float a = i < attU ? (float)i / attU : 1f;
+                float a = i < attackSamp ? (float)i / attackSamp : 1f;
 
                 buf[idx] += y * a * Edge(i, total) * vel;
 
@@ -823,7 +823,7 @@ namespace DalneLio.Game.Audio
             float low = 0f, band = 0f;
             float lowC = OnePole(2500f);
             float bandC = OnePole(7000f);
-            int attU = 265;
+            int attackSamp = 265;
             float envD = (float)Math.Exp(-1.0 / (0.035 * Rate));
             float env = 1f;
 
@@ -837,8 +837,8 @@ namespace DalneLio.Game.Audio
                 // Subtracting low before smoothing leaves a band between roughly 2.5 and 7 kHz.
                 band += bandC * (w - low - band);
                 // The attack runs for 265 samples (12 ms), after which the 35 ms decay takes over.
-                float a = i < attU ? (float)i / attU : env;
-                if (i >= attU) env *= envD;
+                float a = i < attackSamp ? (float)i / attackSamp : env;
+                if (i >= attackSamp) env *= envD;
 
                 buf[idx] += band * a * Edge(i, total) * vel;
             }
@@ -970,12 +970,11 @@ namespace DalneLio.Game.Audio
             var ap = new int[allp.Length];
             for (int k = 0; k < ab.Length; k++) ab[k] = new float[allp[k]];
 
-            int total = 485; // pre-delay in samples
-            var preline = new float[total];
+            int preDelay = 485; // pre-delay in samples
+            var preline = new float[preDelay];
             int ph = 0;
 
             var state = new float[comb.Length];
-            float dmp = damp;
             float idmp = 1f - damp;
 
             for (int pass = 0; pass < 2; pass++)
@@ -986,7 +985,7 @@ namespace DalneLio.Game.Audio
                     // and then takes the current input.
                     float dry = preline[ph];
                     preline[ph] = x[i];
-                    if (++ph >= total) ph = 0;
+                    if (++ph >= preDelay) ph = 0;
 
                     // Input is scaled down hard because six combs sum their outputs and each feeds
                     // back through room.
@@ -1000,7 +999,7 @@ namespace DalneLio.Game.Audio
                         float delayed = c[h];
                         // Damped feedback: a low-pass inside each comb loop, so highs die faster
                         // than lows. damp is the weight kept from the previous state.
-                        state[k] = delayed * idmp + state[k] * dmp;
+                        state[k] = delayed * idmp + state[k] * damp;
                         c[h] = inp + state[k] * room;
                         cp[k] = h + 1 >= c.Length ? 0 : h + 1;
                         wet += delayed;
@@ -1099,8 +1098,7 @@ namespace DalneLio.Game.Audio
                 // Forward pass: the gain drops to the target at once and recovers toward 1 through
                 // the one-pole. Only the second loop touches the samples, so the recovery carries
                 // across the loop point.
-                float v = Math.Min(target[k], gain + (1f - gain) * gcoef);
-                gain = v;
+                gain = Math.Min(target[k], gain + (1f - gain) * gcoef);
                 if (i >= n)
                 {
                     x[k] *= gain;

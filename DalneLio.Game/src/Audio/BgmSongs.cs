@@ -109,8 +109,8 @@ namespace DalneLio.Game.Audio
 
             BgmTrack bell = b.Track("ベル", new BgmPatch
             { Osc = BgmOsc.Mallet, Gain = 0.22f, Decay = 0.9f, Release = 0.3f, Brightness = 0.7f, Tremolo = 0.25f, TremoloRate = 5f, Reverb = 0.35f, Echo = 0.25f });
-            // The arpeggio covers bars 1-8 and 17-24 but skips 9-16, where the guitar rhythm on
-            // line 109 takes over; changing either range alters that hand-off.
+            // The arpeggio covers bars 1-8 and 17-24 but skips 9-16, where the guitar rhythm below
+            // takes over; changing either range alters that hand-off.
             b.Arp(bell, 1, 8, "0 2 1 3 2 4 3 2", 0.5, 62, 0.6f, 0.9f);
             b.Arp(bell, 17, 24, "0 2 1 3 2 4 3 2", 0.5, 62, 0.6f, 0.9f);
 
@@ -274,8 +274,8 @@ namespace DalneLio.Game.Audio
             b.Melody(lead, 9,
                 "G5:.5 G5 G5 A5 G5:1 E5 | F#5:.5 F#5 F#5 G5 A5:2 | B5:1.5 A5:.5 F#5:1 D5 | E5:2 G5:1 B5 |" +
                 "C6:1.5 B5:.5 G5:1 E5 | D6:1.5 C6:.5 A5:1 F#5 | D#6:2 B5:1 F#5 | B5:3 r:1", 0.85f);
-            // The 21-bar phrase is four bars long and overlaps the riff's answer figure on line
-            // 255, which fills the rests on beat 3 of bars 21-23.
+            // The 21-bar phrase is four bars long and overlaps the riff's answer figure below,
+            // which fills the rests on beat 3 of bars 21-23.
             b.Melody(lead, 21,
                 "E6:.5 D6 B5:1 r:.5 B4 D5 E5 | G5:.5 F#5 E5:1 r:.5 E5 F#5 G5 |A5:.5 G5 E5:1 r:.5 C6 B5 A5 | B5:1 A5:.5 F#5 D#5:2", 0.85f);
 
@@ -284,8 +284,8 @@ namespace DalneLio.Game.Audio
                 Osc = BgmOsc.Pulse, Duty = 0.40f, Gain = 0.30f, Attack = 0.004f, Decay = 0.18f, Sustain = 0.5f, Release = 0.05f,
                 Cutoff = 900f, CutoffEnv = 1500f, FilterDecay = 0.06f, KeyTrack = 0.4f, Reverb = 0.12f, Echo = 0.08f
             });
-            // The riff takes over bars 17-20, where the chord pad is left out (lines 265-266 cover
-            // 1-16 and 21-24) and the lead is silent, creating a breakdown.
+            // The riff takes over bars 17-20, where the chord pad is left out (the chord pads below
+            // cover 1-16 and 21-24) and the lead is silent, creating a breakdown.
             b.Melody(riff, 17,
                 "E3:.5 E3 G3 E3 A3 E3 B3 A3 | E3:.5 E3 G3 E3 D4 B3 A3 G3 |" +
                 "C4:.5 G3 C4 E4 G4 E4 C4 G3 | D4:.5 A3 D4 F#4 A4:1 F#4:.5 A4", 0.85f);

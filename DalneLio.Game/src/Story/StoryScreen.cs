@@ -774,7 +774,7 @@ namespace DalneLio.Game.Story
             {
                 // Always three slots are shown whatever the profile holds; missing ones become
                 // empty rows.
-                int rows = 3;
+                int rows = PlayerProfile.MaxMyDecks;
                 float rowH = RowHeight(rows);
                 int count = profile.Decks == null ? 0 : profile.Decks.Count;
                 for (int i = 0; i < rows; i++)
@@ -790,10 +790,9 @@ namespace DalneLio.Game.Story
                     }
                     MyDeck deck = profile.Decks[i];
                     DeckValidation validation = DeckRules.Validate(deck, profile);
-                    const int need = 16;
                     bool usableRow = validation.IsValid;
                     string sub = usableRow
-                        ? "<color=#4ADE80>● 使えます</color>　" + deck.Cards.Count + " / " + need + "枚"
+                        ? "<color=#4ADE80>● 使えます</color>　" + deck.Cards.Count + " / " + DeckRules.DeckSize + "枚"
                         : "<color=#EF5466>● 使えません：</color>" + validation.FirstMessage;
                     // A deck with no cards has no preview, and the row falls back to the stored
                     // deck name.
@@ -880,9 +879,8 @@ namespace DalneLio.Game.Story
 
             if (editSlot >= 0 && onEditDeck != null)
             {
-                int slot = editSlot;
                 UIKit.CreateButton("Edit", row, "編集", new Vector2(RowW / 2f - 52f, -4f),
-                    new Vector2(84f, 40f), Theme.Button, () => onEditDeck(slot), 19);
+                    new Vector2(84f, 40f), Theme.Button, () => onEditDeck(editSlot), 19);
             }
         }
 
@@ -895,9 +893,8 @@ namespace DalneLio.Game.Story
                 new Vector2(-110f, 0f), new Vector2(320f, 40f), TextAnchor.MiddleLeft, FontStyle.Bold);
             if (creatable && onEditDeck != null)
             {
-                int s = slot;
                 UIKit.CreateButton("Create", row.transform, "＋ 作る", new Vector2(200f, 0f),
-                    new Vector2(140f, 44f), Theme.ButtonPrimary, () => onEditDeck(s), 20);
+                    new Vector2(140f, 44f), Theme.ButtonPrimary, () => onEditDeck(slot), 20);
             }
         }
 
