@@ -693,7 +693,7 @@ namespace DalneLio.Game
             Log("gacha seed = " + seed);
             // When this pull fails, the rest of CaptureGacha is skipped, including the free pull,
             // pickup and rates shots.
-            if (!gacha.DebugPull(10, seed, true))
+            if (!gacha.DebugPull(GachaSystem.TenCount, seed, true))
             {
                 Debug.LogError("[Capture] gacha pull failed");
                 yield break;
@@ -1037,20 +1037,20 @@ namespace DalneLio.Game
                 // A pull that fails will fail for every later seed too, since each runs on a fresh
                 // clone of the same profile; the loop stops and keeps the best so far, or seed 1.
                 if (!result.Success) break;
-                int promoted = 0, pickups = 0;
+                int ssrCount = 0, srCount = 0;
                 foreach (var pull in result.Pulls)
                 {
-                    if (pull.Rarity == Rarity.SSR) ++promoted;
-                    else if (pull.Rarity == Rarity.SR) ++pickups;
+                    if (pull.Rarity == Rarity.SSR) ++ssrCount;
+                    else if (pull.Rarity == Rarity.SR) ++srCount;
                 }
                 // Seeds with no SSR card are skipped; when none of the 400 has one, seed 1 is
                 // returned.
-                if (promoted == 0) continue;
+                if (ssrCount == 0) continue;
                 // Exactly one SSR scores 40 and two or more score 30; SR adds 10 each up to
                 // 3, and new cards add 8 each up to 4. For example, 1 SSR, 2 SR and 5 new
                 // gives 40 + 20 + 32 = 92.
-                int score = (promoted == 1 ? 40 : 30)
-                          + Mathf.Min(pickups, 3) * 10
+                int score = (ssrCount == 1 ? 40 : 30)
+                          + Mathf.Min(srCount, 3) * 10
                           + Mathf.Min(result.NewCount, 4) * 8;
                 // The comparison is strict, so the lowest seed wins a tie.
                 if (score > bestScore) { bestScore = score; best = seed; }
@@ -1168,14 +1168,14 @@ namespace DalneLio.Game
             Log("tutorial: title");
             root.ShowTitle();
             yield return new WaitForSecondsRealtime(0.5f);
-            director.DebugShow(TutorialScript.FirstBeatOf(1));
+            director.DebugShow(TutorialScript.FirstBeatOf(TutorialScript.StepTitle));
             yield return new WaitForSecondsRealtime(0.4f);
             yield return Capture("tutorial_title.png");
 
             // 2. a battle with a step message showing
             Log("tutorial: battle");
             root.StartTutorialBattle(false);
-            director.DebugShow(TutorialScript.FirstBeatOf(2));
+            director.DebugShow(TutorialScript.FirstBeatOf(TutorialScript.StepPlace));
             yield return null;
             var battle = root.CurrentScreen as BattleScreen;
             // When StartTutorialBattle shows no battle, the battle shots are skipped and the gacha
@@ -1188,7 +1188,7 @@ namespace DalneLio.Game
                 yield return Capture("tutorial_battle.png");
 
                 // the element-cycle card over the battle
-                director.DebugShow(TutorialScript.FirstBeatOf(6));
+                director.DebugShow(TutorialScript.FirstBeatOf(TutorialScript.StepElement));
                 yield return new WaitForSecondsRealtime(0.4f);
                 yield return Capture("tutorial_element.png");
             }
@@ -1199,7 +1199,7 @@ namespace DalneLio.Game
             director.DebugShow(-1);          // keep the battle's line off the gacha
             root.ShowGacha();
             yield return new WaitForSecondsRealtime(0.6f);
-            director.DebugShow(TutorialScript.FirstBeatOf(9));
+            director.DebugShow(TutorialScript.FirstBeatOf(TutorialScript.StepGacha));
             yield return new WaitForSecondsRealtime(0.4f);
             yield return Capture("tutorial_gacha.png");
 

@@ -9,7 +9,7 @@ using UnityEngine.UI;
 namespace DalneLio.Game
 {
     /// <summary>
-    /// デッキ編集画面（PLAN.md §8.3.1）。左に所持カード、右にデッキのレイアウト。
+    /// デッキ編集画面。左に所持カード、右にデッキのレイアウト。
     /// マイデッキは 3 つまで持て、対戦の開始前に選ぶ。保存はこの画面で押したときだけ。
     /// </summary>
     public sealed class DeckEditScreen : MonoBehaviour
@@ -70,7 +70,7 @@ namespace DalneLio.Game
             // 切り替えで組み直す板
             slotTabRoot = UIKit.CreateRect("SlotTabs", rt);
             UIKit.Place(slotTabRoot, new Vector2(150f, 482), new Vector2(900, 66));
-            UIKit.CreateText("SlotHint", rt, "マイデッキは " + 3 + " つまで", 20,
+            UIKit.CreateText("SlotHint", rt, "マイデッキは " + PlayerProfile.MaxMyDecks + " つまで", 20,
                 Theme.SubText, new Vector2(810f, 482), new Vector2(260, 40), TextAnchor.MiddleRight, FontStyle.Normal);
 
             BuildOwnedPanel(rt);
@@ -86,8 +86,8 @@ namespace DalneLio.Game
         {
             int count = DeckCount;
             if (requested < 0) requested = 0;
-            else if (requested > count) requested = count < 3 ? count : 0;
-            if (requested >= 3) requested = 0;
+            else if (requested > count) requested = count < PlayerProfile.MaxMyDecks ? count : 0;
+            if (requested >= PlayerProfile.MaxMyDecks) requested = 0;
 
             slot = requested;
             // The profile's deck is cloned so edits stay off the saved data until SaveDeck stores
@@ -109,7 +109,7 @@ namespace DalneLio.Game
             int count = DeckCount;
             // There is one tab per deck plus a "new" tab, capped at 3. With 2 decks that gives
             // tabs at x = -324, -120 and 84, and the last one is the new deck.
-            int tabs = Mathf.Min(3, count + 1);
+            int tabs = Mathf.Min(PlayerProfile.MaxMyDecks, count + 1);
             const float width = 190f, pitch = 204f;
             float first = -324f;
             for (int i = 0; i < tabs; i++)
@@ -134,7 +134,7 @@ namespace DalneLio.Game
             }
         }
 
-        // 画面を離れるときは、未保存の変更があれば確かめる（PLAN.md §8.3.1：カードを押し間違えて失わないように）
+        // 画面を離れるときは、未保存の変更があれば確かめる（カードを押し間違えて失わないように）
         private void ConfirmLeave(System.Action leave)
         {
             // With no unsaved edits the action runs at once. Otherwise it runs only if the player
@@ -318,7 +318,7 @@ namespace DalneLio.Game
         {
             if (card == null)
             {
-                infoText.text = "<color=#A9B2CC>左のキャラを押すとデッキに 1 枚入ります（同じキャラは " + 2 + " 枚まで）。\n右のデッキのカードを押すと 1 枚外れます。カードに乗せると出る ★ でリーダーに決めます。</color>";
+                infoText.text = "<color=#A9B2CC>左のキャラを押すとデッキに 1 枚入ります（同じキャラは " + DeckRules.MaxCopies + " 枚まで）。\n右のデッキのカードを押すと 1 枚外れます。カードに乗せると出る ★ でリーダーに決めます。</color>";
                 return;
             }
 
@@ -440,7 +440,7 @@ namespace DalneLio.Game
             bool shownLeader = false;
             // All 16 deck positions are always drawn in 4 columns of 4 rows. Positions beyond the
             // deck's cards show their 1-based number instead.
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < DeckRules.DeckSize; i++)
             {
                 int cx = i % DeckColumns;
                 int cy = i / DeckColumns;
@@ -483,7 +483,7 @@ namespace DalneLio.Game
             }
         }
 
-        // 30×30（リーダーは 36×36）の丸印（PLAN.md §8.3.1）
+        // 30×30（リーダーは 36×36）の丸印
         // 星はフォントの絵文字に頼らず UI テキストの記号で出す（描けない字だと豆腐になる）
         private static Button CreateLeaderStar(Transform tile, bool leader, System.Action onClick)
         {
@@ -526,8 +526,8 @@ namespace DalneLio.Game
         private void RefreshDeckInfo()
         {
             int count = deck.Cards.Count;
-            string color = count == 16 ? "#4ADE80" : "#F2C14E";
-            deckCountText.text = "<color=" + color + ">" + count + "</color> / " + 16 + " 枚";
+            string color = count == DeckRules.DeckSize ? "#4ADE80" : "#F2C14E";
+            deckCountText.text = "<color=" + color + ">" + count + "</color> / " + DeckRules.DeckSize + " 枚";
 
             var validation = DeckRules.Validate(deck, profile);
             validityText.text = validation.IsValid
@@ -642,10 +642,10 @@ namespace DalneLio.Game
             }
             dirty = true;
 
-            ShowStatus(deck.Cards.Count < 16
+            ShowStatus(deck.Cards.Count < DeckRules.DeckSize
                     ? "持っているキャラが少ないため " + deck.Cards.Count + " 枚だけ入れました"
                     : ElementRules.JapaneseName(element) + "を中心に組みました",
-                deck.Cards.Count < 16 ? Theme.Accent : Theme.HealGreen);
+                deck.Cards.Count < DeckRules.DeckSize ? Theme.Accent : Theme.HealGreen);
             RefreshDeckOnly();
             TutorialDirector.Signal("deck.auto");
         }

@@ -169,9 +169,7 @@ namespace DalneLio.Game
             text.verticalOverflow = VerticalWrapMode.Truncate;
             text.lineSpacing = 1f;
 
-            // 5 and 1000 here must match the limits that FeedbackRules.Validate and RefreshCount
-            // use.
-            Text placeholder = UIKit.CreateText("Placeholder", field.transform, "ここに書いてください（" + 5 + "〜" + 1000 + " 文字）", 24,
+            Text placeholder = UIKit.CreateText("Placeholder", field.transform, "ここに書いてください（" + FeedbackRules.MinTextLength + "〜" + FeedbackRules.MaxTextLength + " 文字）", 24,
                 Theme.WithAlpha(Theme.SubText, 0.7f), TextAnchor.UpperLeft, FontStyle.Normal);
             UIKit.Stretch(placeholder.rectTransform, 18f, 12f, 18f, 12f);
 
@@ -221,7 +219,7 @@ namespace DalneLio.Game
             int n = FeedbackRules.CountChars(FeedbackRules.SanitizeText(field.text));
             // Example: 1040 counted characters gives left = -40, shown in the danger colour as "40
             // 文字多すぎます".
-            int left = 1000 - n;
+            int left = FeedbackRules.MaxTextLength - n;
             if (left >= 0)
             {
                 countText.text = "あと " + left + " 文字";

@@ -278,11 +278,11 @@ namespace DalneLio.Game
                 UIKit.FitWrappedText(tagText, banner.Tag, 13, 22);
             }
 
-            Text empty = UIKit.CreateText("BannerName", inner, "", 64, Theme.Text, new Vector2(-400f, 184f), new Vector2(480f, 84f), TextAnchor.MiddleLeft, FontStyle.Bold);
-            empty.supportRichText = false;  // 配信された文字をそのまま表示する
-            UIKit.FitWrappedText(empty, banner.Name, 36, 64);
-            UIKit.AddOutline(empty, Theme.WithAlpha(RarityStyle.SSR, 0.9f), 3f);
-            UIKit.AddShadow(empty, new Color(0, 0, 0, 0.6f), 5f);
+            Text nameText = UIKit.CreateText("BannerName", inner, "", 64, Theme.Text, new Vector2(-400f, 184f), new Vector2(480f, 84f), TextAnchor.MiddleLeft, FontStyle.Bold);
+            nameText.supportRichText = false;  // 配信された文字をそのまま表示する
+            UIKit.FitWrappedText(nameText, banner.Name, 36, 64);
+            UIKit.AddOutline(nameText, Theme.WithAlpha(RarityStyle.SSR, 0.9f), 3f);
+            UIKit.AddShadow(nameText, new Color(0, 0, 0, 0.6f), 5f);
 
             Text sub = UIKit.CreateText("BannerSub", inner, "", 26, RarityStyle.SSR, new Vector2(-400f, 124f), new Vector2(480f, 40f), TextAnchor.MiddleLeft, FontStyle.Bold);
             sub.supportRichText = false;
@@ -291,7 +291,7 @@ namespace DalneLio.Game
             {
                 // 届いた時刻を日本の時刻へ直して、終了日を読める文にする
                 DateTime end = DateTimeOffset
-                    .FromUnixTimeMilliseconds(banner.EndsAtMs + 9L * 60 * 60 * 1000).UtcDateTime;
+                    .FromUnixTimeMilliseconds(banner.EndsAtMs + GameDay.JstOffsetMs).UtcDateTime;
                 UIKit.CreateText("BannerEnd", inner,
                     (banner.HasLimited ? "期間限定　" : "") + end.Month + "/" + end.Day + " "
                     + end.Hour + ":" + end.Minute.ToString("00") + " まで",
@@ -304,38 +304,38 @@ namespace DalneLio.Game
             float[] centerSize = { 220f, 290f, 220f };
 
             IReadOnlyList<string> featured = banner.Featured;
-            var back2 = new List<string>();
-            var front = new List<string>();
+            var centerIds = new List<string>();
+            var topRowIds = new List<string>();
             for (int i = 0; i < featured.Count; i++)
             {
-                (i < 3 ? back2 : front).Add(featured[i]);
+                (i < 3 ? centerIds : topRowIds).Add(featured[i]);
             }
             // This maps the centre group onto the three positions left, middle and right. Three
             // ids use all of them, two use left and right, and one uses the middle. With no
-            // featured ids, back2 is empty and the map is never read.
-            int[] order = back2.Count == 3 ? new[] { 0, 1, 2 }
-                : back2.Count == 2 ? new[] { 0, 2 }
+            // featured ids, centerIds is empty and the map is never read.
+            int[] order = centerIds.Count == 3 ? new[] { 0, 1, 2 }
+                : centerIds.Count == 2 ? new[] { 0, 2 }
                 : new[] { 1 };
 
-            for (int i = 0; i < front.Count; i++)
+            for (int i = 0; i < topRowIds.Count; i++)
             {
-                BuildFeaturedGlow(inner, front[i], new Vector2(slotX[i], 188f), 160f, false);
+                BuildFeaturedGlow(inner, topRowIds[i], new Vector2(slotX[i], 188f), 160f, false);
             }
-            for (int i = 0; i < back2.Count; i++)
+            for (int i = 0; i < centerIds.Count; i++)
             {
-                BuildFeaturedGlow(inner, back2[i], centerPos[order[i]], centerSize[order[i]], true);
+                BuildFeaturedGlow(inner, centerIds[i], centerPos[order[i]], centerSize[order[i]], true);
             }
-            for (int i = 0; i < front.Count; i++)
+            for (int i = 0; i < topRowIds.Count; i++)
             {
-                BuildFeatured(inner, front[i], new Vector2(slotX[i], 188f), 160f, false);
+                BuildFeatured(inner, topRowIds[i], new Vector2(slotX[i], 188f), 160f, false);
             }
             // まず外側を描き、その上に中央を重ねる
             for (int pass = 0; pass < 2; pass++)
             {
-                for (int i = 0; i < back2.Count; i++)
+                for (int i = 0; i < centerIds.Count; i++)
                 {
                     if ((order[i] == 1) != (pass == 1)) continue;
-                    BuildFeatured(inner, back2[i], centerPos[order[i]], centerSize[order[i]], true);
+                    BuildFeatured(inner, centerIds[i], centerPos[order[i]], centerSize[order[i]], true);
                 }
             }
 
@@ -425,7 +425,7 @@ namespace DalneLio.Game
             singleButton = CreatePullButton(rt, "Single", "1 回引く", banner.SingleCost,
                 new Vector2(-640f, -350f), new Vector2(380f, 116f), Theme.Button, () => StartPull(1));
             tenButton = CreatePullButton(rt, "Ten", "10 回引く", banner.TenCost,
-                new Vector2(-180f, -350f), new Vector2(460f, 116f), Theme.ButtonPrimary, () => StartPull(10));
+                new Vector2(-180f, -350f), new Vector2(460f, 116f), Theme.ButtonPrimary, () => StartPull(GachaSystem.TenCount));
             UIKit.AddOutline(tenButton.targetGraphic, Theme.WithAlpha(RarityStyle.SSR, 0.9f), 3f);
             TutorialTargets.Register(this, "gacha.ten", tenButton);
 
@@ -471,7 +471,7 @@ namespace DalneLio.Game
                 : "SSR 確定まであと <color=#F2C14E>" + pity + "</color> 回";
 
             bool canSingle = GachaSystem.CanPull(profile, 1, banner);
-            bool canTen = GachaSystem.CanPull(profile, 10, banner);
+            bool canTen = GachaSystem.CanPull(profile, GachaSystem.TenCount, banner);
             // Pull buttons stay disabled during a reveal even when the player has enough coins.
             // This stops a second pull from starting over a running animation.
             singleButton.interactable = canSingle && !IsRevealing;
@@ -598,7 +598,7 @@ namespace DalneLio.Game
             Refresh();
             BeginReveal(result.Pulls, count == 1 ? "ガチャの結果" : "10 回の結果", count, skip);
             // The tutorial is told about ten-pulls only, never about single pulls.
-            if (count == 10) TutorialDirector.Signal("gacha.ten");
+            if (count == GachaSystem.TenCount) TutorialDirector.Signal("gacha.ten");
             return true;
         }
 
@@ -1257,7 +1257,7 @@ namespace DalneLio.Game
                     // gets 246 px and is shifted left by 32, leaving 64 px for the percent. The
                     // percent is centred at x + 123, so its right edge meets the column edge at x
                     // + 155.
-                    float lineH = equal ? 310f : 246f;
+                    float nameWidth = equal ? 310f : 246f;
                     string state = profile.Owns(card.Id) ? "" :
                         (equal ? "<color=#F2C14E>　未所持</color>" : "<color=#F2C14E> 未</color>");
                     string limited = (banner.IsPickup(card.Id) ? "<color=#EF5466>UP</color> " : "") +
@@ -1274,8 +1274,8 @@ namespace DalneLio.Game
                     entryText.rectTransform.pivot = new Vector2(0.5f, 1f);
                     // 割合を右に出すときは、名前の幅をそのぶん縮める
                     entryText.rectTransform.anchoredPosition = new Vector2(
-                        x - (310f - lineH) / 2f, -8f - j * 32f);
-                    entryText.rectTransform.sizeDelta = new Vector2(lineH, 30f);
+                        x - (310f - nameWidth) / 2f, -8f - j * 32f);
+                    entryText.rectTransform.sizeDelta = new Vector2(nameWidth, 30f);
                     // 重みが違うときは、その体だけの提供割合を付ける
                     if (!equal)
                     {

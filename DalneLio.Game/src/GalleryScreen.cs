@@ -248,8 +248,8 @@ namespace DalneLio.Game
 
             detailCard.SetCard(card, IsLeaderOfSomeDeck(card));
             System.Text.StringBuilder sb = new System.Text.StringBuilder(CardView.FullDescription(card));
-            string deckNane = DecksUsing(card);
-            if (deckNane.Length > 0) sb.Append("\n\n<color=#A9B2CC>おためしデッキ：").Append(deckNane).Append("</color>");
+            string deckNames = DecksUsing(card);
+            if (deckNames.Length > 0) sb.Append("\n\n<color=#A9B2CC>おためしデッキ：").Append(deckNames).Append("</color>");
             UIKit.FitWrappedText(detailText, sb.ToString(), 16, 21);
             foreach (CardView view in gridCards) view.SetSelected(view.Card == card);
         }

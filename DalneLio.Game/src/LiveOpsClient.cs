@@ -456,7 +456,7 @@ namespace DalneLio.Game
         /// <summary>通信に使う HttpClient（10 秒で打ち切る）。</summary>
         private static readonly HttpClient Http = new HttpClient
         {
-            Timeout = TimeSpan.FromSeconds(10)
+            Timeout = TimeSpan.FromSeconds(TimeoutSeconds)
         };
 
         /// <summary>成功したあと、取り直すまでの秒数（Time.realtimeSinceStartup で測る）。</summary>

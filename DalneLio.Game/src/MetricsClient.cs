@@ -112,7 +112,7 @@ namespace DalneLio.Game
             {
                 // A batch holds at most 50 events; n is at least 1 here because the empty queue
                 // returned earlier.
-                int n = Math.Min(queue.items.Count, 50);
+                int n = Math.Min(queue.items.Count, MetricsRules.MaxEventsPerBatch);
                 queue.pendingBatchId = Guid.NewGuid().ToString("N");
                 // The batch boundary is stored as a seq, not a count, so events added or trimmed
                 // later never shift which events a retry covers.
@@ -133,13 +133,13 @@ namespace DalneLio.Game
             foreach (QueuedEvent q in queue.items)
             {
                 if (q.seq > untilSeq) break;
-                if (batch.events.Count >= 50) break;
+                if (batch.events.Count >= MetricsRules.MaxEventsPerBatch) break;
                 // Age is recomputed on every attempt, so a retried event reports how old it is
                 // now; it is clamped to 0..604800 seconds (7 days), e.g. a 10-day-old event
                 // reports 604800.
                 long ageSec = (nowMs - q.atMs) / 1000;
                 q.e.ageSec = (int)Math.Min(
-                    Math.Max(ageSec, 0L), 604800L);
+                    Math.Max(ageSec, 0L), MetricsRules.MaxAgeSec);
                 batch.events.Add(q.e);
             }
             // All pending events may have been trimmed by the 200 cap or cleared; the stale batch
@@ -346,7 +346,7 @@ namespace DalneLio.Game
                     c = '_';
                 sb.Append(c);
                 // Output is capped at 32 characters; e.g. "1.2.3 Beta" becomes "1.2.3_beta".
-                if (sb.Length >= 32) break;
+                if (sb.Length >= MetricsRules.MaxShortText) break;
             }
             return sb.ToString();
         }

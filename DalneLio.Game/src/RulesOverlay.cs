@@ -56,7 +56,7 @@ namespace DalneLio.Game
             body.verticalOverflow = VerticalWrapMode.Overflow;
             body.lineSpacing = 1.15f;
             // The first rebuild gives Content its real width from the viewport before the text is
-            // set. Wrapping at line 49 depends on that width.
+            // set. The wrapping done by SetWrappedText depends on that width.
             LayoutRebuilder.ForceRebuildLayoutImmediate(content);
             UIKit.SetWrappedText(body, BuildRulesText());
             // The second rebuild makes the fitter take the height of the wrapped text. Without it,
@@ -98,7 +98,7 @@ namespace DalneLio.Game
 
         /// <summary>
         /// Builds the rules text with rich-text colour and bold tags, so the target Text must have
-        /// rich text enabled. Its numbers are written in as literals here.
+        /// rich text enabled.
         /// </summary>
         public static string BuildRulesText()
         {
@@ -111,7 +111,7 @@ namespace DalneLio.Game
                 .Append(Black("CPUは黒い石（●）")).Append("です。\n\n");
 
             sb.Append(H("手番の流れ"));
-            sb.Append("1. 手札（").Append(4).Append("枚）から駒を1つ選び、")
+            sb.Append("1. 手札（").Append(Core.GameEngine.HandSize).Append("枚）から駒を1つ選び、")
                 .Append("リバーシ").Append("のルールで置ける場所に置きます。")
                 .Append("置ける場所は盤に印が出ます。\n");
             sb.Append("2. 挟んだ相手の駒は裏返って自分の色の石になります（白 ⇔ 黒）。")
@@ -119,7 +119,7 @@ namespace DalneLio.Game
             // The 0.1 coefficient gives, for example, attack 1000 flipping 3 stones: 1000 × (1 +
             // 0.1 × 2) = 1200.
             sb.Append("3. 攻撃・支援タイプの駒は「攻撃力 ×（1 + ")
-                .Append(0.1f.ToString("0.##"))
+                .Append(Core.GameEngine.FlipBonusPerPiece.ToString("0.##"))
                 .Append(" ×（裏返した枚数 − 1））」のダメージ、回復タイプの駒は同じ量だけHPを回復します。\n");
             sb.Append("4. 置いた駒の").Append("着陣スキル").Append("と、挟む側になった自分の駒の")
                 .Append("共鳴スキル").Append("が発動します。\n");
@@ -137,13 +137,13 @@ namespace DalneLio.Game
             sb.Append("・白と黒の石の数は、左の手番の表示（例：○ 12 − ● 9）とプレイヤーの欄に出ます。\n\n");
 
             sb.Append(H("勝敗"));
-            sb.Append("・最初のHPは").Append(8000).Append("（").Append("旗印スキル")
-                .Append("で増えることがあります）。後攻は ").Append(400).Append(" 多く始まります。\n");
+            sb.Append("・最初のHPは").Append(Core.GameEngine.BaseHp).Append("（").Append("旗印スキル")
+                .Append("で増えることがあります）。後攻は ").Append(Core.GameEngine.SecondPlayerHpBonus).Append(" 多く始まります。\n");
             sb.Append("・相手のHPを0にした方の勝ちです。\n");
             // For example, 30 white and 20 black stones deal (30 − 20) × 50 = 500 damage to the
             // black side.
             sb.Append("・盤が埋まるか両者とも置けなくなったら終局。白と黒の石の数の差 × ")
-                .Append(50).Append(" のダメージを石の少ない側に与え、HPの多い方が勝ちです。\n\n");
+                .Append(Core.GameEngine.EndBonusPerPiece).Append(" のダメージを石の少ない側に与え、HPの多い方が勝ちです。\n\n");
 
             sb.Append(H("タイプ"));
             sb.Append("・<color=#EF5466><b>攻撃</b></color>：置いた時、攻撃力ぶんのダメージ。\n");
@@ -155,8 +155,8 @@ namespace DalneLio.Game
                 .Append(El(Core.Element.Flame)).Append(" は ").Append(El(Core.Element.Gale)).Append(" に強く、")
                 .Append(El(Core.Element.Gale)).Append(" は ").Append(El(Core.Element.Aqua)).Append(" に強い。\n")
                 .Append("相性は「ダメージを与える駒の属性」と「相手リーダーの属性」で決まります。")
-                .Append("有利なら ×").Append(1.03f.ToString("0.##"))
-                .Append("、不利なら ×").Append(0.98f.ToString("0.##")).Append(" のダメージになります。")
+                .Append("有利なら ×").Append(Core.ElementRules.AdvantageMultiplier.ToString("0.##"))
+                .Append("、不利なら ×").Append(Core.ElementRules.DisadvantageMultiplier.ToString("0.##")).Append(" のダメージになります。")
                 .Append("\n\n");
 
             sb.Append(H("スキル"));

@@ -52,7 +52,7 @@ public static class SettingsOverlay
 
         AddToggleRow(panel.transform, "自動で更新", 124f, "新しい版を自動で入れる",
             () => AutoUpdater.AutoUpdateEnabled, v => AutoUpdater.AutoUpdateEnabled = v);
-        // 作法②: 値そのものを渡さず、置き場所（MetricsClient）が自分で読み書きする。
+        // 値そのものを渡さず、置き場所（MetricsClient）が自分で読み書きする。
         AddToggleRow(panel.transform, "利用状況", 16f, "名前なしで遊び方を送る",
             () => MetricsClient.Enabled, v => MetricsClient.Enabled = v);
         AddToggleRow(panel.transform, "会話", -92f, "読んだ会話を飛ばす",
@@ -63,7 +63,7 @@ public static class SettingsOverlay
                 22, Theme.SubText, new Vector2(0f, -192f), new Vector2(860, 66)),
             "音量は 10% ずつ変わります。設定はすぐに保存されます。利用状況（起動・対戦・ガチャの回数）は名前や IP を含めず、遊びやすくするためだけに使います。", 18, 22);
 
-        // アカウント。ログイン中はその場で連携・確認・解除できる（docs/プラットフォーム設計.md §11）。
+        // アカウント。ログイン中はその場で連携・確認・解除できる。
         UIKit.CreateButton("AccountButton", panel.transform, "アカウント",
                 new Vector2(-310f, -290f), new Vector2(280, 64), Theme.Button,
                 () =>
@@ -95,13 +95,13 @@ public static class SettingsOverlay
             new Vector2(310f, -290f), new Vector2(280, 64), Theme.ButtonPrimary,
             () => Object.Destroy(root.gameObject), 28);
 
-        // やり直しは未連携のときだけ（作法⑨）。連携したら、消されるものが端末の外にある。
+        // やり直しは未連携のときだけ。連携したら、消されるものが端末の外にある。
         if (!AccountStore.IsLoggedIn) AddResetButton(root, panel.transform);
 
         return root.gameObject;
     }
 
-    /// <summary>端末の保存を消す。操作は二重にたたかせる（作法⑧）。</summary>
+    /// <summary>端末の保存を消す。操作は二重にたたかせる。</summary>
     static void AddResetButton(RectTransform root, Transform panel)
     {
         // The divider and note are decoration above the reset button. Neither takes raycasts.

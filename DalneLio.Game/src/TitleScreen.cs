@@ -186,7 +186,7 @@ namespace DalneLio.Game
             string label;
             if (loggedIn)
             {
-                label = "アカウント: " + DalneLio.Core.Net.NetText.SanitizeName(session.name, 12);
+                label = "アカウント: " + DalneLio.Core.Net.NetText.SanitizeName(session.name, DalneLio.Core.Net.NetText.MaxNameLength);
             }
             else
             {
@@ -207,12 +207,12 @@ namespace DalneLio.Game
         {
             if (syncText == null) { return; }
             CloudSaveStatus status = CloudSaveSync.Status;
-            bool session = AccountStore.IsLoggedIn;
+            bool loggedIn = AccountStore.IsLoggedIn;
             // Text is only written when the status or the login state changes. RefreshSync runs
             // every frame from Update, so this keeps frames free of needless text rebuilds.
-            if (status == shownSync && session == shownLoggedIn) { return; }
+            if (status == shownSync && loggedIn == shownLoggedIn) { return; }
             shownSync = status;
-            shownLoggedIn = session;
+            shownLoggedIn = loggedIn;
             string label;
             // ログインしていない人には状態を知らせる場面がない。
             switch (status)
@@ -239,7 +239,7 @@ namespace DalneLio.Game
             }
             // Logged-out players see an empty line whatever the status is. The switch still runs
             // so that the colour cache stays in step.
-            syncText.text = session ? label : "";
+            syncText.text = loggedIn ? label : "";
             // 赤は読み込みの選択待ちと「送っていない」だけ。よく出る「同期しています」まで赤にすると、
             // ふだん遊んでいるあいだじゅう危険そうに見えてしまう。
             syncText.color = status == CloudSaveStatus.Synced ? Theme.HealGreen
@@ -585,9 +585,7 @@ namespace DalneLio.Game
         private void BuildMyDeckPanels()
         {
             var profile = SaveStore.Profile;
-            // The count of 3 here also appears in the tab hint as "(n / 3)". Both must change
-            // together.
-            int slots = 3;
+            int slots = PlayerProfile.MaxMyDecks;
             float step = 460f;
             float startX = -(slots - 1) * step / 2f;
             for (int slot = 0; slot < slots; slot++)
@@ -618,10 +616,9 @@ namespace DalneLio.Game
                     selectedMySlot = index;
                     RefreshSelection();
                 });
-                // The 16 shown here is a fixed display count and also appears in the empty-slot
-                // hint and the footer.
+                // The empty-slot hint and the footer still write the deck size as 16 in their text.
                 string status = valid
-                    ? "<color=#4ADE80>● 対戦に使えます</color>　" + deck.Cards.Count + " / " + 16 + "枚"
+                    ? "<color=#4ADE80>● 対戦に使えます</color>　" + deck.Cards.Count + " / " + DeckRules.DeckSize + "枚"
                     : "<color=#EF5466>● 対戦に使えません</color>\n" + check.FirstMessage;
                 // A deck with no cards skips FillDeckPanel, which needs a leader and a card list
                 // for its bar. It gets a name band and a plain message instead.
@@ -1084,7 +1081,7 @@ namespace DalneLio.Game
             else
             {
                 int mine = SaveStore.Profile.Decks == null ? 0 : SaveStore.Profile.Decks.Count;
-                tabHint.text = mine == 0 ? "まだマイデッキがありません" : "自分で組んだデッキ（" + mine + " / " + 3 + "）";
+                tabHint.text = mine == 0 ? "まだマイデッキがありません" : "自分で組んだデッキ（" + mine + " / " + PlayerProfile.MaxMyDecks + "）";
             }
             // Passing null restores the default footer whenever starting is possible.
             ShowFooter(selectedTab == 1 && !canStart ? "<color=#EF5466>使えるマイデッキがありません。デッキ編集で16枚そろえよう</color>" : null);

@@ -64,7 +64,7 @@ public sealed class TutorialDirector : MonoBehaviour
         get
         {
             if (Instance == null || !Instance.running) return false;
-            return TutorialProgress.NextStep(SaveStore.Profile) <= 7;
+            return TutorialProgress.NextStep(SaveStore.Profile) <= TutorialScript.StepFree;
         }
     }
 
@@ -152,7 +152,7 @@ public sealed class TutorialDirector : MonoBehaviour
         if (s is BattleScreen b && b.IsTutorialReplay)
         {
             replay = true;
-            SetBeat(TutorialScript.Beats[TutorialScript.FirstBeatOf(2)], TutorialScript.FirstBeatOf(2));
+            SetBeat(TutorialScript.Beats[TutorialScript.FirstBeatOf(TutorialScript.StepPlace)], TutorialScript.FirstBeatOf(TutorialScript.StepPlace));
             return;
         }
         ChooseBeat();
@@ -169,7 +169,7 @@ public sealed class TutorialDirector : MonoBehaviour
         }
         CatchUp(p);
         var step = TutorialProgress.NextStep(p);
-        if (step >= 99) { SetBeat(null, -1); return; }
+        if (step >= TutorialProgress.Done) { SetBeat(null, -1); return; }
 
         var start = TutorialScript.FirstBeatOf(step);
         var index = -1;
@@ -177,21 +177,21 @@ public sealed class TutorialDirector : MonoBehaviour
         switch (screen)
         {
             case TitleScreen:
-                if (step == 1 || step == 10 || step == 12) index = start;
-                else if (step == 11) index = start + 1;
+                if (step == TutorialScript.StepTitle || step == TutorialScript.StepAccount || step == TutorialScript.StepNext) index = start;
+                else if (step == TutorialScript.StepDeck) index = start + 1;
                 else resume = TutorialScript.ResumeBeat(step, p.TutorialSkipped);
                 break;
-            case BattleScreen b when b.IsTutorial && (TutorialScript.IsBattleStep(step) || step == 8):
+            case BattleScreen b when b.IsTutorial && (TutorialScript.IsBattleStep(step) || step == TutorialScript.StepReward):
                 index = start;
                 break;
             case GachaScreen:
-                if (step == 9 || step == 10 || step == 11) index = start;
+                if (step == TutorialScript.StepGacha || step == TutorialScript.StepAccount || step == TutorialScript.StepDeck) index = start;
                 break;
             case DeckEditScreen:
-                if (step == 11) index = start + 2;
+                if (step == TutorialScript.StepDeck) index = start + 2;
                 break;
             case StoryScreen:
-                if (step == 12) index = start + 1;
+                if (step == TutorialScript.StepNext) index = start + 1;
                 break;
         }
         if (resume != null) { SetBeat(resume, -1); return; }
@@ -203,15 +203,15 @@ public sealed class TutorialDirector : MonoBehaviour
     private void CatchUp(PlayerProfile p)
     {
         var step = TutorialProgress.NextStep(p);
-        if (step == 8 && screen is GachaScreen) CompleteStep(8);
+        if (step == TutorialScript.StepReward && screen is GachaScreen) CompleteStep(TutorialScript.StepReward);
         step = TutorialProgress.NextStep(p);
-        if (step == 9 && p.TotalPulls > 0 &&
+        if (step == TutorialScript.StepGacha && p.TotalPulls > 0 &&
             !(screen is GachaScreen g && g.IsRevealing))
-            CompleteStep(9);
+            CompleteStep(TutorialScript.StepGacha);
         // 一度も引かずにもう引けないなら、止まらないように進める。
-        if (step == 9 && p.TotalPulls == 0 && screen is GachaScreen &&
-            !GachaSystem.CanPull(p, 10, GachaBannerFeed.Current()))
-            CompleteStep(9);
+        if (step == TutorialScript.StepGacha && p.TotalPulls == 0 && screen is GachaScreen &&
+            !GachaSystem.CanPull(p, GachaSystem.TenCount, GachaBannerFeed.Current()))
+            CompleteStep(TutorialScript.StepGacha);
     }
 
     private void SetBeat(TutorialBeat b, int index)
@@ -224,10 +224,10 @@ public sealed class TutorialDirector : MonoBehaviour
             return;
         }
         var tip = tipId != null;
-        var allowSkip = b.Step != 9 || !SaveStore.Profile.TutorialSkipped || tip;
-        // 手ほどきと再生ではタップを待たない
-        var waitForTap = !tip && !replay;
-        overlay.SetBeat(b, allowSkip, waitForTap, OnReadDone, tip);
+        var showLines = b.Step != TutorialScript.StepGacha || !SaveStore.Profile.TutorialSkipped || tip;
+        // 手ほどきと再生ではスキップを出さない
+        var allowSkip = !tip && !replay;
+        overlay.SetBeat(b, showLines, allowSkip, OnReadDone, tip);
     }
 
     /// <summary>読み終わった / タップされた。印が無いビートなら次へ、手ほどきは閉じる。</summary>
@@ -260,7 +260,7 @@ public sealed class TutorialDirector : MonoBehaviour
         // リプレイは step 7 の手前まで続けて読む。
         if (replay)
         {
-            if (step < 7)
+            if (step < TutorialScript.StepFree)
                 SetBeat(TutorialScript.Beats[beatIndex + 1], beatIndex + 1);
             else
                 SetBeat(null, -1);
@@ -268,7 +268,7 @@ public sealed class TutorialDirector : MonoBehaviour
         }
         if (debug) { SetBeat(null, -1); return; }
         CompleteStep(step);
-        if (step == 10) OfferAccount();
+        if (step == TutorialScript.StepAccount) OfferAccount();
         if (!TutorialProgress.IsActive(SaveStore.Profile)) { SetBeat(null, -1); return; }
         // 試合中の step が続くなら、画面を選び直さずに次のビートへ。
         if (TutorialScript.IsBattleStep(step) && TutorialScript.IsBattleStep(step + 1))
@@ -307,7 +307,7 @@ public sealed class TutorialDirector : MonoBehaviour
     {
         if (beat == null || replay || confirm != null) return;
         var step = beat.Step;
-        var toGacha = SaveStore.Profile.TotalPulls == 0 && step < 9;
+        var toGacha = SaveStore.Profile.TotalPulls == 0 && step < TutorialScript.StepGacha;
         var text = toGacha
             ? "案内を飛ばして、すぐガチャを引きますか？（遊び方は設定からいつでも見られます）"
             : "案内を終わりにしますか？（遊び方は設定からいつでも見られます）";
@@ -318,7 +318,7 @@ public sealed class TutorialDirector : MonoBehaviour
                 var to = TutorialProgress.Skip(SaveStore.Profile);
                 if (!root.IsCaptureMode) SaveStore.Save();
                 MetricsClient.Track("funnel", "tutorial_skip", "", 0, 0, step);
-                if (to == 9)
+                if (to == TutorialScript.StepGacha)
                     root.ShowGacha();
                 else ChooseBeat();
             }, () => confirm = null, Theme.ButtonPrimary);

@@ -390,9 +390,9 @@ namespace DalneLio.Game
                 // 割れない並びの終わりを探す（末尾の句読点は行末にぶら下げてよい）
                 int end = u + 1;
                 while (end < order.Count && items[order[end]].Ch != '\n' && !CanBreak(items[order[end - 1]].Ch, items[order[end]].Ch)) end++;
-                float sectionMaterial = 0f;
-                for (int j = u; j < end; j++) sectionMaterial += items[order[j]].Width;
-                float sectionNeeded = sectionMaterial;
+                float sectionWidth = 0f;
+                for (int j = u; j < end; j++) sectionWidth += items[order[j]].Width;
+                float sectionNeeded = sectionWidth;
                 // Trailing 、。，． may hang past the right edge, so their width is left out of the
                 // fit test but still counted in the line width afterwards. Example: a 300px run
                 // ending in "。" of width 20 needs only 280px to fit.
@@ -401,12 +401,12 @@ namespace DalneLio.Game
                 // まず現在行に全体が収まるか見る。収まらなければ次の行へ送る。
                 if (line + sectionNeeded <= lineMax)
                 {
-                    line += sectionMaterial;
+                    line += sectionWidth;
                 }
                 else if (sectionNeeded <= lineMax)
                 {
                     wrapBefore.Add(order[u]);
-                    line = sectionMaterial;
+                    line = sectionWidth;
                 }
                 else
                 {

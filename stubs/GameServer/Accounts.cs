@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using DalneLio.Core;
 using DalneLio.Core.Net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -307,7 +308,7 @@ namespace DalneLio.GameServer
         {
             if (string.IsNullOrEmpty(token) || !sessions.TryGetValue(token, out Session s)) return null;
             long now = Program.NowMs();
-            if (now - s.CreatedAtMs > AuthRules.SessionDays * 86400000L || Find(s.UserId) == null)
+            if (now - s.CreatedAtMs > AuthRules.SessionDays * GameDay.DayMs || Find(s.UserId) == null)
             {
                 sessions.Remove(token);
                 return null;
@@ -413,7 +414,7 @@ namespace DalneLio.GameServer
         {
             return new SaveBackupDto
             {
-                exists = true, data = data ?? "", savedAtMs = now, expiresAtMs = now + BackupDays * 86400000L, platform = platform,
+                exists = true, data = data ?? "", savedAtMs = now, expiresAtMs = now + BackupDays * GameDay.DayMs, platform = platform,
             };
         }
     }
