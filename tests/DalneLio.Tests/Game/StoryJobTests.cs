@@ -23,14 +23,23 @@ namespace DalneLio.Tests.Game
         /// <summary>
         /// Plays the battle to its end as a user who reads the predictions: on each turn every hand card is tried on
         /// every cell the game lights for it (hover shows "予測　ダメージ …"), and the card and cell with the most damage
-        /// and healing are played.
+        /// and healing are played. The deck order is random, so a close game can be lost; like a user, the test then
+        /// presses もう一度, which restarts the same stage. Returns the coins held when the won game began.
         /// </summary>
-        private static void PlayToTheEnd(GameProcess game)
+        private static int PlayToTheEnd(GameProcess game)
         {
+            int coins = game.Coins;
             var cells = (from y in "12345678" from x in "abcdefgh" select $"{x}{y}").ToArray();
             for (int turn = 0; !game.Screen().Contains("text: 勝利！"); turn++)
             {
-                Assert.True(turn < 100 && !game.Screen().Contains("button: もう一度"), "the battle was not won\n" + game.Screen());
+                Assert.True(turn < 300, "the battle was not won\n" + game.Screen());
+                if (game.Screen().Contains("button: もう一度"))
+                {
+                    game.Click("もう一度");
+                    game.WaitFor("手札から駒を選んでください");
+                    coins = game.Coins;
+                    continue;
+                }
                 if (game.Send("waitfor 手札から駒を選んでください 2").StartsWith("! ")) continue;
                 var hand = Regex.Matches(game.Screen(), "^tap: [炎水風] / (.+?) / ", RegexOptions.Multiline)
                     .Select(m => m.Groups[1].Value).Distinct().ToList();
@@ -53,6 +62,7 @@ namespace DalneLio.Tests.Game
                 game.Click(best.card);
                 game.Click("Cell_" + best.cell);
             }
+            return coins;
         }
 
         [Fact]
@@ -81,7 +91,7 @@ namespace DalneLio.Tests.Game
             game.WaitFor("手札から駒を選んでください");
             Assert.Contains("ストーリー 第1章 1-1 くすぶる火の精", game.Screen());
 
-            PlayToTheEnd(game);
+            coins = PlayToTheEnd(game);
             game.WaitFor("あれ？　ぽかぽかする。ボクの火、もどったんだ！");
             ReadByClicks(game);
             game.WaitFor("はじめてのクリア！");
